@@ -1,0 +1,14 @@
+using System;
+using N;
+using static System.Net.WebRequestMethods;
+
+namespace N
+{
+    public class PortInfo
+    {
+        public bool ConnectionStatus { get; set; } = false;
+        public string PortName { get; set; } = String.Empty;
+
+        public PortInfo() { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrileTia
+{
+    public class AppState
+    {
+        public bool InterfaceAvailable { get; set; }
+    }
+}

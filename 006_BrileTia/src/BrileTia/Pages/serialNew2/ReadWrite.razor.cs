@@ -1,0 +1,230 @@
+using Microsoft.AspNetCore.Components;
+using API;
+using Microsoft.AspNetCore.Components.Rendering;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace BrileTia.Pages.serialNew2
+{
+    [Route("/serial2")]
+    public partial class Index : ComponentBase, IDisposable
+    {
+        [Inject]
+        private NavigationManager NavigationManager { get; set; }
+
+        string messageToShow = "";
+        [Inject] private ApiService api { get; set; }
+        /// <summary>
+        /// Runs setup only after the first render, so the session check, the device callbacks and
+        /// the port scan happen once per page instance.
+        /// </summary>
+        protected override async Task OnAfterRenderAsync(bool firstRender)
+        {
+            base.OnAfterRender(firstRender);
+            if (firstRender)
+            {
+                {
+                    Console.WriteLine("Session id: " + (string.IsNullOrEmpty(api.sessionID) ? "none" : "set"));
+                    // The session is refreshed before it is checked. An empty session ID sends the
+                    // user to the login page, but the rest of setup still runs.
+                    api.RefreshActivity(240);
+                    if (api.sessionID == "")
+                        api.navigationManager.NavigateTo("/login", false, false);
+                }
+                // The device layer can report status from a background thread, so the re-render
+                // goes through InvokeAsync. A failure in this callback is logged and never reaches
+                // the caller.
+                N.C.ChangeStatus = (s =>
+                {
+                    try
+                    {
+                        status = s;
+                        InvokeAsync(() => { StateHasChanged(); });
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                        Console.WriteLine(ex.StackTrace);
+                    }
+                });
+                N.C.ConnectedChanged = () => { InvokeAsync(() => { StateHasChanged(); }); };
+                // These two callbacks call StateHasChanged directly, not through InvokeAsync, so
+                // they rely on being raised on the render context. OpenPort raises them after
+                // awaits that resume there.
+                N.C.ShowUpdateMessage = (title, message) => { updateMessage = message; updateMessageTitle = title; showUpdateMessage = true; StateHasChanged(); };
+                N.C.HideUpdateMessage = () => { showUpdateMessage = false; updateMessage = ""; updateMessageTitle = ""; StateHasChanged(); };
+                try
+                {
+                    // Only the last port in the list is opened. With three ports found, ports[2]
+                    // is tried, and with none found no connection is attempted.
+                    ports = N.C.GetPorts();
+                    Console.WriteLine($"Ports: {ports.Count}");
+                    if (ports.Count > 0)
+                        await OpenPort(ports[ports.Count - 1]);
+                }
+                catch (Exception ex) { Console.WriteLine("Error reading ports: " + ex.Message); }
+                // This re-render also covers the case where no port was found, so the page shows
+                // the current status either way.
+                StateHasChanged();
+            }
+        }
+        bool load;
+        /// <summary>
+        /// The loading overlay stays up from here until the port is either ready or closed. The
+        /// one-second delay gives that overlay a chance to render before the blocking open call.
+        /// </summary>
+        async public Task OpenPort(string portName)
+        {
+            {
+                {
+                    load = true;
+                    messageToShow = "Connection...";
+                    StateHasChanged();
+                    await Task.Delay(1000);
+                    Console.WriteLine("Trying to pen port : " + portName);
+                    N.C.OpenPort(portName, false);
+                    // A serial made entirely of F characters means no serial number was written to
+                    // the device. The port is then closed and no firmware check runs.
+                    if (N.BrileTiaBox.ReadSerial() == "FFFFFFFFFFFFFFFF")
+                    {
+                        N.C.LogInfo("BrileTiaBox: No write serial number");
+                        Disconnect();
+                        return;
+                    }
+
+                    if (N.BrileTiaBox.FirmwareUpdateChecker())
+                    {
+                        N.C.ShowUpdateMessage?.Invoke("Update", "Hardware update required\nPlease wait");
+
+                        await Task.Delay(1000);
+                        // The firmware update runs on a worker thread so the UI stays responsive
+                        // while the update message is shown.
+                        var updateResult = await Task.Run(() =>
+                        {
+                            return N.BrileTiaBox.FirmwareUpdate();
+                        });
+                        // If the update fails, the port is closed and the method returns early, so
+                        // load stays true. The loading overlay can reappear only once the update
+                        // message is hidden.
+                        if (!updateResult)
+                        {
+                            N.C.ClosePort();
+                            N.C.HideUpdateMessage?.Invoke();
+                            return;
+                        }
+                        else
+                        {
+                            N.C.HideUpdateMessage?.Invoke();
+                        }
+                    }
+
+                    #region NORMALNA
+                    load = false;
+                    #endregion
+                    StateHasChanged();
+                }
+            }
+        }
+
+        /// <summary>
+        /// This is async void with no await inside, so it runs synchronously. Callers cannot
+        /// observe its exceptions.
+        /// </summary>
+        public async void Disconnect()
+        {
+            load = true;
+            N.C.ClosePort();
+            load = false;
+            StateHasChanged();
+        }
+
+        /// <summary>
+        /// Leaving the page always closes the port, whether or not one was opened.
+        /// </summary>
+        public void Dispose()
+        {
+            Disconnect();
+        }
+
+        string updateMessage = "";
+        string updateMessageTitle = "";
+        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        {
+            __builder.OpenElement(0, "div");
+            __builder.AddAttribute(1, "id");
+            __builder.AddAttribute(2, "class", "disable-text-selection columnMain");
+
+            __builder.OpenComponent<Logo>(3);
+            __builder.CloseComponent();
+
+
+            // The update message replaces the loading overlay rather than stacking on top of it.
+            if (load == true && !showUpdateMessage)
+            {
+                __builder.OpenElement(4, "div");
+                __builder.AddAttribute(5, "class", "load");
+
+                __builder.AddContent(6, messageToShow);
+
+                __builder.CloseElement();
+            }
+
+            if (showUpdateMessage)
+            {
+                __builder.OpenElement(7, "div");
+                __builder.AddAttribute(8, "class", "load");
+
+                __builder.OpenElement(9, "p");
+                __builder.AddContent(10, updateMessageTitle);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(11, "\n            ");
+                __builder.OpenElement(12, "p");
+                __builder.AddContent(13, updateMessage);
+                __builder.CloseElement();
+
+                __builder.CloseElement();
+            }
+
+            __builder.OpenElement(14, "div");
+            __builder.AddAttribute(15, "class", "interfaceMainContainer");
+
+            __builder.AddMarkupContent(16, "<div class=\"menuHeader\">Interface</div>");
+            // The menu and the serial window are exclusive. The selection flag picks one of them,
+            // and both are hidden while the device is not connected.
+            if (status.ConnectionStatus && !_isInterfaceSelected)
+            {
+
+                __builder.OpenComponent<SerialMenu2>(17);
+                __builder.AddComponentParameter(18, "SelectedBrandAndItem", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<(string, ICar)?>(_selectedBrandAndItem));
+                __builder.AddComponentParameter(19, "SelectedBrandAndItemChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<(string, ICar)?>>(EventCallback.Factory.Create<(string, ICar)?>(this, value => OnInterfaceSelect(value))));
+                __builder.CloseComponent();
+            }
+            if (status.ConnectionStatus && _isInterfaceSelected)
+            {
+
+                __builder.OpenComponent<SerialWindow2>(20);
+                // The child window clears the selection flag through this callback, which returns
+                // the page to the menu.
+                __builder.AddComponentParameter(21, "IsInterfaceSelected", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>(EventCallback.Factory.Create<bool>(this, value => _isInterfaceSelected = value)));
+                __builder.CloseComponent();
+            }
+
+            if (!status.ConnectionStatus)
+            {
+                __builder.AddMarkupContent(22, "<div class=\"headerSection\">\n                BrileTia interface not connected to computer\n            </div>");
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+        }
+
+        private List<string> ports = new List<string>();
+        private N.PortInfo status = new N.PortInfo();
+        string port = "";
+
+        private bool _isInterfaceSelected;
+        private (string brand, ICar item)? _selectedBrandAndItem;
+
+        private bool showUpdateMessage;
+    }
+}

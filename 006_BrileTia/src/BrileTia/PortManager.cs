@@ -1,0 +1,204 @@
+using System.IO.Ports;
+
+namespace BrileTia
+{
+    public class PortManager
+    {
+        static PortManager p;
+        private SerialPort port;
+
+        public Action<string>? MyLine;
+        public Action<PortInfo>? ChangeStatus;
+        public static PortManager Instance()
+        {
+            if (p == null)
+            {
+                p = new PortManager();
+                Task.Run(() => {
+                    while (true)
+                    {
+                        PortInfo pi = p.Status();
+                        p.ChangeStatus?.Invoke(pi);
+                        System.Threading.Thread.Sleep(2000);
+                    }
+                });
+
+            }
+            return p;
+        }
+
+        public List<string> GetPorts()
+        {
+            return SerialPort.GetPortNames().ToList();
+        }
+
+        public string OpenPort(string portName, bool withReceive)
+        {
+            ClosePort();
+            try
+            {
+                Console.WriteLine("Opening port " + portName);
+                port = new SerialPort(portName);
+                port.BaudRate = 115200;
+
+                if (withReceive)
+                {
+                    port.DataReceived += DataReceived;
+                }
+                port.Open();
+                Console.WriteLine("Port is open now");
+                return "OK";
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                return (ex.Message);
+            }
+        }
+
+        public void ReceivingStart()
+        {
+            port.DataReceived += DataReceived;
+        }
+        public void ReceivingStop()
+        {
+            port.DataReceived -= DataReceived;
+        }
+
+        private void DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            Console.WriteLine("Data received");
+            string line = port.ReadLine();
+            Console.WriteLine(line);
+            try
+            {
+                MyLine?.Invoke(line);
+            }
+            catch (Exception err)
+            {
+
+            }
+        }
+
+        public void ClosePort()
+        {
+            try
+            {
+                if (port == null)
+                {
+                    return;
+                }
+                if (port.IsOpen)
+                {
+                    port.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+        }
+
+        public PortInfo Status()
+        {
+            try
+            {
+                if (port == null)
+                {
+                    PortInfo myInfo = new PortInfo();
+                    myInfo.PortName = "Unknown";
+                    myInfo.ConnectionStatus = false;
+                    return myInfo;
+
+                }
+                else
+                {
+                    PortInfo myInfo = new PortInfo();
+                    myInfo.PortName = port.PortName;
+                    myInfo.ConnectionStatus = false;
+                    if (port.IsOpen)
+                    {
+                        myInfo.ConnectionStatus = true;
+                    }
+
+                    return myInfo;
+                }
+            }
+            catch (Exception ee)
+            {
+                PortInfo myInfo = new PortInfo();
+                myInfo.PortName = "Error: " + ee.Message;
+                myInfo.ConnectionStatus = false;
+                return myInfo;
+            }
+        }
+
+
+        public void SendCommand(string command)
+        {
+            if (port == null)
+            {
+                return;
+            }
+            if (port.IsOpen)
+            {
+                Console.WriteLine("Sending command " + command);
+                port.WriteLine(command);
+            }
+        }
+
+
+        public string SendAndReciveCommand(string command)
+        {
+            if (port == null)
+            {
+                return "";
+            }
+            if (port.IsOpen)
+            {
+                Console.WriteLine("Sending command " + command);
+                port.WriteLine(command);
+                string ret = "";
+                // prevent of reading tester present
+                do
+                {
+                    ret = port.ReadLine();
+                } while (ret.Contains("UDS=TESTER_PRESENT"));
+
+                Console.WriteLine("Received: " + ret);
+                return ret;
+            }
+            return "";
+        }
+
+
+        public string SendAndReciveCommandWileNotContain(string command, string igonredString)
+        {
+            if (port == null)
+            {
+                return "";
+            }
+            if (port.IsOpen)
+            {
+                Console.WriteLine("Sending command " + command);
+                port.WriteLine(command);
+                string ret = "";
+                // prevent of reading tester present
+                do
+                {
+                    ret = port.ReadLine();
+                } while (ret.Contains("UDS=TESTER_PRESENT") || ret.Contains(igonredString));
+
+                Console.WriteLine("Received: " + ret);
+                return ret;
+            }
+            return "";
+        }
+
+        public class PortInfo
+        {
+            public string PortName { get; set; }
+            public bool ConnectionStatus { get; set; }
+        }
+    }
+}
