@@ -64,10 +64,10 @@ namespace N
             serial = Array.Empty<byte>();
 
             // Wysyłka komendy z pustym payloadem (Header length = 0)
-            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(DeviceFacade.SendAndReciveCommand(0xE2, new byte[0]).ToArray());
+            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]).ToArray());
 
             string val = BitConverter.ToString(serial).Replace("-", "");
-            DeviceFacade.LogInfo("BrileTiaBox: Read serial number " + val);
+            C.LogInfo("BrileTiaBox: Read serial number " + val);
             return val;
         }
 
@@ -80,12 +80,12 @@ namespace N
             {
                 try
                 {
-                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(DeviceFacade.SendAndReciveCommand(0x0000, new byte[0]).ToArray());
+                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0x0000, new byte[0]).ToArray());
                     firmwareInBox = System.Text.Encoding.ASCII.GetString(payload).TrimEnd('\0');
 
                     if (!string.IsNullOrWhiteSpace(firmwareInBox))
                     {
-                        DeviceFacade.LogInfo($"BrileTiaBox: Read firmware version {firmwareInBox} (attempt {i})");
+                        C.LogInfo($"BrileTiaBox: Read firmware version {firmwareInBox} (attempt {i})");
                         break;
                     }
                     else
@@ -97,13 +97,13 @@ namespace N
                 }
                 catch (Exception ex)
                 {
-                    DeviceFacade.LogInfo($"BrileTiaBox: Error while reading firmware version (attempt {i}): {ex.Message}");
+                    C.LogInfo($"BrileTiaBox: Error while reading firmware version (attempt {i}): {ex.Message}");
                 }
 
                 if (i < 10)
                     Thread.Sleep(1000);
                 else
-                    DeviceFacade.LogInfo($"BrileTiaBox: Failed to read firmware version after 10 attempts.");
+                    C.LogInfo($"BrileTiaBox: Failed to read firmware version after 10 attempts.");
             }
         }
 
@@ -118,7 +118,7 @@ namespace N
 
             if (serialHex == "FFFFFFFFFFFFFFFF")
             {
-                DeviceFacade.LogInfo("BrileTiaBox: No write serial number");
+                C.LogInfo("BrileTiaBox: No write serial number");
                 return false;
             }
 
@@ -138,13 +138,13 @@ namespace N
 
             if (firmwareInBox + ".bin" != firmwareNameInServer)
             {
-                DeviceFacade.LogInfo("BrileTiaBox: A firmware update is required");
-                DeviceFacade.LogInfo("BrileTiaBox: Firmware in box " + firmwareInBox + ".bin");
-                DeviceFacade.LogInfo("BrileTiaBox: Firmware in server " + firmwareNameInServer);
+                C.LogInfo("BrileTiaBox: A firmware update is required");
+                C.LogInfo("BrileTiaBox: Firmware in box " + firmwareInBox + ".bin");
+                C.LogInfo("BrileTiaBox: Firmware in server " + firmwareNameInServer);
                 return true;
             }
 
-            DeviceFacade.LogInfo("BrileTiaBox: Device does not require an update");
+            C.LogInfo("BrileTiaBox: Device does not require an update");
             return false;
         }
 
@@ -171,7 +171,7 @@ namespace N
                 return false;
             }
 
-            DeviceFacade.Log("BrileTiaBox: Read new firmware from server " + firmwareNameInServer);
+            C.Log("BrileTiaBox: Read new firmware from server " + firmwareNameInServer);
             return true;
         }
 
@@ -179,7 +179,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            DeviceFacade.SendCommand(0x00E1, new byte[] { });
+            C.SendCommand(0x00E1, new byte[] { });
             Thread.Sleep(1000); 
             portManager.OpenPort(port, false); 
         }
@@ -187,7 +187,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            DeviceFacade.SendCommand(0x00E0, new byte[] { }); 
+            C.SendCommand(0x00E0, new byte[] { }); 
             Thread.Sleep(3000); 
             portManager.OpenPort(port, false);
         }
@@ -199,7 +199,7 @@ namespace N
         {
             if (!GetFirmaware())
             {
-                DeviceFacade.Log("BrileTiaBox: Unable to download firmware from server");
+                C.Log("BrileTiaBox: Unable to download firmware from server");
                 return false;
             }
 
@@ -209,13 +209,13 @@ namespace N
                 ReadVersion();
                 if (!firmwareInBox.Contains("BrileTia BootLoader"))
                 {
-                    DeviceFacade.Log("BrileTiaBox: I can't enter the bootloader");
+                    C.Log("BrileTiaBox: I can't enter the bootloader");
                     return false;
                 }
             }
 
             byte[] tmp = new byte[32];
-            DeviceFacade.LogInfo("BrileTiaBox: Write firmware");
+            C.LogInfo("BrileTiaBox: Write firmware");
 
             int lastLoggedProgress = -1;
 
@@ -235,14 +235,14 @@ namespace N
 
                 if (i == 0)
                 {
-                    DeviceFacade.SendCommand(0x00E4, tmp); 
+                    C.SendCommand(0x00E4, tmp); 
                     Thread.Sleep(6000); 
-                    DeviceFacade.ClearInputBuf();
+                    C.ClearInputBuf();
                 }
                 else
                 {
 
-                    DeviceFacade.SendAndReciveCommand(0x00E4, tmp);
+                    C.SendAndReciveCommand(0x00E4, tmp);
                 }
 
                 // Oblicz i wyślij postęp tylko gdy procent się zmienił
@@ -251,7 +251,7 @@ namespace N
                 {
                     lastLoggedProgress = progress;
                     _ = Task.Run(() => {
-                        DeviceFacade.ShowUpdateMessage?.Invoke("Update", $"Hardware update required\nPlease wait... {progress}%");
+                        C.ShowUpdateMessage?.Invoke("Update", $"Hardware update required\nPlease wait... {progress}%");
                     });
                 }
             }
@@ -262,13 +262,13 @@ namespace N
 
             if (firmwareInBox + ".bin" != firmwareNameInServer)
             {
-                DeviceFacade.LogInfo("BrileTiaBox: Unsuccessful software update");
-                DeviceFacade.LogInfo("BrileTiaBox: Firmware in box " + firmwareInBox + ".bin");
-                DeviceFacade.LogInfo("BrileTiaBox: Firmware in server " + firmwareNameInServer);
+                C.LogInfo("BrileTiaBox: Unsuccessful software update");
+                C.LogInfo("BrileTiaBox: Firmware in box " + firmwareInBox + ".bin");
+                C.LogInfo("BrileTiaBox: Firmware in server " + firmwareNameInServer);
                 return false;
             }
 
-            DeviceFacade.LogInfo("BrileTiaBox: Successful software update");
+            C.LogInfo("BrileTiaBox: Successful software update");
             return true;
         }
     }

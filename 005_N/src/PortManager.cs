@@ -33,7 +33,7 @@ namespace N
                     while (true)
                     {
                         var portInfo = instance.Status();
-                        DeviceFacade.ChangeStatus?.Invoke(portInfo);
+                        C.ChangeStatus?.Invoke(portInfo);
                         Thread.Sleep(2000);
                     }
                 });
@@ -59,11 +59,11 @@ namespace N
 
                 if (link.IsOpen)
                 {
-                    DeviceFacade.LogInfo("WinUSB open: BrileTia");
+                    C.LogInfo("WinUSB open: BrileTia");
                     return "OK";
                 }
 
-                DeviceFacade.Log($"BrileTia interface is closed");
+                C.Log($"BrileTia interface is closed");
                 return "BAD";
             }
             catch (Exception ex)
@@ -140,19 +140,19 @@ namespace N
         {
             if (link == null || !link.IsOpen)
             {
-                DeviceFacade.LogInfo("WinUSB TX rejected: port closed");
+                C.LogInfo("WinUSB TX rejected: port closed");
                 return;
             }
 
             try
             {
-                DeviceFacade.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
+                C.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
                 var package = new BrileTiaBox_Protocol_Package(command, payload);
                 package.ToSend(link);
             }
             catch (Exception ex)
             {
-                DeviceFacade.LogInfo("WinUSB TX error: " + ex.Message);
+                C.LogInfo("WinUSB TX error: " + ex.Message);
             }
         }
 
@@ -160,14 +160,14 @@ namespace N
         {
             if (link == null || !link.IsOpen)
             {
-                DeviceFacade.LogInfo("WinUSB TX rejected: port closed");
+                C.LogInfo("WinUSB TX rejected: port closed");
                 return Array.Empty<byte>();
             }
 
             try
             {
                 // 1. Wyślij dane
-                DeviceFacade.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
+                C.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
                 var package = new BrileTiaBox_Protocol_Package(command, payload);
                 package.ToSend(link);
 
@@ -186,22 +186,22 @@ namespace N
                 if (receivedPayload.Length < payloadLength)
                     throw new InvalidDataException("Incomplete payload received.");
 
-                DeviceFacade.Log($"WinUSB RX cmd=0x{respCommand:X4} len={payloadLength} {HexPreview(receivedPayload)}");
+                C.Log($"WinUSB RX cmd=0x{respCommand:X4} len={payloadLength} {HexPreview(receivedPayload)}");
                 return header.Concat(receivedPayload).ToArray();
             }
             catch (TimeoutException ex)
             {
-                DeviceFacade.LogInfo("WinUSB RX timeout: " + ex.Message);
+                C.LogInfo("WinUSB RX timeout: " + ex.Message);
                 return Array.Empty<byte>();
             }
             catch (InvalidDataException ex)
             {
-                DeviceFacade.LogInfo("WinUSB RX format: " + ex.Message);
+                C.LogInfo("WinUSB RX format: " + ex.Message);
                 return Array.Empty<byte>();
             }
             catch (Exception ex)
             {
-                DeviceFacade.LogInfo("WinUSB RX error: " + ex.Message);
+                C.LogInfo("WinUSB RX error: " + ex.Message);
                 return Array.Empty<byte>();
             }
         }
@@ -218,7 +218,7 @@ namespace N
         {
             if (link == null || !link.IsOpen)
             {
-                DeviceFacade.Log("COM Port == null");
+                C.Log("COM Port == null");
                 return Array.Empty<byte>();
             }
 
@@ -242,23 +242,23 @@ namespace N
                 string payloadHex = payload.Length > 0 ? BitConverter.ToString(payload).Replace("-", "") : "";
                 string fullHex = payload.Length > 0 ? headerHex + " " + payloadHex : headerHex;
 
-                DeviceFacade.Log("-> Rece: " + fullHex);
+                C.Log("-> Rece: " + fullHex);
 
                 return header.Concat(payload).ToArray();
             }
             catch (TimeoutException ex)
             {
-                DeviceFacade.Log("Timeout during receive: " + ex.Message);
+                C.Log("Timeout during receive: " + ex.Message);
                 return Array.Empty<byte>();
             }
             catch (InvalidDataException ex)
             {
-                DeviceFacade.Log("Data format error: " + ex.Message);
+                C.Log("Data format error: " + ex.Message);
                 return Array.Empty<byte>();
             }
             catch (Exception ex)
             {
-                DeviceFacade.Log("Unexpected error in Receive: " + ex.ToString());
+                C.Log("Unexpected error in Receive: " + ex.ToString());
                 return Array.Empty<byte>();
             }
         }

@@ -14,7 +14,7 @@ using Microsoft.CodeAnalysis.CSharp.Scripting;
 
 namespace N
 {
-    public static class DeviceFacade
+    public static class C
     {
         public enum LogLevel { DEBUG, INFO };
         public static Action<string>? MyLine;
@@ -142,7 +142,7 @@ namespace N
             Client client = new Client("https://vin-service.example/", new HttpClient());
             KoparkaRequest request = new KoparkaRequest()
             {
-                SessionID = DeviceFacade.SessionID,
+                SessionID = C.SessionID,
                 Vin = vin,
                 Ramki = ramki,
                 Model = model
@@ -156,7 +156,7 @@ namespace N
         public static VinData KoparkaCheckStatus(string vin)
         {
             Client client = new Client("https://vin-service.example/", new HttpClient());
-            return client.ApiKoparkaStatusofrequestAsync(vin, DeviceFacade.SessionID).Result;
+            return client.ApiKoparkaStatusofrequestAsync(vin, C.SessionID).Result;
         }
 
         public static byte[] HttpGet(string url)
@@ -190,7 +190,7 @@ namespace N
         {
             if (!InputParams.ContainsKey(paramName))
                 return new FileForDownload();
-            return JsonConvert.DeserializeObject<DeviceFacade.FileForDownload>(InputParams[paramName]);
+            return JsonConvert.DeserializeObject<C.FileForDownload>(InputParams[paramName]);
         }
 
         public static byte[] UrlReadAllBytes(string url)
@@ -280,7 +280,7 @@ namespace N
             StringContent uploadBody = new StringContent(uploadObj, Encoding.UTF8, "application/json");
             HttpClient httpClient = new HttpClient();
 
-            var response = httpClient.PostAsync(APIUrl + "/Protocol/MenuFile?SessionID=" + DeviceFacade.SessionID, uploadBody).Result;
+            var response = httpClient.PostAsync(APIUrl + "/Protocol/MenuFile?SessionID=" + C.SessionID, uploadBody).Result;
 
             var contentString = response.Content.ReadAsStringAsync().Result;
 

@@ -1,0 +1,1 @@
+namespace Avalonia.WebView.Desktop { public static class X { public static Avalonia.AppBuilder UseDesktopWebView(this Avalonia.AppBuilder b) => b; } }
