@@ -123,8 +123,7 @@ namespace AnalizatorCAN
 
       var resp = await _client.SendAsync(0x19, payload.ToArray());
 
-      // The reply is checked against 0x01, not the 0x19 that was sent.
-      if (resp.Command != 0x1)
+      if (resp.Command != 0x19)
       {
         throw new Exception("Invalid response");
       }
@@ -203,13 +202,12 @@ namespace AnalizatorCAN
     }
 
     /// <summary>
-    /// Command 0x16 with 0x01 turns polling off and with 0x00 turns it on; the reply is checked
-    /// against CANGetFifo (0x17), not 0x16.
+    /// Command 0x16 with 0x01 turns polling off and with 0x00 turns it on.
     /// </summary>
     public async Task SetNoPollingMode()
     {
       var resp = await _client.SendAsync(0x16, new byte[] { 0x01}, 100);
-      if (resp.Command != (byte)ProtocolCommand.CANGetFifo)
+      if (resp.Command != (byte)ProtocolCommand.CANRxMode)
       {
         throw new Exception("Invalid response");
       }
@@ -218,7 +216,7 @@ namespace AnalizatorCAN
     public async Task SetPollingMode()
     {
       var resp = await _client.SendAsync(0x16, new byte[] { 0x00}, 100);
-      if (resp.Command != (byte)ProtocolCommand.CANGetFifo)
+      if (resp.Command != (byte)ProtocolCommand.CANRxMode)
       {
         throw new Exception("Invalid response");
       }
@@ -283,8 +281,6 @@ namespace AnalizatorCAN
       Array.Copy(data, 0, payload, 2, data.Length);
 
       var resp = await _client.SendAsync(0x03, payload);
-      // DeviceClient.FrameRouter classes 0x03 as an event, not a response, so the reply does not
-      // complete the pending request in OnFrame.
       if (resp.Command != (byte)ProtocolCommand.SendUDS1)
       {
         throw new Exception("Invalid response");

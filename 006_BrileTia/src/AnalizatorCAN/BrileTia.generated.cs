@@ -37,6 +37,7 @@ namespace AnalizatorCAN
     /// before the first is answered or times out.
     /// </summary>
     private TaskCompletionSource<Frame>? _pending;
+    private byte _pendingCmd;
     public event Action<FrameCAN>? CanReceived;
 
     private readonly SemaphoreSlim _lock = new(1, 1);
@@ -62,6 +63,7 @@ namespace AnalizatorCAN
         // Set before the write so a reply that arrives before WriteAsync returns still finds a
         // waiting request.
         _pending = tcs;
+        _pendingCmd = cmd;
 
         var frame = FrameBuilder.Build(cmd, payload);
         await _transport.WriteAsync(frame);
@@ -104,6 +106,8 @@ namespace AnalizatorCAN
         foreach (var f in frames)
           CanReceived?.Invoke(f);
 
+        // A 0x17 that answers GetFifoCan also completes that request.
+        if (_pendingCmd == 0x17) _pending?.TrySetResult(frame);
         return;
       }
     }
@@ -130,7 +134,7 @@ namespace AnalizatorCAN
 
         // Length must be at least 5, one id plus at least one data byte, so zero-length frames are
         // never produced.
-        if (len < 5 || i + len > frame.Payload.Length)
+        if (len < 5 || i + 1 + len > frame.Payload.Length)
           break;
 
         byte dlc = (byte)(len - 4);
@@ -168,15 +172,15 @@ namespace AnalizatorCAN
       {
         switch (f.Command)
         {
+          case 0x17: // CAN
+            return FrameKind.Can;
+
           case 0x03: // UDS1 response
           case 0x04: // UDS2 response
           case 0x08: // UDS1 function
           case 0x09: // UDS2 function
-            return FrameKind.Event;
-
-          case 0x17: // CAN
-            return FrameKind.Can;
-
+          case 0x0C: // filter CAN1
+          case 0x0D: // filter CAN2
           case 0x00: // version
           case 0x05: // gpio
           case 0x06: // CAN1

@@ -42,8 +42,8 @@ namespace AnalizatorCAN
                 int idx = FindCC33();
                 if (idx < 0)
                 {
-                    // не нашли ничего → очищаем буфер, чтобы не накапливать мусор
-                    _buffer.Clear();
+                    // не нашли ничего → очищаем буфер, чтобы не накапливать мусор (trailing 0xCC may start the next marker)
+                    _buffer.RemoveRange(0, _buffer[^1] == 0xCC ? _buffer.Count - 1 : _buffer.Count);
                     return;
                 }
 

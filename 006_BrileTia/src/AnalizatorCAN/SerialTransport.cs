@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net.Sockets;
-using NeoSerial;
 using System.Collections.Generic;
 
 namespace AnalizatorCAN

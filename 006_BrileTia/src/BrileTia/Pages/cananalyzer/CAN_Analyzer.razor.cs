@@ -8,7 +8,7 @@ using BrileTia.Services;
 
 namespace BrileTia.Pages.cananalyzer;
 
-public partial class Index : ComponentBase {
+public partial class CAN_Analyzer : ComponentBase {
 
     [Inject] private AppState AppState { get; set; }
     [Inject] private FileDialogService fileDialogService { get; set; }

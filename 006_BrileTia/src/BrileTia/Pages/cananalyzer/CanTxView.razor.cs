@@ -164,7 +164,7 @@ namespace BrileTia.Pages.cananalyzer
         /// </summary>
         private string DataWidth()
         {
-            int bytesInRow = Math.Min(_selected.Frame.Dlc, DataWrap);
+            int bytesInRow = Math.Min((int)_selected.Frame.Dlc, DataWrap);
             int chars = Math.Max(bytesInRow * 3 - 2, 2);
             return $"{chars}ch";
         }

@@ -1,5 +1,4 @@
 using Avalonia.Media;
-using NeoSerial;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.JSInterop;
 using System.Runtime.InteropServices.JavaScript;
 using System.Threading.Tasks;
-using NeoSerial.Dto;
-using BrileTia.Utils;
 
 namespace BrileTia.Pages.diagnosticgateway
 {

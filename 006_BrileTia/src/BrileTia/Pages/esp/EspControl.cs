@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using BrileTia.Backend.Utils;
 
 namespace BrileTia.Pages.esp;
 

@@ -498,8 +498,8 @@ public class Index : ComponentBase, IAsyncDisposable
         {
             byte b1 = hexService.GetByteAt(fileId, i);
             byte b2 = hexService.GetByteAt(fileId, i + 1);
-            hexService.ChangeByte(fileId, i, b2, addToUndoStack: true);
-            hexService.ChangeByte(fileId, i + 1, b1, addToUndoStack: true);
+            hexService.ChangeByte(fileId, i, b2, recordUndo: true);
+            hexService.ChangeByte(fileId, i + 1, b1, recordUndo: true);
         }
 
         if (fileIdLeft != null && fileIdRight != null)
@@ -562,14 +562,14 @@ public class Index : ComponentBase, IAsyncDisposable
 
             if (bytes.Count == 0) return;
 
-            int startOffset = selection.Value.Start;
+            int startOffset = selection.Value.start;
             int fileLength = hexService.GetFileLength(fileId);
 
             // Pasting overwrites bytes from the selection start and stops at the end of the file.
             // The file never grows, and bytes beyond the end are dropped. The selection end does
             // not limit the paste.
             for (int i = 0; i < bytes.Count && (startOffset + i) < fileLength; i++)
-                hexService.ChangeByte(fileId, startOffset + i, bytes[i], addToUndoStack: true);
+                hexService.ChangeByte(fileId, startOffset + i, bytes[i], recordUndo: true);
 
             if (fileIdLeft != null && fileIdRight != null)
                 ComputeDifferences();
@@ -1315,7 +1315,7 @@ public class Index : ComponentBase, IAsyncDisposable
         
         for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
         {
-            hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], addToUndoStack: true);
+            hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], recordUndo: true);
         }
         
         if (fileIdLeft != null && fileIdRight != null)
@@ -1347,7 +1347,7 @@ public class Index : ComponentBase, IAsyncDisposable
             
             for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
             {
-                hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], addToUndoStack: true);
+                hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], recordUndo: true);
             }
         }
         
@@ -1377,7 +1377,7 @@ public class Index : ComponentBase, IAsyncDisposable
         var result = results[currentIndex];
         for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
         {
-            hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], addToUndoStack: true);
+            hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], recordUndo: true);
         }
 
         if (fileIdLeft != null && fileIdRight != null)
@@ -1412,7 +1412,7 @@ public class Index : ComponentBase, IAsyncDisposable
         {
             for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
             {
-                hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], addToUndoStack: true);
+                hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], recordUndo: true);
             }
         }
 

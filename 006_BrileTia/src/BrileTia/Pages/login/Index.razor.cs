@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using BrileTia.Controllers;
 using System.IO;
-using NeoSerial;
 using AnalizatorCAN;
 
 namespace BrileTia.Pages.login

@@ -1,5 +1,4 @@
 using API;
-using DryIoc.ImTools;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -117,7 +116,7 @@ namespace BrileTia.Pages.login
             if (questionAnswer.Item2.Answer?.Contains(optionSelected) ?? false)
             {
                 var answerArray = questionAnswer.Item2.Answer?.Split(",");
-                var indexToRemove = answerArray.IndexOf(x => x.Contains(optionSelected));
+                var indexToRemove = Array.FindIndex(answerArray, x => x.Contains(optionSelected));
 
                 questionAnswer.Item2.Answer = string.Join(",", answerArray.Where((x, i) => i != indexToRemove));
 
@@ -163,7 +162,7 @@ namespace BrileTia.Pages.login
         private void OnOtherOptionChange((SurveyQuestion, SurveyUserAnswer) questionAnswer, ChangeEventArgs eventArgs)
         {
             var answers = questionAnswer.Item2.Answer?.Split(",");
-            var otherIndex = answers.IndexOf(x => x.Contains(OtherOption));
+            var otherIndex = Array.FindIndex(answers, x => x.Contains(OtherOption));
             if (otherIndex < 0)
             {
                 return;

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Newtonsoft.Json;
 using BrileTia.Shared;
+using N;
 
 namespace BrileTia.Pages.serial;
 

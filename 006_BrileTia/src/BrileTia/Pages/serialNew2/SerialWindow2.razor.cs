@@ -173,7 +173,7 @@ namespace BrileTia.Pages.serialNew2
 
                 N.C.ShowMessageBoxFunc += (N.C.MessageBoxButtons buttons, string title, string message) =>
                 {
-                    N.C.MessageBoxResult res = N.C.MessageBoxResult.OK;
+                    N.C.MessageBoxResult res = N.C.MessageBoxResult.Ok;
                     Dispatcher.UIThread.InvokeAsync(async () =>
                    {
                        res = await MsgBox.MessageBox.Show(wb, message, title, buttons);
