@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
 
 namespace Avalonia.WebView.Desktop
 {
@@ -31,21 +30,21 @@ namespace Avalonia.WebView.Desktop
 
         public async Task StartAsync()
         {
-            var hostPage = Path.Combine(AppContext.BaseDirectory, HostPage);
-            var webRoot = Path.GetDirectoryName(hostPage);
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions
             {
                 ContentRootPath = AppContext.BaseDirectory,
-                WebRootPath = webRoot,
+                ApplicationName = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name,
             });
-            builder.WebHost.UseUrls(Url);
+            // The program's wwwroot and the framework's _framework/blazor.server.js, as the build lists them.
+            builder.WebHost.UseStaticWebAssets();
             builder.Services.AddRazorComponents();
             builder.Services.AddServerSideBlazor(o => o.RootComponents.RegisterForJavaScript(RootComponent, RootComponentId));
             ConfigureServices?.Invoke(builder.Services);
             var app = builder.Build();
-            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(webRoot) });
+            app.Urls.Add(Url);
+            app.UseStaticFiles();
             app.MapBlazorHub();
-            app.MapFallbackToFile(Path.GetFileName(hostPage), new StaticFileOptions { FileProvider = new PhysicalFileProvider(webRoot) });
+            app.MapFallbackToFile(Path.GetFileName(HostPage));
             await app.StartAsync();
             Host = app;
             Content = new TextBlock { Text = $"The pages run at {Url}/ : open it in a browser.", Margin = new Thickness(20) };
