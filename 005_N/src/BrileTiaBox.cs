@@ -10,6 +10,7 @@ namespace N
     {
         public static string firmwareInBox = "";
         public static string firmwareNameInServer = "";
+        public static string UpdateServerUrl = "https://device-updates.example/";
         public static byte[] serial = Array.Empty<byte>();
         private static byte[] firmware = Array.Empty<byte>();
 
@@ -128,7 +129,7 @@ namespace N
                 wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
                 wc.Headers.Add("key", "YOUR_API_KEY");
 
-                string serverResponse = wc.DownloadString("https://device-updates.example/api/GetLatestVersion?serialNumber=" + serialHex);
+                string serverResponse = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
                 firmwareNameInServer = serverResponse;
             }
             catch (Exception)
@@ -161,10 +162,10 @@ namespace N
                 wc.Headers.Add("key", "YOUR_API_KEY");
 
                 // Zwykłe pobranie
-                firmwareNameInServer = wc.DownloadString("https://device-updates.example/api/GetLatestVersion?serialNumber=" + serialHex);
+                firmwareNameInServer = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
 
                 // Zwykłe pobranie binarne
-                firmware = wc.DownloadData("https://device-updates.example/api/GetFirmwareFile?serialNumber=" + serialHex);
+                firmware = wc.DownloadData(UpdateServerUrl + "api/GetFirmwareFile?serialNumber=" + serialHex);
             }
             catch (Exception)
             {

@@ -27,6 +27,7 @@ namespace N
         public static Dictionary<string, object> GlobalParamsObject = new Dictionary<string, object>();
         public static string SessionID = "";
         public static string APIUrl = "";
+        public static string VinServiceUrl = "https://vin-service.example/";
         public static bool ExceuteScriptLoop = false;
 
         static ScriptOptions? scriptOptions;
@@ -139,7 +140,7 @@ namespace N
 
         public static VinData KoparkaSend(string model, string vin, List<string> ramki)
         {
-            Client client = new Client("https://vin-service.example/", new HttpClient());
+            Client client = new Client(VinServiceUrl, new HttpClient());
             KoparkaRequest request = new KoparkaRequest()
             {
                 SessionID = C.SessionID,
@@ -155,7 +156,7 @@ namespace N
 
         public static VinData KoparkaCheckStatus(string vin)
         {
-            Client client = new Client("https://vin-service.example/", new HttpClient());
+            Client client = new Client(VinServiceUrl, new HttpClient());
             return client.ApiKoparkaStatusofrequestAsync(vin, C.SessionID).Result;
         }
 

@@ -21,6 +21,8 @@ namespace BrileTia
 
         public override void OnFrameworkInitializationCompleted()
         {
+            N.BrileTiaBox.UpdateServerUrl = Configuration["DeviceUpdatesUrl"] ?? N.BrileTiaBox.UpdateServerUrl;
+            N.C.VinServiceUrl = Configuration["VinServiceUrl"] ?? N.C.VinServiceUrl;
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 var window = new windowBrowser();

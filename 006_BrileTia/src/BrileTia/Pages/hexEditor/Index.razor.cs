@@ -263,7 +263,7 @@ public class Index : ComponentBase, IAsyncDisposable
         // Compare overlapping region
         for (int i = 0; i < minLength; i++)
         {
-            if (leftFile.Data[i] != rightFile.Data[i])
+            if (hexService.GetByteAt(fileIdLeft, i) != hexService.GetByteAt(fileIdRight, i))
             {
                 differenceOffsets.Add(i);
             }
@@ -1307,12 +1307,11 @@ public class Index : ComponentBase, IAsyncDisposable
         if (!searchResultsGlobal.Any()) return;
         
         var result = searchResultsGlobal[currentSearchIndexGlobal];
-        var fileId = result.IsLeftPanel ? fileIdLeft : fileIdRight;
-        if (fileId == null) return;
         
         var replaceBytes = GetReplaceBytes(replaceValueGlobal, searchModeGlobal);
         if (replaceBytes == null || replaceBytes.Length == 0) return;
         
+        foreach (var fileId in FileIdsOf(result))
         for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
         {
             hexService.ChangeByte(fileId, result.Offset + i, replaceBytes[i], recordUndo: true);
@@ -1341,9 +1340,8 @@ public class Index : ComponentBase, IAsyncDisposable
         // Every hit is overwritten in place. Replacements never change the file length, so the
         // processing order does not shift any offset.
         foreach (var result in searchResultsGlobal.OrderByDescending(r => r.Offset))
+        foreach (var fileId in FileIdsOf(result))
         {
-            var fileId = result.IsLeftPanel ? fileIdLeft : fileIdRight;
-            if (fileId == null) continue;
             
             for (int i = 0; i < replaceBytes.Length && result.Offset + i < hexService.GetFileLength(fileId); i++)
             {
@@ -1422,6 +1420,12 @@ public class Index : ComponentBase, IAsyncDisposable
         ExecuteSearch(isLeftPanel);
         StateHasChanged();
     }
+
+    /// <summary>
+    /// The loaded files a combined hit is written to: a "both" hit goes to both panels.
+    /// </summary>
+    private IEnumerable<string> FileIdsOf(SearchResult result) =>
+        new[] { result.FileId != "right" ? fileIdLeft : null, result.FileId != "left" ? fileIdRight : null }.OfType<string>();
 
     private byte[]? GetReplaceBytes(string replaceValue, string searchMode)
     {

@@ -226,5 +226,12 @@ namespace BrileTia.Pages.serialNew2
         private (string brand, ICar item)? _selectedBrandAndItem;
 
         private bool showUpdateMessage;
+
+        /// <summary>A picked variant opens its window; a cleared pick stays on the menu.</summary>
+        private void OnInterfaceSelect((string, ICar)? value)
+        {
+            _selectedBrandAndItem = value;
+            _isInterfaceSelected = value?.Item2 != null;
+        }
     }
 }

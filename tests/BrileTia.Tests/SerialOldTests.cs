@@ -1,0 +1,155 @@
+using System.IO.Ports;
+using System.Text;
+using BrileTia;
+using Newtonsoft.Json.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using SerialDeviceStub;
+
+namespace BrileTia.Tests;
+
+/// <summary>/serialOld on the serial adapter stand-in (socat pseudo-terminal) and the server stand-in, logged in as a licensed user.</summary>
+public class SerialOldTests : BunitContext
+{
+    readonly SerialDevice device = SerialDevice.Start($"/tmp/briletia-test-{Guid.NewGuid():N}");
+
+    public SerialOldTests()
+    {
+        Services.AddBrileTia(ServerStandIn.Configuration, null);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        var api = Services.GetRequiredService<ApiService>();
+        var device = api.DeviceID("jan123").Result;   // what the login page sends
+        using var http = new HttpClient();
+        var login = new StringContent($"{{\"login\":\"jan\",\"password\":\"{device.md5.ToLower()}\",\"mac\":\"{device.hardwareID}\"}}", Encoding.UTF8, "application/json");
+        var session = JObject.Parse(http.PostAsync(ServerStandIn.Url + "/api/login", login).Result.Content.ReadAsStringAsync().Result);
+        Assert.True((bool)session["ok"], (string)session["loginInfo"]);
+        api.sessionID = (string)session["sessionID"];
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        PortManager.Instance().ClosePort();
+        device.Dispose();
+        base.Dispose(disposing);
+    }
+
+    IRenderedComponent<BrileTia.Pages.serial.Index> Open()
+    {
+        var cut = Render<BrileTia.Pages.serial.Index>();
+        cut.Find("select").Change(device.PortName);   // a pseudo-terminal is never in the OS list: set the port as typed
+        cut.Find("button").Click();
+        for (int i = 0; i < 40 && !cut.Markup.Contains("connected to port: " + device.PortName); i++)
+        {
+            Thread.Sleep(100);
+            cut.Render();
+        }
+        return cut;
+    }
+
+    IRenderedComponent<BrileTia.Pages.serial.Index> Pick(string brand, string component, string type)
+    {
+        var cut = Open();
+        cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{brand}\"", cut.Markup));
+        cut.FindAll("select")[1].Change(brand);
+        cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{component}\"", cut.Markup));
+        cut.FindAll("select")[2].Change(component);
+        cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{type}\"", cut.Markup));
+        cut.FindAll("select")[3].Change(type);
+        cut.WaitForAssertion(() => Assert.Contains("Commands", cut.Markup));
+        return cut;
+    }
+
+    [Fact]
+    public void PortListShowsTheOsSerialPorts()
+    {
+        var cut = Render<BrileTia.Pages.serial.Index>();
+
+        var options = cut.Find("select").QuerySelectorAll("option").Select(o => o.GetAttribute("value"));
+        Assert.Equal(SerialPort.GetPortNames(), options);
+    }
+
+    [Fact]
+    public void ConnectOpensThePort()
+    {
+        var cut = Open();
+
+        Assert.Contains("connected to port: " + device.PortName, cut.Markup);
+        Assert.True(PortManager.Instance().Status().ConnectionStatus);
+    }
+
+    [Fact]
+    public void BrandComponentTypeShowTheEcuAndItsCommands()
+    {
+        var cut = Pick("VAG", "Engine", "EDC17C64");
+
+        Assert.Contains("Bosch EDC17C64 (UDS)", cut.Markup);
+        Assert.Contains("EDC17_UDS", cut.Markup);
+        Assert.Equal(new[] { "Read VIN", "Read software number", "Extended session" }, cut.FindAll("button.primary").Select(b => b.TextContent));
+    }
+
+    [Fact]
+    public void CommandRunsOpenStepsCloseAndShowsThePositiveReply()
+    {
+        var cut = Pick("VAG", "Engine", "EDC17C64");
+
+        cut.FindAll("button.primary")[0].Click();   // Read VIN
+
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
+        var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
+        Assert.Contains("OPEN", replies[0]);
+        Assert.Contains("REQUEST", replies[1]);
+        Assert.Contains("VIN WVWZZZ1KZAW123456", replies[1]);
+        Assert.Contains("DID F190", replies[1]);
+        Assert.Contains("CLOSE", replies[2]);
+        Assert.All(replies, r => Assert.Contains("Error 0x0", r));
+    }
+
+    [Fact]
+    public void NegativeReplyIsShownAndTheChannelClosed()
+    {
+        var cut = Pick("VAG", "Engine", "EDC17C64");
+
+        cut.FindAll("button.primary")[1].Click();   // Read software number: the ECU has no DID F188
+
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
+        var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
+        Assert.Contains("NRC 7F", replies[1]);
+        Assert.DoesNotContain("Software", replies[1]);
+        Assert.Contains("CLOSE", replies[2]);
+        Assert.Contains("Error 0x0", replies[2]);
+    }
+
+    [Fact]
+    public void OpenRefusedAsAlreadyOpenClosesThatChannel()
+    {
+        var cut = Pick("VAG", "Airbag", "5Q0959655");
+
+        cut.FindAll("button.primary")[0].Click();   // no ECU answers on 0x715: the step fails and the channel stays open
+        cut.WaitForAssertion(() => Assert.Contains("Error 0x23", cut.Find("ul").TextContent), TimeSpan.FromSeconds(5));
+        cut.FindAll("button.primary")[0].Click();
+
+        cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
+        var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
+        Assert.Contains("OPEN", replies[2]);
+        Assert.Contains("Error 0x20", replies[2]);
+        Assert.Contains("CLOSE", replies[3]);
+        Assert.Contains("Error 0x0", replies[3]);
+    }
+
+    [Fact]
+    public void CommandWithoutAnOpenPortAsksToConnect()
+    {
+        PortManager.Instance().ClosePort();
+        var cut = Render<BrileTia.Pages.serial.Index>();
+        cut.FindAll("select")[1].Change("VAG");
+        cut.WaitForAssertion(() => Assert.Contains("<option value=\"Engine\"", cut.Markup));
+        cut.FindAll("select")[2].Change("Engine");
+        cut.WaitForAssertion(() => Assert.Contains("<option value=\"EDC17C64\"", cut.Markup));
+        cut.FindAll("select")[3].Change("EDC17C64");
+        cut.WaitForAssertion(() => Assert.Contains("Read VIN", cut.Markup));
+
+        cut.FindAll("button.primary")[0].Click();
+
+        Assert.Contains("Please connect device first", cut.Markup);
+        Assert.Empty(cut.FindAll("li"));
+    }
+}
