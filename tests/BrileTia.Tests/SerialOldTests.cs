@@ -32,11 +32,14 @@ public class SerialOldTests : BunitContext
         base.Dispose(disposing);
     }
 
+    static void Do(IRenderedComponent<BrileTia.Pages.serial.Index> cut, Action a) => cut.InvokeAsync(a).Wait();
+
     IRenderedComponent<BrileTia.Pages.serial.Index> Open()
     {
         var cut = Render<BrileTia.Pages.serial.Index>();
-        cut.Find("select").Change(device.PortName);   // a pseudo-terminal is never in the OS list: set the port as typed
-        cut.Find("button").Click();
+        cut.WaitForAssertion(() => Assert.Contains("<option value=\"VAG\"", cut.Markup));
+        Do(cut, () => cut.Find("select").Change(device.PortName));   // a pseudo-terminal is never in the OS list: set the port as typed
+        Do(cut, () => cut.Find("button").Click());
         for (int i = 0; i < 40 && !cut.Markup.Contains("connected to port: " + device.PortName); i++)
         {
             Thread.Sleep(100);
@@ -45,15 +48,15 @@ public class SerialOldTests : BunitContext
         return cut;
     }
 
-    IRenderedComponent<BrileTia.Pages.serial.Index> Pick(string brand, string component, string type)
+    IRenderedComponent<BrileTia.Pages.serial.Index> Pick(string brand, string component, string type, bool connect = true)
     {
-        var cut = Open();
+        var cut = connect ? Open() : Render<BrileTia.Pages.serial.Index>();
         cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{brand}\"", cut.Markup));
-        cut.FindAll("select")[1].Change(brand);
+        Do(cut, () => cut.FindAll("select")[1].Change(brand));
         cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{component}\"", cut.Markup));
-        cut.FindAll("select")[2].Change(component);
+        Do(cut, () => cut.FindAll("select")[2].Change(component));
         cut.WaitForAssertion(() => Assert.Contains($"<option value=\"{type}\"", cut.Markup));
-        cut.FindAll("select")[3].Change(type);
+        Do(cut, () => cut.FindAll("select")[3].Change(type));
         cut.WaitForAssertion(() => Assert.Contains("Commands", cut.Markup));
         return cut;
     }
@@ -91,7 +94,7 @@ public class SerialOldTests : BunitContext
     {
         var cut = Pick("VAG", "Engine", "EDC17C64");
 
-        cut.FindAll("button.primary")[0].Click();   // Read VIN
+        Do(cut, () => cut.FindAll("button.primary")[0].Click());   // Read VIN
 
         cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
         var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
@@ -108,7 +111,7 @@ public class SerialOldTests : BunitContext
     {
         var cut = Pick("VAG", "Engine", "EDC17C64");
 
-        cut.FindAll("button.primary")[1].Click();   // Read software number: the ECU has no DID F188
+        Do(cut, () => cut.FindAll("button.primary")[1].Click());   // Read software number: the ECU has no DID F188
 
         cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
         var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
@@ -123,9 +126,9 @@ public class SerialOldTests : BunitContext
     {
         var cut = Pick("VAG", "Airbag", "5Q0959655");
 
-        cut.FindAll("button.primary")[0].Click();   // no ECU answers on 0x715: the step fails and the channel stays open
+        Do(cut, () => cut.FindAll("button.primary")[0].Click());   // no ECU answers on 0x715: the step fails and the channel stays open
         cut.WaitForAssertion(() => Assert.Contains("Error 0x23", cut.Find("ul").TextContent), TimeSpan.FromSeconds(5));
-        cut.FindAll("button.primary")[0].Click();
+        Do(cut, () => cut.FindAll("button.primary")[0].Click());
 
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
         var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
@@ -139,15 +142,9 @@ public class SerialOldTests : BunitContext
     public void CommandWithoutAnOpenPortAsksToConnect()
     {
         PortManager.Instance().ClosePort();
-        var cut = Render<BrileTia.Pages.serial.Index>();
-        cut.FindAll("select")[1].Change("VAG");
-        cut.WaitForAssertion(() => Assert.Contains("<option value=\"Engine\"", cut.Markup));
-        cut.FindAll("select")[2].Change("Engine");
-        cut.WaitForAssertion(() => Assert.Contains("<option value=\"EDC17C64\"", cut.Markup));
-        cut.FindAll("select")[3].Change("EDC17C64");
-        cut.WaitForAssertion(() => Assert.Contains("Read VIN", cut.Markup));
+        var cut = Pick("VAG", "Engine", "EDC17C64", connect: false);
 
-        cut.FindAll("button.primary")[0].Click();
+        Do(cut, () => cut.FindAll("button.primary")[0].Click());
 
         Assert.Contains("Please connect device first", cut.Markup);
         Assert.Empty(cut.FindAll("li"));
