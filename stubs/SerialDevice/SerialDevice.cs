@@ -42,7 +42,10 @@ namespace SerialDeviceStub
         {
             using var d = Start(args.Length > 0 ? args[0] : "/tmp/ttyBRILETIA");
             Console.WriteLine($"Serial adapter stand-in on {d.PortName} (Ctrl+C ends)");
-            Thread.Sleep(Timeout.Infinite);
+            var end = new ManualResetEventSlim();
+            using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; end.Set(); });
+            using var intr = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, c => { c.Cancel = true; end.Set(); });
+            end.Wait();
         }
 
         void Loop()
@@ -144,6 +147,7 @@ namespace SerialDeviceStub
         {
             try { if (socat is { HasExited: false }) { socat.Kill(); socat.WaitForExit(2000); } } catch (Exception) { }
             dev?.Dispose();
+            File.Delete(PortName); File.Delete(PortName + ".dev");   // socat killed leaves its links
         }
     }
 }

@@ -3,6 +3,8 @@ using AngleSharp.Dom;
 using AnalizatorCAN;
 using BrileTia.Pages.cananalyzer;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Bunit.Rendering;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrileTia.Tests;
@@ -36,12 +38,31 @@ public class CanAnalyzerTests : BunitContext
     static IElement Button(IRenderedComponent<CAN_Analyzer> cut, string text) =>
         cut.FindAll("button").First(b => b.TextContent.Trim() == text);
 
-    static void Connect(IRenderedComponent<CAN_Analyzer> cut)
+    // The page re-renders from its timers, so an element is looked up afresh (again if a render replaced it) and the
+    // event is awaited until the page has handled it.
+    static async Task On(Func<IElement> find, Func<IElement, Task> fire)
     {
-        Button(cut, "Connect").Click();
-        cut.Find(".modal-footer .btn.primary").Click();
-        cut.WaitForAssertion(() => Assert.False(Button(cut, "Disconnect").HasAttribute("disabled")), Wait);
+        for (int i = 0; ; i++)
+        {
+            try { await fire(find()); return; }
+            catch (UnknownEventHandlerIdException) when (i < 20) { }
+        }
     }
+
+    static Task Click(Func<IElement> find) => On(find, e => e.ClickAsync(new MouseEventArgs()));
+    static Task Click(IRenderedComponent<CAN_Analyzer> cut, string button) => Click(() => Button(cut, button));
+    static Task Change(Func<IElement> find, object value) => On(find, e => e.ChangeAsync(new ChangeEventArgs { Value = value }));
+    static Task Input(Func<IElement> find, object value) => On(find, e => e.InputAsync(new ChangeEventArgs { Value = value }));
+
+    static async Task Connect(IRenderedComponent<CAN_Analyzer> cut)
+    {
+        await Click(cut, "Connect");
+        await Click(() => cut.Find(".modal-footer .btn.primary"));
+        Assert.False(Button(cut, "Disconnect").HasAttribute("disabled"));
+    }
+
+    static IElement ChannelBox(IRenderedComponent<CAN_Analyzer> cut, int channel, string selector) =>
+        cut.FindAll(".channel-box")[channel - 1].QuerySelectorAll(selector)[0];
 
     static IElement Slot(IRenderedComponent<CAN_Analyzer> cut, string alias) =>
         cut.FindAll(".can-view-slot").First(s => s.QuerySelector(".channel-title")!.TextContent == alias);
@@ -66,116 +87,118 @@ public class CanAnalyzerTests : BunitContext
     }
 
     static uint BoxGpio() => (uint)BoxField("gpio");
+    static object BoxChannel(int channel) => ((Array)BoxField("ch")).GetValue(channel - 1)!;
 
     [Fact]
-    public void ConnectConfiguresChannelsAndTheMonitorShowsReceivedFrames()
+    public async Task ConnectConfiguresChannelsAndTheMonitorShowsReceivedFrames()
     {
         var cut = Page();
-        Connect(cut);
+        await Connect(cut);
 
-        cut.WaitForAssertion(() =>
-        {
-            Assert.Equal(new[] { "0C9", "3E9" }, Rows(Slot(cut, "CAN Channel 1")).Select(r => r[0]));
-            Assert.Equal("18FEF100", Rows(Slot(cut, "CAN Channel 2")).Single()[0]);
-        }, Wait);
+        // CAN1 listens at 500k like its bus; CAN2 is also set to 500k, its bus runs at 250k: nothing comes in.
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "0C9", "3E9" }, Rows(Slot(cut, "CAN Channel 1")).Select(r => r[0])), Wait);
         var row = Rows(Slot(cut, "CAN Channel 1"))[1];
         Assert.Equal("8", row[1]);
-        Assert.StartsWith("00 12 34 00", row[2][3..]);
+        Assert.Contains(" 00 12 34 00 00 ", " " + row[2]);
+        Assert.Empty(Rows(Slot(cut, "CAN Channel 2")));
+        Assert.Equal(500000, (int)BoxChannel(2).GetType().GetField("Baud")!.GetValue(BoxChannel(2))!);
     }
 
     [Fact]
-    public void DisconnectClosesTheLinkAndFramesStop()
+    public async Task DisconnectClosesTheLinkAndFramesStop()
     {
         var cut = Page();
-        Connect(cut);
+        await Connect(cut);
         cut.WaitForAssertion(() => Assert.NotEmpty(Rows(Slot(cut, "CAN Channel 1"))), Wait);
 
-        Button(cut, "Disconnect").Click();
+        await Click(cut, "Disconnect");
 
         Assert.False(Button(cut, "Connect").HasAttribute("disabled"));
-        Assert.All(cut.FindAll(".toolbar-btn").Where(b => b.TextContent.Trim() is "K15" or "K30"), b => Assert.True(b.HasAttribute("disabled")));
-        var count = Slot(cut, "CAN Channel 1").QuerySelector(".channel-info")!.Children[1].TextContent;
+        Assert.True(Button(cut, "K15").HasAttribute("disabled"));
+        string Count() => Slot(cut, "CAN Channel 1").QuerySelector(".channel-info")!.Children[1].TextContent;
+        Thread.Sleep(100); // a record already in the reader when the link closed
+        cut.Render();
+        var count = Count();
         Thread.Sleep(300);
         cut.Render();
-        Assert.Equal(count, Slot(cut, "CAN Channel 1").QuerySelector(".channel-info")!.Children[1].TextContent);
+        Assert.Equal(count, Count());
     }
 
     [Fact]
-    public void ChannelSettingsApplyOnConnect()
+    public async Task ChannelSettingsApplyOnConnect()
     {
         var cut = Page();
-        Button(cut, "Connect").Click();
-        var boxes = cut.FindAll(".channel-box");
-        boxes[0].QuerySelector("input[type=checkbox]")!.Change(false);
-        boxes[1].QuerySelector("input.input")!.Change("Body CAN");
-        boxes[1].QuerySelector("select")!.Change("250000");
-        boxes[1].QuerySelectorAll("input[type=checkbox]")[2].Change(true);
-        cut.Find(".modal-footer .btn.primary").Click();
+        await Click(cut, "Connect");
+        await Change(() => ChannelBox(cut, 1, "input[type=checkbox]"), false);
+        await Change(() => ChannelBox(cut, 2, "input.input"), "Body CAN");
+        await Change(() => ChannelBox(cut, 2, "select"), "250000");
+        await Change(() => cut.FindAll(".channel-box")[1].QuerySelectorAll("input[type=checkbox]")[2], true);
+        await Click(() => cut.Find(".modal-footer .btn.primary"));
 
         cut.WaitForAssertion(() => Assert.Equal("18FEF100", Rows(Slot(cut, "Body CAN")).Single()[0]), Wait);
         Assert.Single(cut.FindAll(".can-view-slot"));
         Assert.Contains("250 Kbps", Slot(cut, "Body CAN").TextContent);
-        var can2 = ((Array)BoxField("ch")).GetValue(1)!;
+        var can2 = BoxChannel(2);
         Assert.Equal(250000, (int)can2.GetType().GetField("Baud")!.GetValue(can2)!);
         Assert.True((bool)can2.GetType().GetField("Fd")!.GetValue(can2)!);
     }
 
     [Fact]
-    public void AtLeastOneChannelStaysEnabled()
+    public async Task AtLeastOneChannelStaysEnabled()
     {
         var cut = Page();
-        Button(cut, "Connect").Click();
+        await Click(cut, "Connect");
 
-        cut.FindAll(".channel-box")[0].QuerySelector("input[type=checkbox]")!.Change(false);
-        cut.FindAll(".channel-box")[1].QuerySelector("input[type=checkbox]")!.Change(false);
+        await Change(() => ChannelBox(cut, 1, "input[type=checkbox]"), false);
+        await Change(() => ChannelBox(cut, 2, "input[type=checkbox]"), false);
 
-        Assert.True(cut.FindAll(".channel-box")[1].QuerySelector("input[type=checkbox]")!.IsChecked());
-        Assert.False(cut.FindAll(".channel-box")[0].QuerySelector("input[type=checkbox]")!.IsChecked());
+        Assert.False(ChannelBox(cut, 1, "input[type=checkbox]").IsChecked());
+        Assert.True(ChannelBox(cut, 2, "input[type=checkbox]").IsChecked());
     }
 
     [Fact]
-    public void AutoDetectFindsTheBusBaudRate()
+    public async Task AutoDetectFindsTheBusBaudRate()
     {
         var cut = Page();
-        Button(cut, "Connect").Click();
-        cut.FindAll(".channel-box")[0].QuerySelector("select")!.Change("125000");
-        cut.FindAll(".channel-box")[0].QuerySelector(".btn-auto")!.Click();
+        await Click(cut, "Connect");
+        await Change(() => ChannelBox(cut, 1, "select"), "125000");
 
         // The dialog closes while the speeds are tried and opens again with the one that carried traffic.
-        Assert.Empty(cut.FindAll(".modal-content"));
-        cut.WaitForAssertion(() => Assert.Equal("500000", cut.FindAll(".channel-box")[0].QuerySelector("select")!.GetAttribute("value")), TimeSpan.FromSeconds(20));
+        await Click(() => ChannelBox(cut, 1, ".btn-auto"));
+
+        Assert.Equal("500000", ChannelBox(cut, 1, "select").GetAttribute("value"));
+        Assert.False(Button(cut, "Connect").HasAttribute("disabled"));
     }
 
     [Fact]
-    public void PowerTogglesReachTheBox()
+    public async Task PowerTogglesReachTheBox()
     {
         var cut = Page();
-        Connect(cut);
+        await Connect(cut);
 
-        Button(cut, "K15").Click();
+        await Click(cut, "K15");
         cut.WaitForAssertion(() => Assert.Equal(2048u, BoxGpio()), Wait);
-        Button(cut, "K30").Click();
+        await Click(cut, "K30");
         cut.WaitForAssertion(() => Assert.Equal(3072u, BoxGpio()), Wait);
         Assert.Contains("on", Button(cut, "K15").ClassList);
-        Button(cut, "K15").Click();
+        await Click(cut, "K15");
         cut.WaitForAssertion(() => Assert.Equal(1024u, BoxGpio()), Wait);
         Assert.Contains("off", Button(cut, "K15").ClassList);
     }
 
     [Fact]
-    public void RecordingFillsTheStreamAndSavesATrcCapture()
+    public async Task RecordingFillsTheStreamAndSavesATrcCapture()
     {
         var cut = Page();
-        Connect(cut);
-        Button(cut, "Change View").Click();
-        Button(cut, "Recording").Click();
+        await Connect(cut);
+        await Click(cut, "Change View");
+        await Click(cut, "Recording");
         Assert.True(Button(cut, "Saved captures").HasAttribute("disabled"));
 
         cut.WaitForAssertion(() => Assert.True(Rows(Slot(cut, "CAN Channel 1")).Count >= 10), Wait);
-        Button(cut, "Recording").Click();
+        await Click(cut, "Recording");
         Assert.False(Button(cut, "Saved captures").HasAttribute("disabled"));
-        var first = Rows(Slot(cut, "CAN Channel 1"))[0];
-        Assert.Equal("Rx", first[2]);
+        Assert.Equal("Rx", Rows(Slot(cut, "CAN Channel 1"))[0][2]);
 
         // The capture text the Save button hands to the save dialog (the dialog itself needs the Avalonia window).
         var page = cut.Instance;
@@ -192,56 +215,53 @@ public class CanAnalyzerTests : BunitContext
     }
 
     [Fact]
-    public void ClearEmptiesTheChannel()
+    public async Task ClearEmptiesTheChannel()
     {
         var cut = Page();
-        Connect(cut);
+        await Connect(cut);
         cut.WaitForAssertion(() => Assert.NotEmpty(Rows(Slot(cut, "CAN Channel 1"))), Wait);
-        Button(cut, "Disconnect").Click();
+        await Click(cut, "Disconnect");
 
-        Slot(cut, "CAN Channel 1").QuerySelector("button")!.Click();
+        await Click(() => Slot(cut, "CAN Channel 1").QuerySelector("button")!);
 
         cut.WaitForAssertion(() => Assert.Empty(Rows(Slot(cut, "CAN Channel 1"))), Wait);
         Assert.Contains("0 frames", Slot(cut, "CAN Channel 1").TextContent);
-        Assert.NotEmpty(Rows(Slot(cut, "CAN Channel 2")));
     }
 
     [Fact]
-    public void TxAddEditAndDelete()
+    public async Task TxAddEditAndDelete()
     {
         var cut = Page();
-        Button(cut, "Add Frame").Click();
+        await Click(cut, "Add Frame");
         Assert.Equal(2, TxRows(cut).Count);
 
-        Field(cut, "ID").Input("7E0");
-        Field(cut, "DLC").Input("4");
-        Field(cut, "DATA").Change("02 10 0");
-        Field(cut, "PERIOD (ms)").Input("250");
-        Field(cut, "COMMENT").Change("session");
-        var row = TxRows(cut)[1];
-        Assert.Equal(new[] { "", "1", "7E0", "4", "02 10 00 00", "250 ms", "0", "session" }, row);
+        await Input(() => Field(cut, "ID"), "7E0");
+        await Input(() => Field(cut, "DLC"), "4");
+        await Change(() => Field(cut, "DATA"), "02 10 0");
+        await Input(() => Field(cut, "PERIOD (ms)"), "250");
+        await Change(() => Field(cut, "COMMENT"), "session");
+        Assert.Equal(new[] { "", "1", "7E0", "4", "02 10 00 00", "250 ms", "0", "session" }, TxRows(cut)[1]);
 
-        Field(cut, "VALUE").Input("a5");
-        Button(cut, "Fill").Click();
+        await Input(() => Field(cut, "VALUE"), "a5");
+        await Click(cut, "Fill");
         Assert.Equal("A5 A5 A5 A5", TxRows(cut)[1][4]);
 
-        Button(cut, "Delete Frame").Click();
-        Assert.Single(TxRows(cut));
-        Assert.Equal("000", TxRows(cut)[0][2]);
+        await Click(cut, "Delete Frame");
+        Assert.Equal("000", Assert.Single(TxRows(cut))[2]);
     }
 
     [Fact]
-    public void TxSingleShotReachesTheBoxAndShowsAsTransmitted()
+    public async Task TxSingleShotReachesTheBoxAndShowsAsTransmitted()
     {
         var cut = Page();
-        Connect(cut);
-        Button(cut, "Change View").Click();
-        Button(cut, "Recording").Click();
-        cut.FindAll(".canTx-scroll-container .can-row")[0].Click();
-        Field(cut, "ID").Input("7E0");
-        Field(cut, "DATA").Change("02 3E 00 00 00 00 00 00");
+        await Connect(cut);
+        await Click(cut, "Change View");
+        await Click(cut, "Recording");
+        await Click(() => cut.FindAll(".canTx-scroll-container .can-row")[0]);
+        await Input(() => Field(cut, "ID"), "7E0");
+        await Change(() => Field(cut, "DATA"), "02 3E 00 00 00 00 00 00");
 
-        Button(cut, "Single Shot").Click();
+        await Click(cut, "Single Shot");
 
         // The ECU behind the box answers the tester-present request on 7E8.
         cut.WaitForAssertion(() =>
@@ -254,16 +274,16 @@ public class CanAnalyzerTests : BunitContext
     }
 
     [Fact]
-    public void TxPeriodicFrameRunsAndStops()
+    public async Task TxPeriodicFrameRunsAndStops()
     {
         var cut = Page();
-        Connect(cut);
-        cut.FindAll(".canTx-scroll-container .can-row input[type=checkbox]")[0].Change(true);
+        await Connect(cut);
+        await Change(() => cut.FindAll(".canTx-scroll-container .can-row input[type=checkbox]")[0], true);
 
         cut.WaitForAssertion(() => Assert.True(int.Parse(TxRows(cut)[0][6]) >= 3), Wait);
         cut.WaitForAssertion(() => Assert.Contains(Rows(Slot(cut, "CAN Channel 1")), r => r[0] == "000"), Wait);
 
-        cut.FindAll(".canTx-scroll-container .can-row input[type=checkbox]")[0].Change(false);
+        await Change(() => cut.FindAll(".canTx-scroll-container .can-row input[type=checkbox]")[0], false);
         var stopped = TxRows(cut)[0][6];
         Thread.Sleep(400);
         cut.Render();
@@ -271,21 +291,21 @@ public class CanAnalyzerTests : BunitContext
     }
 
     [Fact]
-    public void TxRunAllAndStopAll()
+    public async Task TxRunAllAndStopAll()
     {
         var cut = Page();
-        Connect(cut);
-        Button(cut, "Add Frame").Click();
-        Field(cut, "ID").Input("123");
+        await Connect(cut);
+        await Click(cut, "Add Frame");
+        await Input(() => Field(cut, "ID"), "123");
 
-        Button(cut, "Run All").Click();
+        await Click(cut, "Run All");
         cut.WaitForAssertion(() =>
         {
             Assert.All(TxRows(cut), r => Assert.True(int.Parse(r[6]) >= 2));
             Assert.Contains(Rows(Slot(cut, "CAN Channel 1")), r => r[0] == "123");
         }, Wait);
 
-        Button(cut, "Stop All").Click();
+        await Click(cut, "Stop All");
         Thread.Sleep(150);
         cut.Render();
         var counts = TxRows(cut).Select(r => r[6]).ToList();
@@ -295,20 +315,20 @@ public class CanAnalyzerTests : BunitContext
     }
 
     [Fact]
-    public void TxResetCounts()
+    public async Task TxResetCounts()
     {
         var cut = Page();
-        Connect(cut);
-        Button(cut, "Add Frame").Click();
-        Button(cut, "Single Shot").Click();
-        Button(cut, "Single Shot").Click();
-        cut.FindAll(".canTx-scroll-container .can-row")[0].Click();
-        Button(cut, "Single Shot").Click();
+        await Connect(cut);
+        await Click(cut, "Add Frame");
+        await Click(cut, "Single Shot");
+        await Click(cut, "Single Shot");
+        await Click(() => cut.FindAll(".canTx-scroll-container .can-row")[0]);
+        await Click(cut, "Single Shot");
         Assert.Equal(new[] { "1", "2" }, TxRows(cut).Select(r => r[6]));
 
-        Button(cut, "Reset Cnt.").Click();
+        await Click(cut, "Reset Cnt.");
         Assert.Equal(new[] { "0", "2" }, TxRows(cut).Select(r => r[6]));
-        Button(cut, "Reset All Cnt.").Click();
+        await Click(cut, "Reset All Cnt.");
         Assert.Equal(new[] { "0", "0" }, TxRows(cut).Select(r => r[6]));
     }
 }

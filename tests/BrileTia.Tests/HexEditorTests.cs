@@ -22,15 +22,24 @@ public class HexEditorTests : BunitContext
 
     public HexEditorTests()
     {
-        Services.AddBrileTia(App1.Configuration, null);
+        Services.AddBrileTia(ServerStandIn.Configuration, null);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // Made here, outside the test body: its constructor starts the never-ending watchdog
+        // loop, which xunit would otherwise wait for at the end of the test.
+        api = Services.GetRequiredService<ApiService>();
     }
 
-    /// <summary>Sets the session as login does after the server answers.</summary>
+    readonly ApiService api;
+
+    /// <summary>Logs in at the server stand-in and keeps the session as the login page does.</summary>
     void LogIn(bool demo)
     {
-        var api = Services.GetRequiredService<ApiService>();
-        var session = new API.Session { Ok = true, SessionID = "hex-test", User = new API.User { Login = "tester", Demo = demo } };
+        var device = api.DeviceID(demo ? "demo" : "jan123").Result;
+        api.loginUser.Login = demo ? "demo" : "jan";
+        api.loginUser.Mac = device.hardwareID;
+        api.loginUser.Password = device.md5.ToLower();
+        var session = Task.Run(() => api.getClient().ApiLoginAsync(api.loginUser)).Result;
+        Assert.True(session.Ok, session.LoginInfo);
         api.Session = session;
         api.sessionID = session.SessionID;
     }
@@ -215,7 +224,7 @@ public class HexEditorTests : BunitContext
         Assert.Equal("CA", Byte(cut, false, 9));
         Assert.Equal("DE", Byte(cut, true, 13));
 
-        cut.Find(".global-search-bar input.search-input").Input("12");
+        cut.Find(".global-search-bar input.search-input").Input("31 32"); // "12", at offset 0 in both files
         cut.Find(".global-search-bar .search-btn").Click();
         cut.Find("button[title='Replace all']").Click();
         Assert.Equal(new[] { "CA", "FE" }, new[] { Byte(cut, true, 0), Byte(cut, true, 1) });
@@ -326,6 +335,6 @@ public class HexEditorTests : BunitContext
         var tricore = new Crc().calculateCRC(block).ToDictionary(r => r.name, r => r.value);
         Assert.Equal("0040", tricore["CRC-EDC17-OLD (TOP) (Expected 128 Bytes)"]);
         Assert.Equal("00200020", tricore["CRC-EDC17-OLD (BOTTOM) (Expected 128 Bytes)"]);
-        Assert.Equal("0100", tricore["CRC-MAGNETI MARELLI"]); // 64 big-endian words 0x0100, kept to 16 bits
+        Assert.Equal("4000", tricore["CRC-MAGNETI MARELLI"]); // 64 big-endian words 0x0100
     }
 }

@@ -219,6 +219,7 @@ namespace BrileTia
 
         internal void SetRestrictedList(List<API.LockedProcess> lockedProcesses)
         {
+           if (lockedProcesses == null) return;
            restricted = lockedProcesses.Select(x => x.ProcessName).ToArray();
         }
 

@@ -23,6 +23,10 @@ namespace BrileTia
         {
             N.BrileTiaBox.UpdateServerUrl = Configuration["DeviceUpdatesUrl"] ?? N.BrileTiaBox.UpdateServerUrl;
             N.C.VinServiceUrl = Configuration["VinServiceUrl"] ?? N.C.VinServiceUrl;
+            // the device id source of the running OS; elsewhere the provider keeps its host-name fallback
+            if (OperatingSystem.IsWindows()) WelriFen.HardwareIdProvider.ConfigureDefault(WelriFen.WindowsHardwareSource.CreateProbes);
+            else if (OperatingSystem.IsMacOS()) WelriFen.HardwareIdProvider.ConfigureDefault(WelriFen.MacOsHardwareSource.CreateProbes);
+            WelriFen.HardwareIdProvider.Default.WarmUp();
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 var window = new windowBrowser();

@@ -29,7 +29,6 @@ namespace BrileTia
                 while (Work)
                 {
                     Console.WriteLine("Refreshing session on server");
-                    api.RefreshActivity();
                     Session ses = client.ApiSessionAsync(api.sessionID).Result;
                     // 300000 ms is five minutes between refreshes.
                     System.Threading.Thread.Sleep(300000);

@@ -34,8 +34,9 @@ namespace UdsBasic
         {
             N.C.SetProgress(0);
             if (!N.C.Status().ConnectionStatus) { N.C.LogInfo("Interface not connected"); return; }
+            API.UDS.Close_UDS1();   // the box may have been reopened since: configure it again
             var ok = API.UDS.EnsureConnection(500000, (ushort)0x7E0, (ushort)0x7E8);
-            N.C.EcuConnect = ok && Uds.Run(0x10, 0x03) != null;   // extended session answers only when an ECU is there
+            N.C.EcuConnect = ok && API.UDS.ExecuteService(0x10, new byte[] { 0x03 }, out _) == API.UDS.ErrorCode.OK;   // extended session answers only when an ECU is there
             N.C.Connected = N.C.EcuConnect;   // the window's Connect/Disconnect buttons follow this flag
             N.C.LogInfo(N.C.EcuConnect ? "ECU connected (CAN 500 kbit/s, 7E0/7E8)" : "No answer from the ECU");
             N.C.SetProgress(100);

@@ -16,7 +16,7 @@ namespace BrileTia.Services
         }
 
         /// <summary>Name and content of the picked file; (null, null) when the dialog is cancelled.</summary>
-        public Task<(string, byte[])> OpenFileDialog() => Dispatcher.UIThread.InvokeAsync(async () =>
+        public virtual Task<(string, byte[])> OpenFileDialog() => Dispatcher.UIThread.InvokeAsync(async () =>
         {
             var files = await window.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false });
             if (files.Count == 0)

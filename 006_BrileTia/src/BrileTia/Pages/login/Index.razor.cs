@@ -80,7 +80,7 @@ namespace BrileTia.Pages.login
                 load = false;
                 StateHasChanged();
                 await Task.Run(async () => {
-                    await Task.Delay(1000 * _showInfoMessage.Time.Value);
+                    await Task.Delay(1000 * _showInfoMessage.Time.GetValueOrDefault());
                     if (showInfo)
                     {
                         showInfo = false;
@@ -180,7 +180,8 @@ namespace BrileTia.Pages.login
                 api.SetRestrictedList(session.LockedProcesses);
                 api.doTimer = true;
                 api.sessionID = session.SessionID;
-                _showInfoMessage = session.InfoMessage;
+                new SessionRefresher(api).Start();
+                _showInfoMessage = session.InfoMessage ?? new();
                 await ShowSurveyDialog();
                 await CheckInterfaceAsync();
             }

@@ -234,6 +234,10 @@ namespace BrileTia.Pages.login
             _language = _language == LanguageEnglish ? LanguagePolish : LanguageEnglish;
 
             SurveyForUser = await client.ApiSurveysForUserAsync(_language, api.sessionID);
+            _surveyQuestionsAnswers = SurveyForUser?.Questions
+                .OrderBy(x => x.QuestionType)
+                .Select(x => (x, new SurveyUserAnswer() { SurveyQuestionId = x.Id }))
+                .ToList();
         }
 
         private bool IsFormInvalid()
@@ -312,7 +316,7 @@ namespace BrileTia.Pages.login
                             builder.CloseElement();
                             builder.AddMarkupContent(31, "\r\n                                ");
                             builder.OpenElement(32, "label");
-                            builder.AddAttribute(33, "for", " " + questionAnswer.Item1.Id.ToString() + option);
+                            builder.AddAttribute(33, "for", questionAnswer.Item1.Id.ToString() + option);
                             builder.AddContent(34, option);
                             builder.CloseElement();
                             builder.CloseElement();
@@ -397,7 +401,7 @@ namespace BrileTia.Pages.login
                         builder.CloseElement();
                         builder.AddMarkupContent(79, "\r\n                                    ");
                         builder.OpenElement(80, "label");
-                        builder.AddAttribute(81, "for", " " + questionAnswer.Item1.Id.ToString() + OtherOption);
+                        builder.AddAttribute(81, "for", questionAnswer.Item1.Id.ToString() + OtherOption);
                         builder.AddContent(82, _language == LanguageEnglish ? OtherQuestionTypeEnglish : OtherQuestionTypePolish);
                         builder.CloseElement();
                         builder.CloseElement();

@@ -1,0 +1,158 @@
+using System.Text;
+using API;
+using Avalonia.Headless;
+using BrileTia.Pages.serialNew2;
+using Index = BrileTia.Pages.serialNew2.Index;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+
+namespace BrileTia.Tests;
+
+/// <summary>/serial2, N.C, API.UDS on the in-process box stand-in and the server stand-in, logged in as a licensed user.</summary>
+[Collection("BrileTia box")]   // defined in CanAnalyzerTests.cs: one box per process
+public class BoxTests : BunitContext
+{
+    static readonly Lazy<HeadlessUnitTestSession> avalonia = new(() => HeadlessUnitTestSession.StartNew(typeof(App1)));
+    // the program's main window (owner of its dialogs), on a headless Avalonia platform
+    static readonly Lazy<windowBrowser> mainWindow = new(() => avalonia.Value.Dispatch(() => { var w = new windowBrowser(); w.Show(); return w; }, default).Result);
+
+    readonly ApiService api;
+
+    public BoxTests()
+    {
+        Services.AddBrileTia(ServerStandIn.Configuration, mainWindow.Value);   // App1's start sets the hosts from its settings: point them at the stand-in after it
+        N.BrileTiaBox.UpdateServerUrl = ServerStandIn.Url + "/";
+        N.C.VinServiceUrl = ServerStandIn.Url + "/";
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        api = Services.GetRequiredService<ApiService>();
+        api.sessionID = Login();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        N.C.ClosePort();
+        base.Dispose(disposing);
+    }
+
+    string Login()
+    {
+        var device = api.DeviceID("jan123").Result;   // what the login page sends
+        using var http = new HttpClient();
+        var login = new StringContent($"{{\"login\":\"jan\",\"password\":\"{device.md5.ToLower()}\",\"mac\":\"{device.hardwareID}\"}}", Encoding.UTF8, "application/json");
+        var session = JObject.Parse(http.PostAsync(ServerStandIn.Url + "/api/login", login).Result.Content.ReadAsStringAsync().Result);
+        Assert.True((bool)session["ok"], (string)session["loginInfo"]);
+        return (string)session["sessionID"];
+    }
+
+    IRenderedComponent<Index> OpenSerial2()
+    {
+        var cut = Render<Index>();
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("interfaceMenuContainer", cut.Markup);
+            Assert.DoesNotContain("class=\"load\"", cut.Markup);
+        }, TimeSpan.FromSeconds(90));
+        return cut;
+    }
+
+    static void Click(IRenderedComponent<Index> cut, string selector, string text) =>
+        cut.WaitForAssertion(() => cut.FindAll(selector).First(e => e.TextContent.Trim().StartsWith(text) && !e.HasAttribute("disabled")).Click(), TimeSpan.FromSeconds(10));
+
+    [Fact]
+    public void Serial2OpensTheBoxUpdatesAnOlderFirmwareAndLeavesACurrentOne()
+    {
+        // the box runs an older image, written through its boot loader
+        N.C.OpenPort("BrileTia", false);
+        N.C.SendAndReciveCommand(0xE1, Array.Empty<byte>());
+        N.C.SendAndReciveCommand(0xE4, Encoding.ASCII.GetBytes("BTB_1_0_0".PadRight(32, '\0')));
+        N.C.SendAndReciveCommand(0xE0, Array.Empty<byte>());
+        N.C.ClosePort();
+        N.C.TempLogs.Clear();
+
+        var cut = OpenSerial2();
+
+        Assert.Equal("BTB_2_4_0", N.BrileTiaBox.firmwareInBox);
+        Assert.Equal("4254010000004D2A", Convert.ToHexString(N.BrileTiaBox.serial));
+        Assert.Contains(N.C.TempLogs, l => l.Contains("Successful software update"));
+        DisposeComponentsAsync().Wait();
+        Assert.False(N.C.Status().ConnectionStatus);
+
+        N.C.TempLogs.Clear();
+        OpenSerial2();
+        Assert.Contains(N.C.TempLogs, l => l.Contains("Device does not require an update"));
+        Assert.DoesNotContain(N.C.TempLogs, l => l.Contains("Write firmware"));
+    }
+
+    [Fact]
+    public void PickedVariantRunsTheLibraryActionsAndTheLogClears()
+    {
+        var cut = OpenSerial2();
+        Click(cut, ".item", "VAG");
+        Click(cut, ".item", "Golf VII");
+        Click(cut, ".item", "2.0 TDI");
+
+        Click(cut, "button", "Connect");
+        cut.WaitForAssertion(() => Assert.Contains("ECU connected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        Click(cut, "button", "Read VIN");
+        cut.WaitForAssertion(() => Assert.Contains("VIN: WVWZZZ1KZAW123456", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        Click(cut, "button", "Disconnect");
+        cut.WaitForAssertion(() => Assert.Contains("ECU disconnected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        Assert.False(N.C.EcuConnect);
+
+        Click(cut, "button", "Clear log");
+        cut.WaitForAssertion(() => Assert.Equal("", cut.Find(".log").TextContent.Trim()));
+    }
+
+    [Fact]
+    public async Task ScriptReadsInputParamsAndWritesOutputParams()
+    {
+        N.C.InputParams["km"] = "1000";
+
+        var result = await N.C.ExecuteScript("N.C.OutputParams[\"miles\"] = (int.Parse(N.C.InputParams[\"km\"]) * 0.621371).ToString(\"0\"); \"done\"");
+
+        Assert.Equal("done", result);
+        Assert.Equal("621", N.C.OutputParams["miles"]);
+    }
+
+    [Fact]
+    public void SendAndReciveCommandReturnsTheBoxReplyOrNothingWhenClosed()
+    {
+        N.C.OpenPort(N.C.GetPorts().Last(), false);
+
+        var reply = N.C.SendAndReciveCommand(0xE2, Array.Empty<byte>());
+
+        Assert.Equal(new byte[] { 0xCC, 0x33, 0xE2, 0x00, 8, 0 }, reply.Take(6));
+        Assert.Equal("4254010000004D2A", Convert.ToHexString(reply, 8, 8));
+        N.C.ClosePort();
+        Assert.Empty(N.C.SendAndReciveCommand(0xE2, Array.Empty<byte>()));
+    }
+
+    [Fact]
+    public void KoparkaSendThenCheckStatusDecodesTheVin()
+    {
+        N.C.SessionID = api.sessionID;
+
+        var started = N.C.KoparkaSend("Golf VII", "WVWZZZ1KZAW123456", new List<string> { "62 F1 90 57 56 57" });
+        Thread.Sleep(2100);
+        var done = N.C.KoparkaCheckStatus("WVWZZZ1KZAW123456");
+
+        Assert.Equal("processing", started.Status);
+        Assert.Equal("done", done.Status);
+        Assert.Equal("WVW", done.Data["WMI"]);
+        Assert.Equal("Golf VII", done.Data["Model"]);
+    }
+
+    [Fact]
+    public void UdsReadsTheVinAndMapsANegativeAnswer()
+    {
+        N.C.OpenPort(N.C.GetPorts().Last(), false);
+        UDS.Close_UDS1();
+
+        Assert.True(UDS.EnsureConnection(500000, (ushort)0x7E0, (ushort)0x7E8));
+        Assert.Equal(UDS.ErrorCode.OK, UDS.ExecuteService(0x22, new byte[] { 0xF1, 0x90 }, out var vin));
+        Assert.Equal("WVWZZZ1KZAW123456", Encoding.ASCII.GetString(vin, 11, vin.Length - 11));
+        Assert.Equal(UDS.ErrorCode.NOK, UDS.ExecuteService(0x22, new byte[] { 0x12, 0x34 }, out var negative));
+        Assert.Equal(new byte[] { 0x7F, 0x22, 0x31 }, negative.Skip(8));
+        Assert.True(UDS.Close_UDS1());
+    }
+}

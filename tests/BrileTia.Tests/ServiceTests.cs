@@ -1,0 +1,139 @@
+using BrileTia;
+using BrileTia.Pages.service;
+using BrileTia.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BrileTia.Tests;
+
+/// <summary>The login session lives in the static SessionIDCache, so the tests that log in to the server stand-in run alone.</summary>
+[CollectionDefinition("Server session", DisableParallelization = true)]
+public class ServerSessionCollection { }
+
+/// <summary>Logs in through the program's own ApiService and client, as the login page does.</summary>
+public static class ServerLogin
+{
+    public static ApiService LogIn(IServiceProvider services, string login, string password)
+    {
+        var api = services.GetRequiredService<ApiService>();
+        var device = api.DeviceID(password).Result;
+        api.loginUser.Login = login;
+        api.loginUser.Mac = device.hardwareID;
+        api.loginUser.Password = device.md5.ToLower();
+        var session = api.getClient().ApiLoginAsync(api.loginUser).Result;
+        Assert.True(session.Ok, session.LoginInfo);
+        api.Session = session;
+        api.sessionID = session.SessionID;
+        return api;
+    }
+}
+
+/// <summary>What the open-file dialog hands back when the user picks a file.</summary>
+public class PickedFile : FileDialogService
+{
+    public (string, byte[]) Next;
+    public PickedFile() : base(null, null) { }
+    public override Task<(string, byte[])> OpenFileDialog() => Task.FromResult(Next);
+}
+
+[Collection("Server session")]
+public class ServiceTests : BunitContext
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    readonly PickedFile picked = new();
+
+    public ServiceTests()
+    {
+        Services.AddBrileTia(ServerStandIn.Configuration, null);
+        Services.AddSingleton<FileDialogService>(picked);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    string Uri => Services.GetRequiredService<NavigationManager>().Uri;
+
+    [Fact]
+    public void ServiceListsRequestsAndOpensOne()
+    {
+        ServerLogin.LogIn(Services, "jan", "jan123");
+        var cut = Render<Service>();
+        cut.WaitForAssertion(() => Assert.Contains("Octavia III - 04L906021DT", cut.Find(".serviceItemsList").TextContent), Wait);
+        Assert.Contains("Status: Done", cut.Markup);
+        Assert.Matches(@"^\d+$", cut.Find(".tokens b").TextContent);
+
+        cut.FindAll(".serviceItem").Single(e => e.TextContent.Contains("04L906021DT")).Click();
+
+        Assert.EndsWith("/service-item/1", Uri);
+    }
+
+    IRenderedComponent<NewService> FillNewRequest(string type, string partNumber)
+    {
+        var cut = Render<NewService>();
+        cut.WaitForAssertion(() => Assert.Contains(type, cut.Find(".menuColumn").TextContent), Wait);
+        Assert.EndsWith("/icon/dpf", cut.Find(".itemName img").GetAttribute("src"));
+        cut.FindAll(".itemName").Single(e => e.TextContent.Contains(type)).Click();
+        picked.Next = ("dump.bin", new byte[] { 1, 2, 3 });
+        cut.FindAll("button").First(b => b.TextContent == "Load FLASH").Click();
+        Assert.Contains("[FLASH] dump.bin", cut.Markup);
+        var values = new[] { "Bosch", "EDC17C46", "TC1797", partNumber, "1037512345", "BrileTia OBD", "Volkswagen", "Golf VII", "2.0 TDI", "2015", "Manual", "test request" };
+        for (int i = 0; i < values.Length; i++)
+            cut.FindAll("form input")[i].Change(values[i]);
+        return cut;
+    }
+
+    [Fact]
+    public void NewRequestIsSentAndShowsInTheList()
+    {
+        ServerLogin.LogIn(Services, "jan", "jan123");
+        var cut = FillNewRequest("DPF removal", "0281099901");
+        Assert.Contains("5", cut.Find(".price").TextContent);
+
+        cut.Find("form").Submit();
+
+        cut.WaitForAssertion(() => Assert.Contains("/service-item/", Uri), Wait);
+        var list = Render<Service>();
+        list.WaitForAssertion(() => Assert.Contains("Golf VII - 0281099901", list.Markup), Wait);
+    }
+
+    [Fact]
+    public void NewRequestAboveTheBalanceIsRefused()
+    {
+        ServerLogin.LogIn(Services, "demo", "demo");   // 5 tokens
+        var cut = FillNewRequest("Stage 1 tuning", "0281099902");   // costs 12
+        var before = Uri;
+
+        cut.Find("form").Submit();
+
+        Assert.Contains("You have not enough tokens in your account", cut.Find(".confirmationDialog").TextContent);
+        Assert.Equal(before, Uri);
+    }
+
+    [Fact]
+    public async Task ServiceItemShowsUploadsCommentsAndDownloads()
+    {
+        ServerLogin.LogIn(Services, "jan", "jan123");
+        var cut = Render<ServiceItem>(p => p.Add(x => x.Id, 1));
+        cut.WaitForAssertion(() => Assert.Contains("EGR is off", cut.Find(".commentsContainer").TextContent), Wait);
+        Assert.Contains("EGR removal", cut.Markup);
+        Assert.Contains("[FLASH] octavia_ori.bin", cut.Markup);
+
+        var content = new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 0x00, 0x42 };
+        picked.Next = ("extra.bin", content);
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Upload Additional File")).Click();
+        Assert.Contains("File \"[Additional] extra.bin\" will be uploaded.", cut.Find(".confirmationDialog").TextContent);
+        cut.Find(".confirmationDialog .primaryButton").Click();
+        cut.WaitForAssertion(() => Assert.Contains("[Additional] extra.bin", cut.Find(".serviceItemInfo").TextContent), Wait);
+
+        var link = cut.FindAll("a.primaryButton").Single(a => a.TextContent.Contains("extra.bin")).GetAttribute("href");
+        using var http = new HttpClient();
+        Assert.Equal(content, await http.GetByteArrayAsync(link));
+
+        var comments = cut.FindAll(".comment").Count;
+        cut.Find("form.commentInput").Submit();   // empty: not sent (the server would refuse it)
+        Assert.Equal(comments, cut.FindAll(".comment").Count);
+
+        cut.Find("form.commentInput input").Change("Thanks, the car runs fine.");
+        cut.Find("form.commentInput").Submit();
+        cut.WaitForAssertion(() => Assert.Equal(comments + 1, cut.FindAll(".comment").Count), Wait);
+        Assert.Contains("Thanks, the car runs fine.", cut.FindAll(".comment").Last().TextContent);
+    }
+}
