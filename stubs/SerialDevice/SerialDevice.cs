@@ -109,7 +109,7 @@ namespace SerialDeviceStub
                             byte[] data;
                             try { data = Convert.FromHexString(f.GetValueOrDefault("DATA", "")); } catch (FormatException) { return Reply((int)id, 0x21); }
                             if (data.Length == 0 || !Hex(f.GetValueOrDefault("LEN"), out var len) || len != data.Length) return Reply((int)id, 0x21);
-                            var answer = c.phys == "CAN1" && c.baud == 500000 && (c.tx == 0x7E0 || c.tx == 0x7DF) && c.rx == 0x7E8 ? Ecu(data) : null;
+                            var answer = c.phys == "CAN1" && c.baud == 500000 && (c.tx == 0x7E0 || c.tx == 0x7DF) && c.rx == 0x7E8 ? N.BoxSimulator.Ecu(data, vin) : null;
                             if (answer == null) return Reply((int)id, 0x23);
                             return Reply((int)id, 0, $" LEN=0x{answer.Length:x} DATA={Convert.ToHexString(answer)}");
                         }
@@ -122,25 +122,6 @@ namespace SerialDeviceStub
             s ??= "";
             if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) s = s[2..];
             return uint.TryParse(s, NumberStyles.HexNumber, null, out v);
-        }
-
-        // the vehicle ECU of the box stand-in
-        byte[] Ecu(byte[] q)
-        {
-            byte[] Neg(byte code) => new byte[] { 0x7F, q[0], code };
-            switch (q[0])
-            {
-                case 0x10: return q.Length == 2 ? new byte[] { 0x50, q[1], 0x00, 0x32, 0x01, 0xF4 } : Neg(0x13);
-                case 0x3E: return q.Length == 2 ? new byte[] { 0x7E, q[1] } : Neg(0x13);
-                case 0x22:
-                    if (q.Length != 3) return Neg(0x13);
-                    if (q[1] == 0xF1 && q[2] == 0x90) return new byte[] { 0x62, 0xF1, 0x90 }.Concat(Encoding.ASCII.GetBytes(vin)).ToArray();
-                    return Neg(0x31);
-                case 0x09:
-                    if (q.Length == 2 && q[1] == 0x02) return new byte[] { 0x49, 0x02, 0x01 }.Concat(Encoding.ASCII.GetBytes(vin)).ToArray();
-                    return Neg(0x31);
-                default: return Neg(0x11);
-            }
         }
 
         public void Dispose()

@@ -16,7 +16,7 @@ using System.Text;
 
 namespace N
 {
-    internal sealed class BoxSimulator
+    public sealed class BoxSimulator
     {
         public const string DeviceName = "BrileTia";
 
@@ -187,12 +187,13 @@ namespace N
         {
             tx &= 0x1FFFFFFF; rx &= 0x1FFFFFFF;
             if (c != 0 || req.Length == 0) return null;
-            if ((tx == 0x7E0 || tx == 0x7DF) && rx == 0x7E8) return Ecu(req);
+            if ((tx == 0x7E0 || tx == 0x7DF) && rx == 0x7E8) return Ecu(req, vin);
             if (tx == 0x00F00043 && rx == 0x00F00044 && (gpio & 1u << 24) != 0) return Expansion(req);
             return null;
         }
 
-        byte[] Ecu(byte[] q)
+        /// <summary>The vehicle ECU behind the box (the serial device stand-in answers with it too).</summary>
+        public static byte[] Ecu(byte[] q, string vin)
         {
             byte[] Neg(byte code) => new byte[] { 0x7F, q[0], code };
             switch (q[0])
