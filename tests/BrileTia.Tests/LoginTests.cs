@@ -200,46 +200,49 @@ public class LoginTests : BunitContext
     public async Task SettingsChangeEmailRefusesAnInvalidAddress()
     {
         var cut = Settings();
-        void Change(string email)
+        async Task Save(string email)
         {
-            if (cut.FindAll("input[type=email]").Count == 0) cut.FindAll("button.editButton")[^1].Click();
-            cut.Find("input[type=email]").Change(email);
-            cut.Find("button.saveButton").Click();
-            _ = cut.Find(".confirmationDialog .primaryButton").ClickAsync(new());
+            if (cut.FindAll("input[type=email]").Count == 0) await cut.FindAll("button.editButton")[^1].ClickAsync(new());
+            await cut.Find("input[type=email]").ChangeAsync(new ChangeEventArgs { Value = email });
+            await cut.Find("button.saveButton").ClickAsync(new());
+        }
+        async Task Change(string email)
+        {
+            await Save(email);
+            await cut.Find(".confirmationDialog .primaryButton").ClickAsync(new());
             cut.WaitForAssertion(() => Assert.Contains(email, cut.FindAll(".standardEmail")[^1].TextContent), Wait);
         }
 
-        cut.FindAll("button.editButton")[^1].Click();
-        cut.Find("input[type=email]").Change("jan@warsztat.");
-        cut.Find("button.saveButton").Click();
+        await Save("jan@warsztat.");
         Assert.Empty(cut.FindAll(".confirmationDialog"));   // refused before the server is asked
+        Assert.Single(cut.FindAll("input[type=email]"));
 
-        Change("jan.k@warsztat.example");
+        await Change("jan.k@warsztat.example");
         Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "alert");
         Assert.Equal("jan.k@warsztat.example", (await Api.getClient().ApiSessionAsync(Api.sessionID)).User.Email);
-        Change("jan@warsztat.example");   // the seeded address back
+        await Change("jan@warsztat.example");   // the seeded address back
     }
 
     [Fact]
-    public void SettingsChangePassword()
+    public async Task SettingsChangePassword()
     {
         var cut = Settings();
-        void Change(string password)
+        async Task Change(string password)
         {
-            cut.FindAll("button.editButton")[0].Click();
-            cut.Find("input[type=password]").Change(password);
-            cut.Find("button.saveButton").Click();
-            _ = cut.Find(".confirmationDialog .primaryButton").ClickAsync(new());
+            await cut.FindAll("button.editButton")[0].ClickAsync(new());
+            await cut.Find("input[type=password]").ChangeAsync(new ChangeEventArgs { Value = password });
+            await cut.Find("button.saveButton").ClickAsync(new());
+            await cut.Find(".confirmationDialog .primaryButton").ClickAsync(new());
             cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".confirmationDialog")), Wait);
         }
 
-        Change("abc");   // the server's rule refuses it, and the page shows the server's message
-        cut.WaitForAssertion(() => Assert.Equal("The password needs at least 6 characters, with letters and digits.",
-            JSInterop.Invocations.Single(i => i.Identifier == "alert").Arguments[0]), Wait);
+        await Change("abc");   // the server's rule refuses it, and the page shows the server's message
+        Assert.Equal("The password needs at least 6 characters, with letters and digits.",
+            JSInterop.Invocations.Single(i => i.Identifier == "alert").Arguments[0]);
 
-        Change("nowe456");
+        await Change("nowe456");
         Assert.Single(JSInterop.Invocations, i => i.Identifier == "alert");
         LogIn("jan", "nowe456");
-        Change("jan123");   // the seeded password back
+        await Change("jan123");   // the seeded password back
     }
 }
