@@ -10,10 +10,8 @@ using ByCategory = BrileTia.Pages.calculator.Index;
 namespace BrileTia.Tests;
 
 /// <summary>/calculator, /bosch-controller with the server file database, and /calculatorByCategory, on the server stand-in.</summary>
-[Collection("Server session")]
 public class CalculatorTests : BunitContext
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly PickedFile picked = new();
 
     public CalculatorTests()
@@ -21,6 +19,9 @@ public class CalculatorTests : BunitContext
         Services.AddBrileTia(ServerStandIn.Configuration, null);
         Services.AddSingleton<FileDialogService>(picked);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        // ApiService starts its watchdog loop (an endless async void) when it is built: built here, outside the
+        // test method, so that xunit does not wait for that loop to end.
+        Services.GetRequiredService<ApiService>();
     }
 
     static int Tokens(ApiService api)
@@ -32,8 +33,8 @@ public class CalculatorTests : BunitContext
 
     static void Search(IRenderedComponent<Bosch> cut, string productNumber)
     {
-        cut.Find("input[name='Product number']").Change(productNumber);
-        cut.Find("form.searchInput").Submit();
+        Act.Change(cut, () => cut.Find("input[name='Product number']"), productNumber);
+        Act.Submit(cut, () => cut.Find("form.searchInput"));
     }
 
     [Fact]
@@ -43,7 +44,7 @@ public class CalculatorTests : BunitContext
         var cut = Render<Calculator>();
         cut.WaitForAssertion(() => Assert.Equal(
             new[] { "/bosch-controller", "/calculatorByCategory?Category=Airbag", "/calculatorByCategory?Category=Dashboard", "/calculatorByCategory?Category=Immobiliser" },
-            cut.FindAll("nav a").Select(a => a.GetAttribute("href"))), Wait);
+            cut.FindAll("nav a").Select(a => a.GetAttribute("href"))));
     }
 
     [Fact]
@@ -52,13 +53,13 @@ public class CalculatorTests : BunitContext
         ServerLogin.LogIn(Services, "jan", "jan123");
         var cut = Render<Bosch>();
         Search(cut, "0281017555");
-        cut.WaitForAssertion(() => Assert.Contains("EDC17C46", cut.Find(".sterownikInfo").TextContent), Wait);
+        Assert.Contains("EDC17C46", cut.Find(".sterownikInfo").TextContent);
         var others = cut.FindAll(".databaseExplorer")[0].QuerySelectorAll(".databaseItem").Select(e => e.TextContent).ToList();
         Assert.Equal(new[] { "0281017555", "0281018446", "0281017947" }, others);
         Assert.Contains("0281017555_1037512345_dpf_off.bin", cut.FindAll(".databaseExplorer")[1].TextContent);
 
-        cut.FindAll(".databaseExplorer")[0].QuerySelectorAll(".databaseItem")[1].Click();
-        cut.WaitForAssertion(() => Assert.Contains("0281018446_1037520115_ori.bin", cut.FindAll(".databaseExplorer")[1].TextContent), Wait);
+        Act.Click(cut, () => cut.FindAll(".databaseExplorer")[0].QuerySelectorAll(".databaseItem")[1]);
+        cut.WaitForAssertion(() => Assert.Contains("0281018446_1037520115_ori.bin", cut.FindAll(".databaseExplorer")[1].TextContent));
         Assert.Contains("0281018446", cut.Find(".sterownikInfo").TextContent);
     }
 
@@ -68,7 +69,6 @@ public class CalculatorTests : BunitContext
         ServerLogin.LogIn(Services, "jan", "jan123");
         var cut = Render<Bosch>();
         Search(cut, "0000000000");
-        cut.WaitForAssertion(() => Assert.DoesNotContain("Loading...", cut.Markup), Wait);
         Assert.Equal("Product number ECU Type", string.Join(" ", cut.Find(".sterownikInfo").TextContent.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)));
         Assert.Empty(cut.FindAll(".databaseItem"));
     }
@@ -80,23 +80,23 @@ public class CalculatorTests : BunitContext
         var cut = Render<Bosch>();
         Search(cut, "Bosch");
         IEnumerable<string> Items() => cut.FindAll(".databaseExplorer")[1].QuerySelectorAll(".databaseItem").Select(e => e.TextContent.Trim());
-        void Open(string name) => cut.FindAll(".databaseExplorer")[1].QuerySelectorAll(".databaseItem").Single(e => e.TextContent.Trim() == name).Click();
-        cut.WaitForAssertion(() => Assert.Equal(new[] { "Bosch" }, Items()), Wait);
+        void Open(string name) => Act.Click(cut, () => cut.FindAll(".databaseExplorer")[1].QuerySelectorAll(".databaseItem").Single(e => e.TextContent.Trim() == name));
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "Bosch" }, Items()));
         Open("Bosch");
-        cut.WaitForAssertion(() => Assert.Contains("EDC17C64", Items()), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("EDC17C64", Items()));
         Open("EDC17C64");
-        cut.WaitForAssertion(() => Assert.Contains("/Bosch/EDC17C64/0281019447_1037541778_egr_off.bin", cut.Markup), Wait);
-        cut.Find("button.backButton").Click();
-        cut.WaitForAssertion(() => Assert.Contains("MED17.5", Items()), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("/Bosch/EDC17C64/0281019447_1037541778_egr_off.bin", cut.Markup));
+        Act.Click(cut, () => cut.Find("button.backButton"));
+        cut.WaitForAssertion(() => Assert.Contains("MED17.5", Items()));
         Open("EDC17C64");
-        cut.WaitForAssertion(() => Assert.Contains("/Bosch/EDC17C64/0281019447_1037541778_ori.bin", cut.Markup), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("/Bosch/EDC17C64/0281019447_1037541778_ori.bin", cut.Markup));
 
         var before = Tokens(api);
-        cut.FindAll(".databaseItem").Single(e => e.TextContent.Contains("_ori.bin")).Click();
+        Act.Click(cut, () => cut.FindAll(".databaseItem").Single(e => e.TextContent.Contains("_ori.bin")));
         Assert.Contains("Downloading this file will cost 3 token(s).", cut.Find(".confirmationDialog").TextContent);
-        cut.Find(".confirmationDialog .primaryButton").Click();
+        Act.Click(cut, () => cut.Find(".confirmationDialog .primaryButton"));
 
-        cut.WaitForAssertion(() => Assert.Contains("File 0281019447_1037541778_ori.bin has been sent to jan@warsztat.example. 3 token(s) charged", cut.Find(".confirmationDialog").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("File 0281019447_1037541778_ori.bin has been sent to jan@warsztat.example. 3 token(s) charged", cut.Find(".confirmationDialog").TextContent));
         Assert.Equal(before - 3, Tokens(api));
     }
 
@@ -107,7 +107,7 @@ public class CalculatorTests : BunitContext
         var layout = Render<MainLayout>(p => p.Add(x => x.Body, b => { b.OpenComponent<Bosch>(0); b.CloseComponent(); }));
         var cut = layout.FindComponent<Bosch>();
         Search(cut, "0281017555");
-        layout.WaitForAssertion(() => Assert.Contains("Demo version does not allow to execute this action.", layout.Find(".confirmationDialog").TextContent), Wait);
+        layout.WaitForAssertion(() => Assert.Contains("Demo version does not allow to execute this action.", layout.Find(".confirmationDialog").TextContent));
         Assert.Empty(cut.FindAll(".databaseExplorer")[1].QuerySelectorAll(".databaseItem"));
     }
 
@@ -128,11 +128,12 @@ public class CalculatorTests : BunitContext
 
     IRenderedComponent<ByCategory> OpenAirbagController()
     {
-        var cut = Render<ByCategory>(p => p.Add(x => x.Category, "Airbag"));
-        cut.WaitForAssertion(() => Assert.Contains("VAG 5Q0959655 (95320 EEPROM)", cut.Find(".calculatorList").TextContent), Wait);
+        Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("/calculatorByCategory?Category=Airbag");
+        var cut = Render<ByCategory>();
+        cut.WaitForAssertion(() => Assert.Contains("VAG 5Q0959655 (95320 EEPROM)", cut.Find(".calculatorList").TextContent));
         Assert.DoesNotContain("BMW", cut.Find(".calculatorList").TextContent);
-        cut.FindAll(".calculatorList .databaseItem").Single(e => e.TextContent.Contains("VAG 5Q0959655")).Click();
-        cut.WaitForAssertion(() => Assert.Contains("Load EEPROM 95320 (4096 bytes)", cut.Markup), Wait);
+        Act.Click(cut, () => cut.FindAll(".calculatorList .databaseItem").Single(e => e.TextContent.Contains("VAG 5Q0959655")));
+        cut.WaitForAssertion(() => Assert.Contains("Load EEPROM 95320 (4096 bytes)", cut.Markup));
         return cut;
     }
 
@@ -145,19 +146,19 @@ public class CalculatorTests : BunitContext
         Assert.True(cut.Find(".readButton").HasAttribute("disabled"));
 
         picked.Next = ("airbag.bin", AirbagEeprom());
-        cut.FindAll("button").Single(b => b.TextContent.StartsWith("Load EEPROM")).Click();
+        Act.Click(cut, () => cut.FindAll("button").Single(b => b.TextContent.StartsWith("Load EEPROM")));
         Assert.Contains("airbag.bin", cut.Find(".loadedFile").TextContent);
-        cut.Find(".readButton").Click();
+        Act.Click(cut, () => cut.Find(".readButton"));
 
-        cut.WaitForAssertion(() => Assert.Contains("WVWZZZAUZGW123456", cut.Find(".calculatorSterownik .settingsTable").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("WVWZZZAUZGW123456", cut.Find(".calculatorSterownik .settingsTable").TextContent));
         var table = cut.Find(".calculatorSterownik .settingsTable").TextContent;
         Assert.Contains("TRW AUTOMOTIVE", table);
         Assert.Contains("2021-03-15", table);
         Assert.Contains("OK (", table);
         Assert.Contains("Crash data stored: 2 record(s).", cut.Find(".confirmationDialog").TextContent);
-        cut.WaitForAssertion(() => Assert.Equal(Tokens(api).ToString(), cut.Find(".calculatorSterownik b.tokens").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Equal(Tokens(api).ToString(), cut.Find(".calculatorSterownik b.tokens").TextContent));
 
-        cut.Find(".calculatorSterownik .destructiveButton").Click();
+        Act.Click(cut, () => cut.Find(".calculatorSterownik .destructiveButton"));
         Assert.Empty(cut.FindAll(".calculatorSterownik"));
         Assert.Contains("VAG 5Q0959655", cut.Find(".calculatorList").TextContent);
     }
@@ -168,10 +169,10 @@ public class CalculatorTests : BunitContext
         ServerLogin.LogIn(Services, "jan", "jan123");
         var cut = OpenAirbagController();
         picked.Next = ("short.bin", new byte[100]);
-        cut.FindAll("button").Single(b => b.TextContent.StartsWith("Load EEPROM")).Click();
-        cut.Find(".readButton").Click();
+        Act.Click(cut, () => cut.FindAll("button").Single(b => b.TextContent.StartsWith("Load EEPROM")));
+        Act.Click(cut, () => cut.Find(".readButton"));
 
-        cut.WaitForAssertion(() => Assert.Contains("Wrong file, please check if loaded file is correct.", cut.Find(".confirmationDialog").TextContent), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Wrong file, please check if loaded file is correct.", cut.Find(".confirmationDialog").TextContent));
         Assert.DoesNotContain("Loading...", cut.Markup);
     }
 }
