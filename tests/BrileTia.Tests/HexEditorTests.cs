@@ -258,10 +258,10 @@ public class HexEditorTests : BunitContext
 
         Select(cut, true, 12, 14);
         Button(cut, true, "Copy (Ctrl+C)").Click();
-        Assert.Equal("11 DE AD", JSInterop.VerifyInvoke("copyToClipboard").Arguments[0]);
+        cut.WaitForAssertion(() => Assert.Equal("11 DE AD", JSInterop.VerifyInvoke("copyToClipboard").Arguments[0]));
 
         Button(cut, false, "Paste (Ctrl+V)").Click();
-        Assert.Equal(new[] { "DE", "AD", "BE" }, new[] { Byte(cut, false, 12), Byte(cut, false, 13), Byte(cut, false, 14) });
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "DE", "AD", "BE" }, new[] { Byte(cut, false, 12), Byte(cut, false, 13), Byte(cut, false, 14) }));
     }
 
     [Fact]
