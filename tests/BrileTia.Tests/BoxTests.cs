@@ -1,6 +1,10 @@
 using System.Text;
 using API;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using BrileTia.Pages.serialNew2;
 using Index = BrileTia.Pages.serialNew2.Index;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,7 +16,7 @@ namespace BrileTia.Tests;
 [Collection("BrileTia box")]   // defined in CanAnalyzerTests.cs: one box per process
 public class BoxTests : BunitContext
 {
-    static readonly Lazy<HeadlessUnitTestSession> avalonia = new(() => HeadlessUnitTestSession.StartNew(typeof(App1)));
+    static readonly Lazy<HeadlessUnitTestSession> avalonia = new(() => HeadlessUnitTestSession.StartNew(typeof(App1), AvaloniaTestIsolationLevel.PerAssembly));   // one application, so the main window outlives its Dispatch
     // the program's main window (owner of its dialogs), on a headless Avalonia platform
     static readonly Lazy<windowBrowser> mainWindow = new(() => avalonia.Value.Dispatch(() => { var w = new windowBrowser(); w.Show(); return w; }, default).Result);
 
@@ -101,6 +105,47 @@ public class BoxTests : BunitContext
 
         Click(cut, "button", "Clear log");
         cut.WaitForAssertion(() => Assert.Equal("", cut.Find(".log").TextContent.Trim()));
+    }
+
+    [Fact]
+    public void LibraryQuestionsOpenOnTheMainWindowAndReturnTheAnswer()
+    {
+        N.C.ShowMessageBoxFunc = null;   // handlers earlier renders of /serial2 added
+        N.C.AskUserModal = null;
+        var cut = OpenSerial2();
+        Click(cut, ".item", "VAG");
+        Click(cut, ".item", "Golf VII");
+        Click(cut, ".item", "2.0 TDI");
+        cut.WaitForAssertion(() => Assert.NotNull(N.C.AskUserModal), TimeSpan.FromSeconds(10));
+
+        // the library asks from its own thread while the UI thread runs its dispatcher
+        var (answer, odometer) = avalonia.Value.Dispatch(async () =>
+        {
+            var box = Task.Run(() => N.C.ShowMessageBox("Box", "Continue?", N.C.MessageBoxButtons.YesNo));
+            var msg = await Dialog("Box");
+            Assert.Equal("MsgBox.MessageBox", msg.GetType().FullName);
+            msg.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == "Yes").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var answer = await box;
+
+            var ask = Task.Run(() => N.C.AskUser("Odometer?"));
+            var question = await Dialog("Question?");
+            Assert.Contains(question.GetLogicalDescendants().OfType<Label>(), l => (string)l.Content == "Odometer?");
+            question.GetLogicalDescendants().OfType<TextBox>().Single().Focus();
+            question.KeyTextInput("123456");
+            question.GetLogicalDescendants().OfType<Button>().First(b => (string)b.Content == "OK").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return (answer, await ask);
+        }, default).Result;
+
+        Assert.Equal(N.C.MessageBoxResult.Yes, answer);
+        Assert.Equal("123456", odometer);
+        Assert.Empty(avalonia.Value.Dispatch(() => mainWindow.Value.OwnedWindows.ToList(), default).Result);
+    }
+
+    static async Task<Window> Dialog(string title)
+    {
+        for (var i = 0; i < 500; i++, await Task.Delay(20))
+            if (mainWindow.Value.OwnedWindows.FirstOrDefault(w => w.Title == title) is { } w) return w;
+        throw new TimeoutException(title);
     }
 
     [Fact]
