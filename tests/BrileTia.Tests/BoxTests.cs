@@ -21,10 +21,12 @@ public class BoxTests : BunitContext
     static readonly Lazy<windowBrowser> mainWindow = new(() => avalonia.Value.Dispatch(() => { var w = new windowBrowser(); w.Show(); return w; }, default).Result);
 
     readonly ApiService api;
+    readonly SavedFile saved = new();
 
     public BoxTests()
     {
         Services.AddBrileTia(ServerStandIn.Configuration, mainWindow.Value);   // App1's start sets the hosts from its settings: point them at the stand-in after it
+        Services.AddSingleton<BrileTia.Services.FileDialogService>(saved);
         N.BrileTiaBox.UpdateServerUrl = ServerStandIn.Url + "/";
         N.C.VinServiceUrl = ServerStandIn.Url + "/";
         JSInterop.Mode = JSRuntimeMode.Loose;
@@ -85,6 +87,25 @@ public class BoxTests : BunitContext
         OpenSerial2();
         Assert.Contains(N.C.TempLogs, l => l.Contains("Device does not require an update"));
         Assert.DoesNotContain(N.C.TempLogs, l => l.Contains("Write firmware"));
+    }
+
+    [Fact]
+    public void SaveLogsHandsTheEncryptedLogToTheSaveDialog()
+    {
+        var cut = OpenSerial2();
+        Click(cut, ".item", "VAG");
+        Click(cut, ".item", "Golf VII");
+        Click(cut, ".item", "2.0 TDI");
+        Click(cut, "button", "Connect");
+        cut.WaitForAssertion(() => Assert.Contains("ECU connected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+
+        Click(cut, "button", "Save logs");
+
+        cut.WaitForAssertion(() => Assert.NotNull(saved.Data));
+        Assert.EndsWith(".dat", saved.Name);
+        Assert.Contains("ECU connected", Encoding.UTF8.GetString(new CryptoService().Decrypt(saved.Data)));
+        Click(cut, "button", "Disconnect");
+        cut.WaitForAssertion(() => Assert.Contains("ECU disconnected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -200,4 +221,13 @@ public class BoxTests : BunitContext
         Assert.Equal(new byte[] { 0x7F, 0x22, 0x31 }, negative.Skip(8));
         Assert.True(UDS.Close_UDS1());
     }
+}
+
+/// <summary>The save dialog as the user would answer it: keeps what the page hands it.</summary>
+public class SavedFile : BrileTia.Services.FileDialogService
+{
+    public string Name;
+    public byte[] Data;
+    public SavedFile() : base(null, new CryptoService()) { }
+    public override Task SaveFileDialog(string fileName, byte[] data) { Name = fileName; Data = data; return Task.CompletedTask; }
 }

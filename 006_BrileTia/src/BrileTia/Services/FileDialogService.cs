@@ -27,7 +27,7 @@ namespace BrileTia.Services
             return (files[0].Name, memory.ToArray());
         });
 
-        public Task SaveFileDialog(string fileName, byte[] data) => Dispatcher.UIThread.InvokeAsync(async () =>
+        public virtual Task SaveFileDialog(string fileName, byte[] data) => Dispatcher.UIThread.InvokeAsync(async () =>
         {
             var file = await window.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { SuggestedFileName = fileName });
             if (file == null)
