@@ -61,6 +61,20 @@ public class BoxTests : BunitContext
         return cut;
     }
 
+    static void PickGolf(IRenderedComponent<Index> cut)
+    {
+        Click(cut, ".item", "VAG");
+        Click(cut, ".item", "Golf VII");
+        Click(cut, ".item", "2.0 TDI");
+    }
+
+    /// <summary>Presses a library action's button and waits for its log line.</summary>
+    static void Run(IRenderedComponent<Index> cut, string button, string logLine)
+    {
+        Click(cut, "button", button);
+        cut.WaitForAssertion(() => Assert.Contains(logLine, cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+    }
+
     static void Click(IRenderedComponent<Index> cut, string selector, string text) =>
         cut.WaitForAssertion(() => cut.FindAll(selector).First(e => e.TextContent.Trim().StartsWith(text) && !e.HasAttribute("disabled")).Click(), TimeSpan.FromSeconds(10));
 
@@ -93,35 +107,26 @@ public class BoxTests : BunitContext
     public void SaveLogsHandsTheEncryptedLogToTheSaveDialog()
     {
         var cut = OpenSerial2();
-        Click(cut, ".item", "VAG");
-        Click(cut, ".item", "Golf VII");
-        Click(cut, ".item", "2.0 TDI");
-        Click(cut, "button", "Connect");
-        cut.WaitForAssertion(() => Assert.Contains("ECU connected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        PickGolf(cut);
+        Run(cut, "Connect", "ECU connected");
 
         Click(cut, "button", "Save logs");
 
         cut.WaitForAssertion(() => Assert.NotNull(saved.Data));
         Assert.EndsWith(".dat", saved.Name);
         Assert.Contains("ECU connected", Encoding.UTF8.GetString(new CryptoService().Decrypt(saved.Data)));
-        Click(cut, "button", "Disconnect");
-        cut.WaitForAssertion(() => Assert.Contains("ECU disconnected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        Run(cut, "Disconnect", "ECU disconnected");
     }
 
     [Fact]
     public void PickedVariantRunsTheLibraryActionsAndTheLogClears()
     {
         var cut = OpenSerial2();
-        Click(cut, ".item", "VAG");
-        Click(cut, ".item", "Golf VII");
-        Click(cut, ".item", "2.0 TDI");
+        PickGolf(cut);
 
-        Click(cut, "button", "Connect");
-        cut.WaitForAssertion(() => Assert.Contains("ECU connected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
-        Click(cut, "button", "Read VIN");
-        cut.WaitForAssertion(() => Assert.Contains("VIN: WVWZZZ1KZAW123456", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
-        Click(cut, "button", "Disconnect");
-        cut.WaitForAssertion(() => Assert.Contains("ECU disconnected", cut.Find(".log").TextContent), TimeSpan.FromSeconds(10));
+        Run(cut, "Connect", "ECU connected");
+        Run(cut, "Read VIN", "VIN: WVWZZZ1KZAW123456");
+        Run(cut, "Disconnect", "ECU disconnected");
         Assert.False(N.C.EcuConnect);
 
         Click(cut, "button", "Clear log");
@@ -134,9 +139,7 @@ public class BoxTests : BunitContext
         N.C.ShowMessageBoxFunc = null;   // handlers earlier renders of /serial2 added
         N.C.AskUserModal = null;
         var cut = OpenSerial2();
-        Click(cut, ".item", "VAG");
-        Click(cut, ".item", "Golf VII");
-        Click(cut, ".item", "2.0 TDI");
+        PickGolf(cut);
         cut.WaitForAssertion(() => Assert.NotNull(N.C.AskUserModal), TimeSpan.FromSeconds(10));
 
         // the library asks from its own thread while the UI thread runs its dispatcher
