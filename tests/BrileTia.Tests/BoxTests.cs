@@ -30,24 +30,13 @@ public class BoxTests : BunitContext
         N.BrileTiaBox.UpdateServerUrl = ServerStandIn.Url + "/";
         N.C.VinServiceUrl = ServerStandIn.Url + "/";
         JSInterop.Mode = JSRuntimeMode.Loose;
-        api = Services.GetRequiredService<ApiService>();
-        api.sessionID = Login();
+        api = ServerLogin.LogIn(Services, "jan", "jan123");
     }
 
     protected override void Dispose(bool disposing)
     {
         N.C.ClosePort();
         base.Dispose(disposing);
-    }
-
-    string Login()
-    {
-        var device = api.DeviceID("jan123").Result;   // what the login page sends
-        using var http = new HttpClient();
-        var login = new StringContent($"{{\"login\":\"jan\",\"password\":\"{device.md5.ToLower()}\",\"mac\":\"{device.hardwareID}\"}}", Encoding.UTF8, "application/json");
-        var session = JObject.Parse(http.PostAsync(ServerStandIn.Url + "/api/login", login).Result.Content.ReadAsStringAsync().Result);
-        Assert.True((bool)session["ok"], (string)session["loginInfo"]);
-        return (string)session["sessionID"];
     }
 
     IRenderedComponent<Index> OpenSerial2()

@@ -59,8 +59,8 @@ public class CanLibraryTests
         listener.Stop();
     }
 
-    [Fact]
-    public async Task ExpansionBoardManagerReadsVersionsAndEeprom()
+    /// <summary>The expansion board stack over the box link, as the program would put it together.</summary>
+    static async Task<(SerialTransport, DeviceService, ExpansionBoardManager, List<string>)> OpenExpansionBoard()
     {
         var transport = new SerialTransport();
         var parser = new FrameParser();
@@ -71,6 +71,13 @@ public class CanLibraryTests
         var errors = new List<string>();
         manager.Error += errors.Add;
         await transport.OpenAsync(await transport.SearchInterface());
+        return (transport, service, manager, errors);
+    }
+
+    [Fact]
+    public async Task ExpansionBoardManagerReadsVersionsAndEeprom()
+    {
+        var (transport, _, manager, errors) = await OpenExpansionBoard();
         try
         {
             await manager.Initialize();
@@ -99,15 +106,7 @@ public class CanLibraryTests
     [Fact]
     public async Task ExpansionBoardManagerReportsABoardThatIsNotPowered()
     {
-        var transport = new SerialTransport();
-        var parser = new FrameParser();
-        transport.BytesReceived += parser.PushBytes;
-        var service = new DeviceService(new DeviceClient(transport, parser));
-        var board = new ExpansionBoardClient(service);
-        var manager = new ExpansionBoardManager(board, new ExpansionModeController(board), new ExpansionBootloaderClient(service), new ExpansionAppClient(service));
-        var errors = new List<string>();
-        manager.Error += errors.Add;
-        await transport.OpenAsync(await transport.SearchInterface());
+        var (transport, service, manager, errors) = await OpenExpansionBoard();
         try
         {
             // CAN1 and UDS are set up but the relay (GPIO bit 24) stays off: the board never answers.

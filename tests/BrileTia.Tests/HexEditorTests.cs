@@ -31,18 +31,7 @@ public class HexEditorTests : BunitContext
 
     readonly ApiService api;
 
-    /// <summary>Logs in at the server stand-in and keeps the session as the login page does.</summary>
-    void LogIn(bool demo)
-    {
-        var device = api.DeviceID(demo ? "demo" : "jan123").Result;
-        api.loginUser.Login = demo ? "demo" : "jan";
-        api.loginUser.Mac = device.hardwareID;
-        api.loginUser.Password = device.md5.ToLower();
-        var session = Task.Run(() => api.getClient().ApiLoginAsync(api.loginUser)).Result;
-        Assert.True(session.Ok, session.LoginInfo);
-        api.Session = session;
-        api.sessionID = session.SessionID;
-    }
+    void LogIn(bool demo) => ServerLogin.LogIn(Services, demo ? "demo" : "jan", demo ? "demo" : "jan123");
 
     IRenderedComponent<HexPage> OpenBoth()
     {

@@ -16,13 +16,7 @@ public class SerialOldTests : BunitContext
     {
         Services.AddBrileTia(ServerStandIn.Configuration, null);
         JSInterop.Mode = JSRuntimeMode.Loose;
-        var api = Services.GetRequiredService<ApiService>();
-        var device = api.DeviceID("jan123").Result;   // what the login page sends
-        using var http = new HttpClient();
-        var login = new StringContent($"{{\"login\":\"jan\",\"password\":\"{device.md5.ToLower()}\",\"mac\":\"{device.hardwareID}\"}}", Encoding.UTF8, "application/json");
-        var session = JObject.Parse(http.PostAsync(ServerStandIn.Url + "/api/login", login).Result.Content.ReadAsStringAsync().Result);
-        Assert.True((bool)session["ok"], (string)session["loginInfo"]);
-        api.sessionID = (string)session["sessionID"];
+        ServerLogin.LogIn(Services, "jan", "jan123");
     }
 
     protected override void Dispose(bool disposing)

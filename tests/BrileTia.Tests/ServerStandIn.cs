@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BrileTia.Tests;
 
@@ -31,4 +32,22 @@ public static class ServerStandIn
         .AddConfiguration(App1.Configuration)
         .AddInMemoryCollection(new Dictionary<string, string> { ["MainApiUrl"] = Url })
         .Build();
+}
+
+/// <summary>Logs in at the server stand-in and keeps the session as the login page does.</summary>
+public static class ServerLogin
+{
+    public static ApiService LogIn(IServiceProvider services, string login, string password)
+    {
+        var api = services.GetRequiredService<ApiService>();
+        var device = api.DeviceID(password).Result;
+        api.loginUser.Login = login;
+        api.loginUser.Mac = device.hardwareID;
+        api.loginUser.Password = device.md5.ToLower();
+        var session = Task.Run(() => api.getClient().ApiLoginAsync(api.loginUser)).Result;
+        Assert.True(session.Ok, session.LoginInfo);
+        api.Session = session;
+        api.sessionID = session.SessionID;
+        return api;
+    }
 }

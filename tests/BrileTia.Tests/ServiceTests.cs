@@ -9,23 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BrileTia.Tests;
 
 /// <summary>Logs in through the program's own ApiService and client, as the login page does.</summary>
-public static class ServerLogin
-{
-    public static ApiService LogIn(IServiceProvider services, string login, string password)
-    {
-        var api = services.GetRequiredService<ApiService>();
-        var device = api.DeviceID(password).Result;
-        api.loginUser.Login = login;
-        api.loginUser.Mac = device.hardwareID;
-        api.loginUser.Password = device.md5.ToLower();
-        var session = api.getClient().ApiLoginAsync(api.loginUser).Result;
-        Assert.True(session.Ok, session.LoginInfo);
-        api.Session = session;
-        api.sessionID = session.SessionID;
-        return api;
-    }
-}
-
 /// <summary>Finds and fires on the renderer's thread and waits for the handler: the pages re-render on their own while they load.</summary>
 public static class Act
 {
