@@ -80,8 +80,7 @@ public class BoxTests : BunitContext
 
         var cut = OpenSerial2();
 
-        Assert.Equal("BTB_2_4_0", N.BrileTiaBox.firmwareInBox);
-        Assert.Equal("4254010000004D2A", Convert.ToHexString(N.BrileTiaBox.serial));
+        Assert.Contains("Serial number: 4254010000004D2A, firmware: BTB_2_4_0", cut.Find(".headerSection").TextContent);
         Assert.Contains(N.C.TempLogs, l => l.Contains("Successful software update"));
         DisposeComponentsAsync().Wait();
         Assert.False(N.C.Status().ConnectionStatus);

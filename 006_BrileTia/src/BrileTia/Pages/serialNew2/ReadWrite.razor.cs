@@ -86,7 +86,8 @@ namespace BrileTia.Pages.serialNew2
                     N.C.OpenPort(portName, false);
                     // A serial made entirely of F characters means no serial number was written to
                     // the device. The port is then closed and no firmware check runs.
-                    if (N.BrileTiaBox.ReadSerial() == "FFFFFFFFFFFFFFFF")
+                    boxSerial = N.BrileTiaBox.ReadSerial();
+                    if (boxSerial == "FFFFFFFFFFFFFFFF")
                     {
                         N.C.LogInfo("BrileTiaBox: No write serial number");
                         Disconnect();
@@ -190,6 +191,14 @@ namespace BrileTia.Pages.serialNew2
             __builder.AddAttribute(15, "class", "interfaceMainContainer");
 
             __builder.AddMarkupContent(16, "<div class=\"menuHeader\">Interface</div>");
+            // The box's serial number and firmware version, as read when the port was opened.
+            if (status.ConnectionStatus && !load)
+            {
+                __builder.OpenElement(23, "div");
+                __builder.AddAttribute(24, "class", "headerSection");
+                __builder.AddContent(25, $"Serial number: {boxSerial}, firmware: {N.BrileTiaBox.firmwareInBox}");
+                __builder.CloseElement();
+            }
             // The menu and the serial window are exclusive. The selection flag picks one of them,
             // and both are hidden while the device is not connected.
             if (status.ConnectionStatus && !_isInterfaceSelected)
@@ -221,6 +230,7 @@ namespace BrileTia.Pages.serialNew2
         private List<string> ports = new List<string>();
         private N.PortInfo status = new N.PortInfo();
         string port = "";
+        string boxSerial = "";
 
         private bool _isInterfaceSelected;
         private (string brand, ICar item)? _selectedBrandAndItem;
