@@ -10,20 +10,8 @@ using ByCategory = BrileTia.Pages.calculator.Index;
 namespace BrileTia.Tests;
 
 /// <summary>/calculator, /bosch-controller with the server file database, and /calculatorByCategory, on the server stand-in.</summary>
-public class CalculatorTests : BunitContext
+public class CalculatorTests : PickedFileContext
 {
-    readonly PickedFile picked = new();
-
-    public CalculatorTests()
-    {
-        Services.AddBrileTia(ServerStandIn.Configuration, null);
-        Services.AddSingleton<FileDialogService>(picked);
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        // ApiService starts its watchdog loop (an endless async void) when it is built: built here, outside the
-        // test method, so that xunit does not wait for that loop to end.
-        Services.GetRequiredService<ApiService>();
-    }
-
     static int Tokens(ApiService api)
     {
         using var http = new HttpClient();

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BrileTia.Tests;
 
-/// <summary>Logs in through the program's own ApiService and client, as the login page does.</summary>
 /// <summary>Finds and fires on the renderer's thread and waits for the handler: the pages re-render on their own while they load.</summary>
 public static class Act
 {
@@ -25,11 +24,12 @@ public class PickedFile : FileDialogService
     public override Task<(string, byte[])> OpenFileDialog() => Task.FromResult(Next);
 }
 
-public class ServiceTests : BunitContext
+/// <summary>The program's services on the server stand-in, with the open-file dialog answered by the test.</summary>
+public abstract class PickedFileContext : BunitContext
 {
-    readonly PickedFile picked = new();
+    protected readonly PickedFile picked = new();
 
-    public ServiceTests()
+    protected PickedFileContext()
     {
         Services.AddBrileTia(ServerStandIn.Configuration, null);
         Services.AddSingleton<FileDialogService>(picked);
@@ -38,7 +38,10 @@ public class ServiceTests : BunitContext
         // test method, so that xunit does not wait for that loop to end.
         Services.GetRequiredService<ApiService>();
     }
+}
 
+public class ServiceTests : PickedFileContext
+{
     string Uri => Services.GetRequiredService<NavigationManager>().Uri;
 
     [Fact]
