@@ -81,11 +81,14 @@ namespace BrileTia.Pages.login
                 StateHasChanged();
                 await Task.Run(async () => {
                     await Task.Delay(1000 * _showInfoMessage.Time.GetValueOrDefault());
-                    if (showInfo)
+                    await InvokeAsync(() =>
                     {
-                        showInfo = false;
-                        api.navigationManager.NavigateTo(startURL);
-                    }
+                        if (showInfo)
+                        {
+                            showInfo = false;
+                            api.navigationManager.NavigateTo(startURL);
+                        }
+                    });
                 });
             }
             else
