@@ -8,9 +8,9 @@
 //   UDS=CLOSE ID=0x1                                                -> UDS=CLOSE ID=0x1 ERROR=0x0
 // Errors: 0x20 the CAN_TX/CAN_RX pair is open already (the reply carries that channel's ID), 0x21 bad request
 // (unknown PHYSICAL, bad numbers, LEN not matching DATA), 0x22 unknown ID, 0x23 no answer from the ECU.
-// Simulated bus: CAN1 at 500000 carries the vehicle ECU of the box stand-in (stubs/WinUsb/BoxSimulator.cs):
-// requests to 0x7E0/0x7DF answered on 0x7E8; UDS 0x10, 0x3E, 0x22 F190 = VIN (BRILETIA_BOX_VIN, default
-// WVWZZZ1KZAW123456), 0x09 02; other requests get a negative reply 7F.
+// Simulated bus: CAN1 at 500000 carries a vehicle ECU like the box stand-in's (N.SimulatedEcu in
+// stubs/WinUsb/BoxSimulator.cs): requests to 0x7E0/0x7DF answered on 0x7E8, the VIN from BRILETIA_BOX_VIN
+// (default WVWZZZ1KZAW123456); requests it does not serve get a negative reply 7F.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -19,7 +19,7 @@ namespace SerialDeviceStub
 {
     public sealed class SerialDevice : IDisposable
     {
-        readonly string vin = Environment.GetEnvironmentVariable("BRILETIA_BOX_VIN") ?? "WVWZZZ1KZAW123456";
+        readonly N.SimulatedEcu ecu = new(Environment.GetEnvironmentVariable("BRILETIA_BOX_VIN") ?? "WVWZZZ1KZAW123456");
         readonly Dictionary<int, (string phys, int baud, uint tx, uint rx)> channels = new();
         int nextId = 1;
         Process socat;
@@ -109,7 +109,7 @@ namespace SerialDeviceStub
                             byte[] data;
                             try { data = Convert.FromHexString(f.GetValueOrDefault("DATA", "")); } catch (FormatException) { return Reply((int)id, 0x21); }
                             if (data.Length == 0 || !Hex(f.GetValueOrDefault("LEN"), out var len) || len != data.Length) return Reply((int)id, 0x21);
-                            var answer = c.phys == "CAN1" && c.baud == 500000 && (c.tx == 0x7E0 || c.tx == 0x7DF) && c.rx == 0x7E8 ? N.BoxSimulator.Ecu(data, vin) : null;
+                            var answer = c.phys == "CAN1" && c.baud == 500000 && (c.tx == 0x7E0 || c.tx == 0x7DF) && c.rx == 0x7E8 ? ecu.Answer(data) : null;
                             if (answer == null) return Reply((int)id, 0x23);
                             return Reply((int)id, 0, $" LEN=0x{answer.Length:x} DATA={Convert.ToHexString(answer)}");
                         }

@@ -5,8 +5,7 @@
 //   A channel configured (0x06/0x07) at the bus's baud receives them into the FIFO (filters 0x0C/0x0D apply);
 //   after 0x16 [01] the FIFO is pushed unsolicited as 0x17 records [n+4][id LE4: bit29 CAN2, bit30 ext, bit31 FD][n data],
 //   after 0x16 [00] (the default) it is read with 0x17. A new USB session (Open) starts with the CAN side idle.
-// - vehicle ECU on CAN1, requests to 0x7E0/0x7DF, answers on 0x7E8: UDS over 0x08/0x03 (0x10, 0x3E, 0x22 F190 = VIN,
-//   0x09 02), and single-frame ISO-TP requests sent as raw CAN frames (0x01/0x19) are answered on the bus.
+// - vehicle ECU on CAN1, requests to 0x7E0/0x7DF, answers on 0x7E8 (SimulatedEcu below): UDS over 0x08/0x03, and single-frame ISO-TP requests sent as raw CAN frames (0x01/0x19) are answered on the bus.
 // - expansion board on CAN1 at 0x80F00043 -> 0x80F00044, powered by GPIO bit 24 (relay): version, mode switch, EEPROM, flash.
 // - firmware: 0xE1 enters the boot loader, 0xE4 appends 32-byte blocks, 0xE0 starts the written image; the image's first
 //   32 bytes hold its version name (ASCII, NUL padded), which 0x00 then reports (BrileTiaBox compares it + ".bin").
@@ -36,7 +35,7 @@ namespace N
         uint gpio;
         string appVersion = Environment.GetEnvironmentVariable("BRILETIA_BOX_FIRMWARE") ?? "BrileTia_1.0.0";
         readonly byte[] serial = Convert.FromHexString(Environment.GetEnvironmentVariable("BRILETIA_BOX_SERIAL") ?? "4254010000004D2A");
-        readonly string vin = Environment.GetEnvironmentVariable("BRILETIA_BOX_VIN") ?? "WVWZZZ1KZAW123456";
+        readonly SimulatedEcu ecu = new(Environment.GetEnvironmentVariable("BRILETIA_BOX_VIN") ?? "WVWZZZ1KZAW123456");
         List<byte> image;
         // expansion board
         bool exBoot;
@@ -187,28 +186,9 @@ namespace N
         {
             tx &= 0x1FFFFFFF; rx &= 0x1FFFFFFF;
             if (c != 0 || req.Length == 0) return null;
-            if ((tx == 0x7E0 || tx == 0x7DF) && rx == 0x7E8) return Ecu(req, vin);
+            if ((tx == 0x7E0 || tx == 0x7DF) && rx == 0x7E8) return ecu.Answer(req);
             if (tx == 0x00F00043 && rx == 0x00F00044 && (gpio & 1u << 24) != 0) return Expansion(req);
             return null;
-        }
-
-        /// <summary>The vehicle ECU behind the box (the serial device stand-in answers with it too).</summary>
-        public static byte[] Ecu(byte[] q, string vin)
-        {
-            byte[] Neg(byte code) => new byte[] { 0x7F, q[0], code };
-            switch (q[0])
-            {
-                case 0x10: return q.Length == 2 ? new byte[] { 0x50, q[1], 0x00, 0x32, 0x01, 0xF4 } : Neg(0x13);
-                case 0x3E: return q.Length == 2 ? new byte[] { 0x7E, q[1] } : Neg(0x13);
-                case 0x22:
-                    if (q.Length != 3) return Neg(0x13);
-                    if (q[1] == 0xF1 && q[2] == 0x90) return new byte[] { 0x62, 0xF1, 0x90 }.Concat(Encoding.ASCII.GetBytes(vin)).ToArray();
-                    return Neg(0x31);
-                case 0x09:
-                    if (q.Length == 2 && q[1] == 0x02) return new byte[] { 0x49, 0x02, 0x01 }.Concat(Encoding.ASCII.GetBytes(vin)).ToArray();
-                    return Neg(0x31);
-                default: return Neg(0x11);
-            }
         }
 
         byte[] Expansion(byte[] q)
@@ -301,6 +281,48 @@ namespace N
                     if (push && current != null && fifo.Count > 0)
                         current.Deliver(Reply(0x17, 0, TakeFifo()));
                 }
+            }
+        }
+    }
+
+    /// <summary>The vehicle ECU behind the box (the serial device stand-in has one too): 0x10, 0x3E, 0x22 F190 = VIN,
+    /// F188 = software number, F191 = hardware number, 0x09 02 = VIN, 0x19 02 = stored trouble codes (ISO 14229 records
+    /// DTC high/mid/low + status), 0x14 FF FF FF clears them; any other request gets a negative answer.</summary>
+    public sealed class SimulatedEcu
+    {
+        const string Software = "03L906018JK 0004", Hardware = "03L907309AE";
+        readonly string vin;
+        // P0401, P2002 and U0100 are in the server's table (UdsBasic/dtc.txt), P1570 is not
+        readonly List<byte[]> dtcs = new() { new byte[] { 0x04, 0x01, 0x00, 0x09 }, new byte[] { 0x20, 0x02, 0x00, 0x08 }, new byte[] { 0xC1, 0x00, 0x87, 0x2B }, new byte[] { 0x15, 0x70, 0x00, 0x28 } };
+
+        public SimulatedEcu(string vin) => this.vin = vin;
+
+        public byte[] Answer(byte[] q)
+        {
+            byte[] Neg(byte code) => new byte[] { 0x7F, q[0], code };
+            byte[] Did(string v) => new byte[] { 0x62, q[1], q[2] }.Concat(Encoding.ASCII.GetBytes(v)).ToArray();
+            switch (q[0])
+            {
+                case 0x10: return q.Length == 2 ? new byte[] { 0x50, q[1], 0x00, 0x32, 0x01, 0xF4 } : Neg(0x13);
+                case 0x3E: return q.Length == 2 ? new byte[] { 0x7E, q[1] } : Neg(0x13);
+                case 0x22:
+                    if (q.Length != 3) return Neg(0x13);
+                    switch (q[1] << 8 | q[2])
+                    {
+                        case 0xF190: return Did(vin);
+                        case 0xF188: return Did(Software);
+                        case 0xF191: return Did(Hardware);
+                    }
+                    return Neg(0x31);
+                case 0x09:
+                    if (q.Length == 2 && q[1] == 0x02) return new byte[] { 0x49, 0x02, 0x01 }.Concat(Encoding.ASCII.GetBytes(vin)).ToArray();
+                    return Neg(0x31);
+                case 0x19 when q.Length == 3 && q[1] == 0x02:
+                    return new byte[] { 0x59, 0x02, 0xFF }.Concat(dtcs.Where(d => (d[3] & q[2]) != 0).SelectMany(d => d)).ToArray();
+                case 0x14 when q.Length == 4 && q[1] == 0xFF && q[2] == 0xFF && q[3] == 0xFF:
+                    dtcs.Clear();
+                    return new byte[] { 0x54 };
+                default: return Neg(0x11);
             }
         }
     }

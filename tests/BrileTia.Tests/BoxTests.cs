@@ -114,6 +114,12 @@ public class BoxTests : BunitContext
 
         Run(cut, "Connect", "ECU connected");
         Run(cut, "Read VIN", "VIN: WVWZZZ1KZAW123456");
+        Run(cut, "Read software number", "Software number: 03L906018JK 0004");
+        Run(cut, "Read trouble codes", "4 trouble code(s)");   // named from the server's table (Protocol/MenuFile)
+        Assert.Contains("P0401-00 EGR flow insufficient (status 09)", cut.Find(".log").TextContent);
+        Assert.Contains("P1570-00 unknown code (status 28)", cut.Find(".log").TextContent);
+        Run(cut, "Clear trouble codes", "Trouble codes cleared");
+        Run(cut, "Read trouble codes", "0 trouble code(s)");
         Run(cut, "Disconnect", "ECU disconnected");
         Assert.False(N.C.EcuConnect);
 

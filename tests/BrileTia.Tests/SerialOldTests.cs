@@ -103,14 +103,14 @@ public class SerialOldTests : BunitContext
     [Fact]
     public void NegativeReplyIsShownAndTheChannelClosed()
     {
-        var cut = Pick("VAG", "Engine", "EDC17C64");
+        var cut = Pick("VAG", "Engine", "SIMOS18");
 
-        Do(cut, () => cut.FindAll("button.primary")[1].Click());   // Read software number: the ECU has no DID F188
+        Do(cut, () => cut.FindAll("button.primary")[2].Click());   // Read spare part number: the ECU has no DID F187
 
         cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
         var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
         Assert.Contains("NRC 7F", replies[1]);
-        Assert.DoesNotContain("Software", replies[1]);
+        Assert.DoesNotContain("Spare part", replies[1]);
         Assert.Contains("CLOSE", replies[2]);
         Assert.Contains("Error 0x0", replies[2]);
     }
