@@ -71,7 +71,7 @@ public class LoginTests : BunitContext
         cut.WaitForAssertion(() => Assert.True(cut.FindAll(".surveyDialog, .infoMessage").Count > 0), Wait);
         if (cut.FindAll(".surveyDialog").Count > 0) AnswerSurvey(cut);
         cut.WaitForAssertion(() => cut.Find(".infoMessage .XButton"), Wait);
-        cut.Find(".infoMessage .XButton").Click();
+        Act.Click(cut, () => cut.Find(".infoMessage .XButton"));   // the page re-renders once its interface check ends
         Eventually(() => Nav.Uri.EndsWith("/MainMenu"));
         return cut;
     }
