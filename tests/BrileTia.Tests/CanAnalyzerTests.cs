@@ -221,6 +221,7 @@ public class CanAnalyzerTests : BunitContext
         await Connect(cut);
         cut.WaitForAssertion(() => Assert.NotEmpty(Rows(Slot(cut, "CAN Channel 1"))), Wait);
         await Click(cut, "Disconnect");
+        Thread.Sleep(500); // a record already in the reader when the link closed
 
         await Click(() => Slot(cut, "CAN Channel 1").QuerySelector("button")!);
 

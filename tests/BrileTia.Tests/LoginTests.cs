@@ -52,13 +52,13 @@ public class LoginTests : BunitContext
     /// <summary>Answers every shown question (first option, 4 stars) and sends the survey.</summary>
     static void AnswerSurvey(IRenderedComponent<LoginPage> cut)
     {
-        cut.FindAll(".questionRating span.rating")[3].Click();
+        Act.Click(cut, () => cut.FindAll(".questionRating span.rating")[3]);   // the login page re-renders once its interface check ends
         cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".ratingText").TextContent), Wait);
-        cut.FindAll("input.radio")[0].Click();
+        Act.Click(cut, () => cut.FindAll("input.radio")[0]);
         cut.WaitForAssertion(() => Assert.True(cut.FindAll("input.radio")[0].HasAttribute("checked")), Wait);
-        cut.FindAll("div.questionCheckbox")[0].Click();
+        Act.Click(cut, () => cut.FindAll("div.questionCheckbox")[0]);
         cut.WaitForAssertion(() => Assert.False(cut.Find(".surveyActions button").HasAttribute("disabled")), Wait);
-        _ = cut.Find(".surveyActions button").ClickAsync(new());
+        _ = cut.InvokeAsync(() => cut.Find(".surveyActions button").ClickAsync(new()));
     }
 
     /// <summary>Logs in through the page as the user does, answering the survey if the server has one, and closes the info message.</summary>
@@ -71,7 +71,7 @@ public class LoginTests : BunitContext
         cut.WaitForAssertion(() => Assert.True(cut.FindAll(".surveyDialog, .infoMessage").Count > 0), Wait);
         if (cut.FindAll(".surveyDialog").Count > 0) AnswerSurvey(cut);
         cut.WaitForAssertion(() => cut.Find(".infoMessage .XButton"), Wait);
-        Act.Click(cut, () => cut.Find(".infoMessage .XButton"));   // the page re-renders once its interface check ends
+        Act.Click(cut, () => cut.Find(".infoMessage .XButton"));
         Eventually(() => Nav.Uri.EndsWith("/MainMenu"));
         return cut;
     }
@@ -176,7 +176,7 @@ public class LoginTests : BunitContext
         _ = cut.Find("form").SubmitAsync();
         cut.WaitForAssertion(() => Assert.Contains("How satisfied are you with BrileTia?", cut.Find(".surveyDialog").TextContent), Wait);
 
-        cut.Find(".languageSelect").Click();
+        Act.Click(cut, () => cut.Find(".languageSelect"));
         cut.WaitForAssertion(() => Assert.Contains("Jak oceniasz BrileTia?", cut.Find(".surveyDialog").TextContent), Wait);
         Assert.DoesNotContain("How satisfied", cut.Find(".surveyDialog").TextContent);
         Assert.True(cut.Find(".surveyActions button").HasAttribute("disabled"));
