@@ -5,7 +5,8 @@
 //   A channel configured (0x06/0x07) at the bus's baud receives them into the FIFO (filters 0x0C/0x0D apply);
 //   after 0x16 [01] the FIFO is pushed unsolicited as 0x17 records [n+4][id LE4: bit29 CAN2, bit30 ext, bit31 FD][n data],
 //   after 0x16 [00] (the default) it is read with 0x17. A new USB session (Open) starts with the CAN side idle.
-// - vehicle ECU on CAN1, requests to 0x7E0/0x7DF, answers on 0x7E8 (SimulatedEcu below): UDS over 0x08/0x03, and single-frame ISO-TP requests sent as raw CAN frames (0x01/0x19) are answered on the bus.
+// - vehicle ECU on CAN1, requests to 0x7E0/0x7DF, answers on 0x7E8 (SimulatedEcu below): UDS over 0x08/0x03, and
+//   single-frame ISO-TP requests sent as raw CAN frames (0x01/0x19) are answered on the bus.
 // - expansion board on CAN1 at 0x80F00043 -> 0x80F00044, powered by GPIO bit 24 (relay): version, mode switch, EEPROM, flash.
 // - firmware: 0xE1 enters the boot loader, 0xE4 appends 32-byte blocks, 0xE0 starts the written image; the image's first
 //   32 bytes hold its version name (ASCII, NUL padded), which 0x00 then reports (BrileTiaBox compares it + ".bin").
