@@ -51,6 +51,8 @@ public class IsoTpService
     /// </summary>
     public Task SendAsync(byte[] data, CancellationToken cancellationToken)
     {
+        // The first frame's length field has 12 bits, so a longer message cannot be announced.
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(data.Length, FrameBase.MaximumDataLength, nameof(data));
         txCompletionSource = new TaskCompletionSource<bool>();
 
         // Up to seven bytes fit in one single frame, and the task completes at once without
@@ -73,14 +75,15 @@ public class IsoTpService
         {
             sendingBytes.Enqueue(txBuffer.Dequeue());
         }
-        Parent.CanTransmit(TXAddress, new FirstFrame([.. sendingBytes], length).CompleteFrame);
 
         // From here, the receiver must answer with flow control within one second, or the task
-        // faults with a timeout.
+        // faults with a timeout. Both are set before the first frame goes out, because its flow
+        // control may arrive before CanTransmit returns.
         StartTimeout();
 
-
+        linkedCancellationTokenSource.Dispose();
         linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        Parent.CanTransmit(TXAddress, new FirstFrame([.. sendingBytes], length).CompleteFrame);
 
         return txCompletionSource.Task;
     }
@@ -123,7 +126,9 @@ public class IsoTpService
 
     private void HandleContinueToSend(FlowControlFrame flow)
     {
-        StartTimeout();
+        // The flow-control timeout does not run during the burst; a burst that leaves data behind
+        // starts it again.
+        StopTimeout();
         // A block size of zero means the receiver wants every remaining frame without further flow
         // control.
         if (flow.FrameBurstCount == 0)
@@ -139,7 +144,7 @@ public class IsoTpService
     private void HandleOverflow()
     {
         StopTimeout();
-        txCompletionSource.SetException(new System.IO.IOException("Sending failed due to overflow reported by target."));
+        _ = txCompletionSource.TrySetException(new System.IO.IOException("Sending failed due to overflow reported by target."));
     }
 
     private void HandleWait()
@@ -215,10 +220,18 @@ public class IsoTpService
             }
         }
         // A burst that leaves data behind keeps the task pending until the next ContinueToSend
-        // arrives.
-        if (txBuffer.Count == 0 || linkedCancellationTokenSource.Token.IsCancellationRequested)
+        // arrives; a cancelled send does not complete as sent.
+        if (linkedCancellationTokenSource.Token.IsCancellationRequested)
+        {
+            _ = txCompletionSource.TrySetCanceled(linkedCancellationTokenSource.Token);
+        }
+        else if (txBuffer.Count == 0)
         {
             _ = txCompletionSource.TrySetResult(true);
+        }
+        else
+        {
+            StartTimeout();
         }
     }
 

@@ -167,4 +167,53 @@ public class CanLibraryTests
         Assert.Equal(new byte[] { 0x03, 0x22, 0xF1, 0x90, 0x55, 0x55, 0x55, 0x55 }, frame.data);
         Assert.Equal(new byte[] { 0x22, 0xF1, 0x90 }, Assert.Single(received));
     }
+
+    // A tester alone on the bus; the receiver's flow control is given by hand as soon as the first frame goes out.
+    static (IsoTpProtocol tester, List<byte[]> bus) Tester(byte separationMs)
+    {
+        var tester = new IsoTpProtocol();
+        tester.AddService("ecu", 0x7E8, 0x7E0);
+        var bus = new List<byte[]>();
+        tester.CanTX.Subscribe(m =>
+        {
+            bus.Add(m.Data);
+            if (m.Data[0] >> 4 == 1) tester.CanRX(0x7E8, new byte[] { 0x30, 0, separationMs, 0, 0, 0, 0, 0 });
+        });
+        return (tester, bus);
+    }
+
+    [Fact]
+    public async Task IsoTpSendsAWholeMessageThatTakesLongerThanTheFlowControlTimeout()
+    {
+        // 6 + 50 * 7 bytes: 50 consecutive frames 25 ms apart, well over one second.
+        var (tester, bus) = Tester(25);
+        var message = Enumerable.Range(0, 356).Select(i => (byte)i).ToArray();
+
+        await tester.Send("ecu", message, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(51, bus.Count);
+        Assert.Equal(message, bus[0][2..].Concat(bus.Skip(1).SelectMany(f => f.Skip(1))).Take(356));
+    }
+
+    [Fact]
+    public async Task IsoTpSendIsCancelledWhenItsTokenIsCancelledMidway()
+    {
+        // Ten consecutive frames 20 ms apart; the caller cancels after about three of them.
+        var (tester, bus) = Tester(20);
+        using var cts = new CancellationTokenSource(60);
+
+        var send = tester.Send("ecu", new byte[76], cts.Token);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.True(bus.Count < 11);
+    }
+
+    [Fact]
+    public void IsoTpRefusesAMessageLongerThanTheFirstFrameCanAnnounce()
+    {
+        var (tester, _, bus, _) = Link();
+
+        Assert.Throws<ArgumentOutOfRangeException>(() => { _ = tester.Send("ecu", new byte[4096], CancellationToken.None); });
+        Assert.Empty(bus);
+    }
 }

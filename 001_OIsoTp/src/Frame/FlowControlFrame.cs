@@ -76,8 +76,8 @@ public class FlowControlFrame : FrameBase
     protected override byte[] GetHeader()
     {
         // Fractions under 1 ms are encoded as 0xF0 plus tenths, so 0.3 becomes 0xF3; values of 1
-        // or more lose their fraction.
-        var sep = (byte)(SeparationTime >= 1 ? SeparationTime : 0xF0 + (byte)(SeparationTime * 10));
+        // or more lose their fraction, and under 0.1 ms are sent as zero.
+        var sep = (byte)(SeparationTime >= 1 || SeparationTime < 0.1 ? SeparationTime : 0xF0 + (byte)(SeparationTime * 10));
         return [(byte)(HeaderIdentifier + (byte)FCFlag), FrameBurstCount, sep];
     }
 }
