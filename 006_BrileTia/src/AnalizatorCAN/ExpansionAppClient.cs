@@ -16,6 +16,8 @@ namespace AnalizatorCAN
         public async Task<byte[]> ReadEepromPart(uint addr)
         {
             var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.EEPROMREAD_CMD, (byte)(addr >> 8), (byte)(addr & 0xFF) }, 1000);
+            if (r.Error != DeviceService.ProtocolError.Ok)
+                throw new Exception($"EEPROM read error: {r.Error}");
             // A payload shorter than two bytes gives a negative length and throws.
             var result = new byte[r.Payload.Length - 2];
 

@@ -103,18 +103,19 @@ namespace AnalizatorCAN
                 var blockSize = BLOCK_SIZE;
 
 
-                // Integer division drops any trailing partial block; for example 1000 bytes gives
-                // 31 blocks and the last 8 bytes are not sent.
-                uint totalBlocks = (uint)(firmware.Length / blockSize);
+                // A trailing partial block counts as a whole one; for example 1000 bytes gives
+                // 32 blocks, and the last carries 8 bytes padded with erased 0xFF.
+                uint totalBlocks = (uint)((firmware.Length + blockSize - 1) / blockSize);
 
 
-                // With firmware shorter than one block, totalBlocks is 0 and no block is written.
+                // With empty firmware, totalBlocks is 0 and no block is written.
                 for (uint i = 0; i < totalBlocks; i++)
                 {
                     uint address = i * blockSize;
 
                     byte[] block = new byte[blockSize];
-                    Array.Copy(firmware, address, block, 0, blockSize);
+                    Array.Fill(block, (byte)0xFF);
+                    Array.Copy(firmware, address, block, 0, Math.Min(blockSize, (uint)firmware.Length - address));
 
                     await _boot.WriteFlashPart(address, block);
 
@@ -207,15 +208,16 @@ namespace AnalizatorCAN
                     return;
                 }
 
-                // As in flashing, bytes beyond the last full 32-byte block are not written.
-                uint totalBlocks = (uint)(eeprom.Length / BLOCK_SIZE);
+                // A trailing partial block is written as a shorter last block, so EEPROM bytes
+                // beyond the image are left as they are.
+                uint totalBlocks = (uint)((eeprom.Length + BLOCK_SIZE - 1) / BLOCK_SIZE);
 
                 for (uint i = 0; i < totalBlocks; i++)
                 {
                     uint addr = i * BLOCK_SIZE;
 
-                    var block = new byte[BLOCK_SIZE];
-                    Array.Copy(eeprom, addr, block, 0, BLOCK_SIZE);
+                    var block = new byte[Math.Min(BLOCK_SIZE, (uint)eeprom.Length - addr)];
+                    Array.Copy(eeprom, addr, block, 0, block.Length);
 
                     await _boot.WriteEepromPart(addr, block);
                 }

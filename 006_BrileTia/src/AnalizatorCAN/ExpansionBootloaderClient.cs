@@ -83,6 +83,8 @@ namespace AnalizatorCAN
         public async Task<byte[]> ReadEepromPart(uint addr)
         {
             var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.EEPROMREAD_CMD, (byte)(addr >> 8), (byte)(addr & 0xFF) }, 1000);
+            if (r.Error != DeviceService.ProtocolError.Ok)
+                throw new Exception($"EEPROM read error: {r.Error}");
             // The bootloader reply carries a three-byte header before the data; a payload shorter
             // than three bytes makes the array size negative and throws.
             var result = new byte[r .Payload.Length - 3];
