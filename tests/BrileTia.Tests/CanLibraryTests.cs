@@ -123,6 +123,91 @@ public class CanLibraryTests
         }
     }
 
+    [Fact]
+    public async Task ExpansionBoardManagerWritesTheTrailingPartialBlock()
+    {
+        var (transport, _, manager, errors) = await OpenExpansionBoard();
+        try
+        {
+            await manager.Initialize();
+            var progress = new List<OperationProgress>();
+            manager.ProgressChanged += progress.Add;
+
+            // 40 bytes of firmware: one whole 32-byte block and 8 bytes more.
+            await manager.WriteFlash(Enumerable.Range(0, 40).Select(i => (byte)i).ToArray());
+            Assert.Equal(new uint[] { 1, 2 }, progress.Select(p => p.Current));
+            Assert.Equal(100, progress[^1].Percent);
+
+            // An EEPROM image of 40 bytes: its last 8 bytes land too, and the bytes after it stay.
+            var eeprom = await manager.ReadEeprom();
+            var image = Encoding.ASCII.GetBytes("EXB-0001 partial image, last 8: ABCDEFGH");
+            await manager.WriteEeprom(image);
+            var after = await manager.ReadEeprom();
+            Assert.Equal(image, after.Take(40));
+            Assert.Equal(eeprom.Skip(40), after.Skip(40));
+
+            await manager.WriteEeprom(eeprom);
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            await transport.CloseAsync();
+        }
+    }
+
+    [Fact]
+    public async Task ExpansionBootloaderClientReportsAFailedEepromRead()
+    {
+        var (transport, service, _, _) = await OpenExpansionBoard();
+        try
+        {
+            // The board is not powered, so the box answers the read with a timeout status.
+            await service.SetGPIO(0);
+            await service.SetConfigCAN1(500_000);
+            await service.UDS1Config(0x80F00043, 0x80F00044);
+
+            var e = await Assert.ThrowsAsync<Exception>(() => new ExpansionBootloaderClient(service).ReadEepromPart(0));
+            Assert.StartsWith("EEPROM read error", e.Message);
+        }
+        finally
+        {
+            await transport.CloseAsync();
+        }
+    }
+
+    [Fact]
+    public async Task TcpTransportKeepsANewConnectionWhenTheOldReadLoopEndsAfterIt()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var address = $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        var tcp = new TcpTransport();
+        // The first connection's loop is still handing over a read when the transport is closed and opened again.
+        using var inHandler = new SemaphoreSlim(0);
+        using var release = new ManualResetEventSlim();
+        tcp.BytesReceived += data => { if (data[0] == 1) { inHandler.Release(); release.Wait(); } };
+        var oldLoopEnded = new TaskCompletionSource();
+        tcp.Disconnected += () => oldLoopEnded.TrySetResult();
+
+        await tcp.OpenAsync(address);
+        using var first = await listener.AcceptTcpClientAsync();
+        first.GetStream().Write(new byte[] { 1 });
+        Assert.True(await inHandler.WaitAsync(TimeSpan.FromSeconds(5)));
+        await tcp.CloseAsync();
+        await tcp.OpenAsync(address);
+        using var second = await listener.AcceptTcpClientAsync();
+        release.Set();
+        await oldLoopEnded.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.True(tcp.IsOpen);
+        await tcp.WriteAsync(new byte[] { 2 });
+        var rx = new byte[1];
+        Assert.Equal(1, await second.GetStream().ReadAsync(rx).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(2, rx[0]);
+        await tcp.CloseAsync();
+        listener.Stop();
+    }
+
     // Two ends of one ISO-TP link, wired frame for frame: the tester sends on 7E0, the ECU answers on 7E8.
     static (IsoTpProtocol tester, IsoTpProtocol ecu, List<(uint id, byte[] data)> bus, List<byte[]> received) Link()
     {

@@ -92,10 +92,12 @@ namespace AnalizatorCAN
     {
       var kind = FrameRouter.GetKind(frame);
 
-      // A response frame that arrives with no request waiting is discarded.
-      if (kind == FrameKind.Response && _pending != null)
+      // A response frame that arrives with no request waiting is discarded. The request is read
+      // once, because SendAsync may clear it meanwhile.
+      var pending = _pending;
+      if (kind == FrameKind.Response && pending != null)
       {
-        _pending.TrySetResult(frame);
+        pending.TrySetResult(frame);
         return;
       }
 

@@ -94,11 +94,15 @@ namespace AnalizatorCAN
         private async Task ReadLoop(CancellationToken token)
         {
             var buf = new byte[4096];
+            // The loop reads and closes only its own connection; one opened after a close is left
+            // to its own loop.
+            var stream = _stream;
+            var client = _client;
             try
             {
                 while (!token.IsCancellationRequested && _stream != null)
                 {
-                    int len = await _stream.ReadAsync(buf, 0, buf.Length, token);
+                    int len = await stream.ReadAsync(buf, 0, buf.Length, token);
                     // A read of zero bytes means the remote end closed the connection.
                     if (len == 0)
                         break;
@@ -118,15 +122,18 @@ namespace AnalizatorCAN
             {
                 try
                 {
-                    _stream?.Close();
-                    _client?.Close();
+                    stream?.Close();
+                    client?.Close();
                 }
                 catch (Exception ex)
                 {
                     Error?.Invoke(ex);
                 }
-                _stream = null;
-                _client = null;
+                if (_stream == stream)
+                {
+                    _stream = null;
+                    _client = null;
+                }
                 var disconnected = Disconnected;
                 if (disconnected != null)
                     ThreadPool.QueueUserWorkItem(_ => disconnected());
