@@ -104,6 +104,50 @@ public class CanAnalyzerTests : BunitContext
         Assert.Equal(500000, (int)BoxChannel(2).GetType().GetField("Baud")!.GetValue(BoxChannel(2))!);
     }
 
+    static object PageField(CAN_Analyzer page, string name) =>
+        typeof(CAN_Analyzer).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+
+    [Fact]
+    public async Task ConnectShowsConnectedOnceTheBoxIsConfigured()
+    {
+        var cut = Page();
+        bool? pushedWhenShownConnected = null;
+        cut.OnMarkupUpdated += (_, _) =>
+        {
+            if (pushedWhenShownConnected == null && !Button(cut, "Disconnect").HasAttribute("disabled"))
+                pushedWhenShownConnected = (bool)BoxField("push");
+        };
+
+        await Connect(cut);
+
+        // The last setting (the box pushes received frames) was taken before the page first showed connected.
+        Assert.True(pushedWhenShownConnected);
+    }
+
+    [Fact]
+    public async Task ConnectConfiguresTheBoxOnALinkLeftOpen()
+    {
+        var cut = Page();
+        // What an auto-detect that finds no speed leaves: the link open, the page not connected.
+        await ((ITransport)PageField(cut.Instance, "transport")).OpenAsync("BrileTia");
+
+        await Connect(cut);
+        cut.WaitForAssertion(() => Assert.NotEmpty(Rows(Slot(cut, "CAN Channel 1"))), Wait);
+    }
+
+    [Fact]
+    public async Task ClosingThePageWithoutNavigationReleasesTheLink()
+    {
+        var cut = Page();
+        await Connect(cut);
+        var page = cut.Instance;
+
+        await DisposeComponentsAsync(); // e.g. the browser tab is closed
+
+        Assert.False(((ITransport)PageField(page, "transport")).IsOpen);
+        Assert.False(((System.Timers.Timer)PageField(page, "_uiTimer")).Enabled);
+    }
+
     [Fact]
     public async Task DisconnectClosesTheLinkAndFramesStop()
     {

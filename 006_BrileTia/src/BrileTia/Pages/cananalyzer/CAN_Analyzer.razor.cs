@@ -8,7 +8,7 @@ using BrileTia.Services;
 
 namespace BrileTia.Pages.cananalyzer;
 
-public partial class CAN_Analyzer : ComponentBase {
+public partial class CAN_Analyzer : ComponentBase, IDisposable {
 
     [Inject] private AppState AppState { get; set; }
     [Inject] private FileDialogService fileDialogService { get; set; }
@@ -135,8 +135,11 @@ public partial class CAN_Analyzer : ComponentBase {
         InvokeAsync(StateHasChanged);
     }
 
+    // Also runs when the page goes without an in-app navigation, e.g. the browser tab is closed.
     public void Dispose() {
         Nav.LocationChanged -= OnLocationChanged;
+        Cleanup();
+        canBusService.Stop();
     }
 
     // Open settings dialog to configure channels
@@ -188,7 +191,7 @@ public partial class CAN_Analyzer : ComponentBase {
     }
 
     // Apply draft settings and connect to device
-    private async void btnApplySettings() {
+    private async Task btnApplySettings() {
         // Copy from Draft once here - everything else uses Config as actual state
         channels[1].Config.Alias = channels[1].Draft.Alias;
         channels[1].Config.Baudrate = channels[1].Draft.Baudrate;
@@ -205,28 +208,33 @@ public partial class CAN_Analyzer : ComponentBase {
         showSettings = false;
         StateHasChanged();
 
-        // New settings reach the device only when the port was closed. If no interface is found,
-        // the method returns without connecting.
+        // New settings reach the device also when the port is still open, e.g. after an auto-detect
+        // that found no speed. If no interface is found, the method returns without connecting.
         if (!transport.IsOpen) {
             var portName = await transport.SearchInterface();
             if (portName == null) return;
             await transport.OpenAsync(portName);
             if (!transport.IsOpen) return;
-            InitInterface();
         }
+        await InitInterface();
     }
 
-    // Send initial config commands to device after connection is established
-    private void InitInterface() {
-        // FD mode sets bit 31 on top of the baudrate, so 500000 with FD sends 0x8007A120, which is
-        // negative once cast to int.
-        service.SetConfigCAN1((int)(channels[1].Config.Baudrate | (channels[1].Config.CanFdMode ? 0x80000000 : 0)));
-        Task.Delay(10);
-        service.SetConfigCAN2((int)(channels[2].Config.Baudrate | (channels[2].Config.CanFdMode ? 0x80000000 : 0)));
-        Task.Delay(10);
-        service.SetNoPollingMode();
-        Task.Delay(10);
-        isConnected = true;
+    // Send initial config commands to device after connection is established; the page shows
+    // connected once the device has answered all of them.
+    private async Task InitInterface() {
+        try {
+            // FD mode sets bit 31 on top of the baudrate, so 500000 with FD sends 0x8007A120, which is
+            // negative once cast to int.
+            await service.SetConfigCAN1((int)(channels[1].Config.Baudrate | (channels[1].Config.CanFdMode ? 0x80000000 : 0)));
+            await Task.Delay(10);
+            await service.SetConfigCAN2((int)(channels[2].Config.Baudrate | (channels[2].Config.CanFdMode ? 0x80000000 : 0)));
+            await Task.Delay(10);
+            await service.SetNoPollingMode();
+            await Task.Delay(10);
+            isConnected = true;
+        } catch (Exception) {
+            // A command left unanswered or answered wrongly leaves the page disconnected.
+        }
     }
     private void OnChannel1Toggle() {
         // At least one channel stays enabled: clearing the last enabled box ticks it again.
