@@ -131,15 +131,33 @@ public class DiagnosticGatewayTests : BunitContext
         Assert.Equal("03 04 05", new DidDecoder().Decode(new DidDefinition { Type = DataType.HEX, Offset = 2, Length = 4 }, raw));
         Assert.Equal("", new DidDecoder().Decode(new DidDefinition { Type = DataType.HEX, Offset = 5, Length = 1 }, raw));
         Assert.Equal("", new DidDecoder().Decode(new DidDefinition { Type = DataType.HEX, Length = 1 }, null));
+        // A number cut short by the data end has no value either.
+        Assert.Equal("", new DidDecoder().Decode(new DidDefinition { Type = DataType.UInt16, Offset = 4, Length = 2 }, raw));
+        Assert.Equal("", new DidDecoder().Decode(new DidDefinition { Type = DataType.Float32, Offset = 2, Length = 4 }, raw));
     }
 
     [Fact]
-    public void DecoderEncodesAsciiHexAndNumbersAsText()
+    public void DecoderEncodesAsciiHexAndNumbersInTheirWidthAndByteOrder()
     {
         var d = new DidDecoder();
 
         Assert.Equal(Encoding.ASCII.GetBytes("WVW"), d.Encode(new DidDefinition { Type = DataType.ASCII }, "WVW"));
         Assert.Equal(new byte[] { 0x1A, 0x2B }, d.Encode(new DidDefinition { Type = DataType.HEX }, "1A 2B"));
-        Assert.Equal(Encoding.ASCII.GetBytes("4660"), d.Encode(new DidDefinition { Type = DataType.UInt16 }, "4660"));
+        Assert.Equal(new byte[] { 0x12, 0x34 }, d.Encode(new DidDefinition { Type = DataType.UInt16 }, "4660"));
+        Assert.Equal(new byte[] { 0xFE, 0xFF, 0xFF, 0xFF }, d.Encode(new DidDefinition { Type = DataType.Int32, Endian = Endian.Little }, "-2"));
+    }
+
+    [Theory]
+    [InlineData(DataType.UInt8, Endian.Big, "255")]
+    [InlineData(DataType.UInt16, Endian.Little, "13330")]
+    [InlineData(DataType.UInt32, Endian.Big, "65536")]
+    [InlineData(DataType.Int8, Endian.Big, "-2")]
+    [InlineData(DataType.Int16, Endian.Big, "-2")]
+    [InlineData(DataType.Float32, Endian.Little, "1.5")]
+    public void DecoderDecodesWhatItEncodes(DataType type, Endian endian, string value)
+    {
+        var def = new DidDefinition { Type = type, Endian = endian, Length = 4 };
+
+        Assert.Equal(value, new DidDecoder().Decode(def, new DidDecoder().Encode(def, value)));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -29,6 +30,19 @@ public class DidDecoder
             .Skip(definition.Offset)
             .Take(Math.Min(definition.Length, data.Length - definition.Offset))
             .ToArray();
+
+        // A number needs its type's full width; a shorter slice has no value to show.
+        int width = definition.Type switch
+        {
+            DidView.DataType.UInt8 or DidView.DataType.Int8 => 1,
+            DidView.DataType.UInt16 or DidView.DataType.Int16 => 2,
+            DidView.DataType.UInt32 or DidView.DataType.Int32 or DidView.DataType.Float32 => 4,
+            _ => 0
+        };
+        if (bytes.Length < width)
+        {
+            return "";
+        }
 
         switch (definition.Type)
         {
@@ -139,9 +153,41 @@ public class DidDecoder
                 // an even number of hex digits.
                 return Convert.FromHexString(value.Replace(" ", ""));
 
-            // Numeric types are encoded as the ASCII text of the value, not as binary.
+            // Numeric types are written in their width and byte order, the inverse of Decode.
+            case DidView.DataType.UInt8:
+                return new[] { byte.Parse(value) };
+
+            case DidView.DataType.UInt16:
+                return EncodeNumber(BitConverter.GetBytes(ushort.Parse(value)), definition.Endian);
+
+            case DidView.DataType.UInt32:
+                return EncodeNumber(BitConverter.GetBytes(uint.Parse(value)), definition.Endian);
+
+            case DidView.DataType.Int8:
+                return new[] { (byte)sbyte.Parse(value) };
+
+            case DidView.DataType.Int16:
+                return EncodeNumber(BitConverter.GetBytes(short.Parse(value)), definition.Endian);
+
+            case DidView.DataType.Int32:
+                return EncodeNumber(BitConverter.GetBytes(int.Parse(value)), definition.Endian);
+
+            case DidView.DataType.Float32:
+                // The modify field takes a dot as the decimal separator.
+                return EncodeNumber(BitConverter.GetBytes(float.Parse(value, CultureInfo.InvariantCulture)), definition.Endian);
+
             default:
                 return Encoding.ASCII.GetBytes(value);
         }
+    }
+
+    private byte[] EncodeNumber(byte[] data, DidView.Endian endian)
+    {
+        // BitConverter gives the machine's (little-endian) order, reversed for big-endian like
+        // DecodeFloat.
+        if (endian == DidView.Endian.Big)
+            Array.Reverse(data);
+
+        return data;
     }
 }
