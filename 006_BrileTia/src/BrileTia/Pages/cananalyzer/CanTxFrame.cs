@@ -80,18 +80,23 @@ namespace BrileTia.Pages.cananalyzer
 
         public void RunAll()
         {
-            long now = GetNowTicks();
-            foreach (var s in _states)
+            lock (_sync)
             {
-                s.isRun = true;
-                s.NextTick = now + MsToTicks(s.Frame.PeriodMs);
+                long now = GetNowTicks();
+                foreach (var s in _states)
+                {
+                    s.isRun = true;
+                    s.NextTick = now + MsToTicks(s.Frame.PeriodMs);
+                }
             }
         }
         public void StopAll()
         {
-            // Runs without the lock, unlike SetEnabled, so it can interleave with a loop pass
-            // already in progress.
-            foreach (var s in _states) s.isRun = false;
+            // Takes the lock like SetEnabled, so a loop pass already in progress ends first.
+            lock (_sync)
+            {
+                foreach (var s in _states) s.isRun = false;
+            }
         }
 
         private void Loop()
