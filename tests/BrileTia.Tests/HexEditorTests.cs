@@ -174,6 +174,22 @@ public class HexEditorTests : BunitContext
     }
 
     [Fact]
+    public void RangeEditClampsAnEightDigitStartToTheFile()
+    {
+        var cut = OpenBoth();
+        Select(cut, true, 0, 8);
+
+        cut.FindAll(".range-value")[0].Click();
+        cut.FindAll(".range-input")[0].Input("80000000");
+        cut.Find(".range-btn.apply").Click();
+
+        // 0x80000000 lies past the 16-byte file: with the end 8 the range runs 8 to the last byte.
+        Assert.Contains("(8 bytes)", cut.Find(".range-bytes").TextContent);
+        Assert.Contains("selected", Cell(cut, true, 15).ClassList);
+        Assert.DoesNotContain("-", cut.FindAll(".checksum-comparison-row")[0].QuerySelectorAll(".checksum-value")[0].TextContent);
+    }
+
+    [Fact]
     public void SearchesHexAndAsciiInBothPanelsAndInOne()
     {
         var cut = OpenBoth();

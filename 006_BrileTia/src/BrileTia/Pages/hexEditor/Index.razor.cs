@@ -876,10 +876,10 @@ public class Index : ComponentBase, IAsyncDisposable
             return;
         }
 
-        // With 8 digits the value can parse as negative (for example "80000000"). Nothing here
-        // clamps the start at 0.
-        if (int.TryParse(editStartHex, System.Globalization.NumberStyles.HexNumber, null, out int newStart) &&
-            int.TryParse(editEndHex, System.Globalization.NumberStyles.HexNumber, null, out int newEnd))
+        // Read as 64-bit so that 8 digits never parse as negative; "80000000" is past any file
+        // and is clamped to its end below.
+        if (long.TryParse(editStartHex, System.Globalization.NumberStyles.HexNumber, null, out long newStart) &&
+            long.TryParse(editEndHex, System.Globalization.NumberStyles.HexNumber, null, out long newEnd))
         {
             // A reversed range is accepted and swapped. For example, 20–10 becomes 10–20.
             if (newStart > newEnd) (newStart, newEnd) = (newEnd, newStart);
@@ -896,7 +896,7 @@ public class Index : ComponentBase, IAsyncDisposable
                 }
             }
 
-            currentSelection = (newStart, newEnd);
+            currentSelection = ((int)newStart, (int)newEnd);
             CalculateChecksums();
             UpdateHexViewSelection();
         }
