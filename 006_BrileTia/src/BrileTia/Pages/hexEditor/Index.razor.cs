@@ -705,9 +705,12 @@ public class Index : ComponentBase, IAsyncDisposable
         if (rightFile != null && offset < rightFile.Data.Length)
             hexViewRight?.SetSelection(offset, offset);
 
-        // Scrolling goes through the left view's ScrollToOffset only.
-        if (hexViewLeft != null)
+        // Scrolling goes through the left view's ScrollToOffset, or the right one's when only the
+        // right panel has a file.
+        if (leftFile != null && hexViewLeft != null)
             await hexViewLeft.ScrollToOffset(offset);
+        else if (hexViewRight != null)
+            await hexViewRight.ScrollToOffset(offset);
 
         HideGoToOffset();
     }
