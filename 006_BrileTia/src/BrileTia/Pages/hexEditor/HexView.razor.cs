@@ -301,13 +301,14 @@ namespace BrileTia.Pages.hexEditor
         {
             if (e.Key == "Enter")
             {
+                // SaveEdit moves editingOffset on to the next byte, so the saved one is kept to be
+                // tested against the stored selection.
+                int? savedOffset = editingOffset;
                 SaveEdit();
 
-                // SaveEdit has usually moved editingOffset on to the next byte by now, so this
-                // tests the byte after the saved one against the stored selection.
-                if (selection.HasValue && editingOffset.HasValue)
+                if (selection.HasValue && savedOffset.HasValue)
                 {
-                    if (editingOffset >= selection.Value.start && editingOffset <= selection.Value.end)
+                    if (savedOffset >= selection.Value.start && savedOffset <= selection.Value.end)
                     {
                         await OnSelectionChanged.InvokeAsync(selection);
                     }
