@@ -4,6 +4,7 @@ using System.Text.Json;
 using BrileTia;
 using BrileTia.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using LoginPage = BrileTia.Pages.login.Index;
 using SettingsPage = BrileTia.Pages.settings.SettingsPage;
@@ -87,7 +88,24 @@ public class LoginTests : BunitContext
         Assert.True(Api.doTimer);
         var saved = Encoding.UTF8.GetString(Services.GetRequiredService<CryptoService>().Decrypt(File.ReadAllBytes("login.data")));
         Assert.Equal("jan123", JsonSerializer.Deserialize<LoginPage.MyLogin>(saved).Password);
+        Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "localStorage.setItem" && i.Arguments.Contains("jan123"));
         Eventually(() => Services.GetRequiredService<AppState>().InterfaceAvailable);
+    }
+
+    [Fact]
+    public void LoginWithTheServerUnreachableShowsTheErrorAndClearsLoading()
+    {
+        using var offline = new BunitContext();
+        offline.Services.AddBrileTia(new ConfigurationBuilder().AddConfiguration(ServerStandIn.Configuration)
+            .AddInMemoryCollection(new Dictionary<string, string> { ["MainApiUrl"] = "http://127.0.0.1:1" }).Build(), null);
+        offline.JSInterop.Mode = JSRuntimeMode.Loose;
+        var cut = offline.Render<LoginPage>();
+        Fill(cut, "jan", "jan123");
+        _ = cut.Find("form").SubmitAsync();
+
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".confirmationDialog .infoText").TextContent), Wait);
+        Assert.DoesNotContain("Loading...", cut.Markup);
+        Assert.Equal("", cut.Find("input[type=password]").GetAttribute("value") ?? "");
     }
 
     [Fact]

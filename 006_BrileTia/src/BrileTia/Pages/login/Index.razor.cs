@@ -145,48 +145,55 @@ namespace BrileTia.Pages.login
             load = true;
             StateHasChanged();
             api.LocalStorageSet("neoxlogin", api.loginUser.Login);
-            api.LocalStorageSet("neoxpass", api.loginUser.Password);
 
-            var d = await api.DeviceID(api.loginUser.Password);
-            api.LogObject(d);
+            try
+            {
+                var d = await api.DeviceID(api.loginUser.Password);
+                api.LogObject(d);
 
-            var pass = api.loginUser.Password;
+                var pass = api.loginUser.Password;
 
-            api.loginUser.Mac = d.hardwareID;
-            api.loginUser.Password = d.md5.ToLower();
+                api.loginUser.Mac = d.hardwareID;
+                api.loginUser.Password = d.md5.ToLower();
 
-            Console.WriteLine("Login user");
-            var session = await client.ApiLoginAsync(api.loginUser);
-            api.LogObject(session);
+                Console.WriteLine("Login user");
+                var session = await client.ApiLoginAsync(api.loginUser);
+                api.LogObject(session);
 
             
-            api.loginUser.Password = "";
-            if (session.Ok == false)
-            {
-                ShowInformationDialog(session.LoginInfo);
-            }
-            else
-            {
-                try
+                api.loginUser.Password = "";
+                if (session.Ok == false)
                 {
-                    var myLogin = new MyLogin()
-                    {
-                        User = api.loginUser.Login,
-                        Password = pass,
-                    };
-                    var wrt = JsonSerializer.Serialize(myLogin);
-                    var final = cryptoService.Encrypt(Encoding.UTF8.GetBytes(wrt));
-                    File.WriteAllBytes("login.data", final);
+                    ShowInformationDialog(session.LoginInfo);
                 }
-                catch { }
-                api.Session = session;
-                api.SetRestrictedList(session.LockedProcesses);
-                api.doTimer = true;
-                api.sessionID = session.SessionID;
-                new SessionRefresher(api).Start();
-                _showInfoMessage = session.InfoMessage ?? new();
-                await ShowSurveyDialog();
-                await CheckInterfaceAsync();
+                else
+                {
+                    try
+                    {
+                        var myLogin = new MyLogin()
+                        {
+                            User = api.loginUser.Login,
+                            Password = pass,
+                        };
+                        var wrt = JsonSerializer.Serialize(myLogin);
+                        var final = cryptoService.Encrypt(Encoding.UTF8.GetBytes(wrt));
+                        File.WriteAllBytes("login.data", final);
+                    }
+                    catch { }
+                    api.Session = session;
+                    api.SetRestrictedList(session.LockedProcesses);
+                    api.doTimer = true;
+                    api.sessionID = session.SessionID;
+                    new SessionRefresher(api).Start();
+                    _showInfoMessage = session.InfoMessage ?? new();
+                    await ShowSurveyDialog();
+                    await CheckInterfaceAsync();
+                }
+            }
+            catch (Exception e)
+            {
+                api.loginUser.Password = "";
+                ShowInformationDialog(e.Message);
             }
             load = false;
             StateHasChanged();
