@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using BrileTia;
+using BrileTia.Pages.login;
 using BrileTia.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
@@ -203,6 +204,25 @@ public class LoginTests : BunitContext
         cut.WaitForAssertion(() => cut.Find(".infoMessage"), Wait);
         Assert.Empty(cut.FindAll(".surveyDialog"));
         Assert.Null((await Api.getClient().ApiSurveysForUserAsync("pl", Api.sessionID)).Survey);   // the server took the answers
+    }
+
+    [Fact]
+    public void SurveyOtherTextWithCommasStaysOneAnswer()
+    {
+        var survey = new SurveyDialog().SurveyForUser;   // the program's SurveyForUser (the server stand-in has one of the same name)
+        Newtonsoft.Json.JsonConvert.PopulateObject("""
+            { "survey": { "id": 1, "headerText": [], "footerText": [] },
+              "questions": [ { "id": 3, "language": "en", "questionType": "checkbox text", "questionText": "Which functions do you use?", "options": [ "Calculators", "Hex editor" ] } ] }
+            """, survey);
+        var cut = Render<SurveyDialog>(p => p.Add(x => x.SurveyForUser, survey));
+        Act.Click(cut, () => cut.Find("input[id='3other']"));
+        cut.Find("input.otherCheckbox").Input("a,b");
+        cut.Find("input.otherCheckbox").Input("a,bc");
+        Assert.False(cut.Find(".surveyActions button").HasAttribute("disabled"));
+
+        Act.Click(cut, () => cut.Find("input[id='3other']"));   // "other" unticked: nothing is chosen
+        Assert.Empty(cut.FindAll("input.otherCheckbox"));
+        Assert.True(cut.Find(".surveyActions button").HasAttribute("disabled"));
     }
 
     IRenderedComponent<SettingsPage> Settings()

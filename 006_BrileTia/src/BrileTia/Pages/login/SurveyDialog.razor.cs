@@ -106,17 +106,17 @@ namespace BrileTia.Pages.login
 
         /// <summary>
         /// Checkbox answers are kept as one comma-joined string, e.g. "A,B,other-note". A click
-        /// toggles the option. If a value containing the option is already present, the first list
-        /// entry containing it is removed. Otherwise the option is appended.
+        /// toggles the option. If a list entry equal to the option (for "other", its "other-..."
+        /// entry) is already present, it is removed. Otherwise the option is appended.
         /// </summary>
         private void OnCheckboxSelect((SurveyQuestion, SurveyUserAnswer) questionAnswer, string? optionSelected)
         {
-            // This is a substring test on the whole string. An option whose text appears inside
-            // another selected option counts as already chosen.
-            if (questionAnswer.Item2.Answer?.Contains(optionSelected) ?? false)
+            // Entries are compared whole, so an option whose text appears inside another selected
+            // option is still added.
+            if (questionAnswer.Item2.Answer?.Split(",").Any(x => IsAnswerOption(x, optionSelected)) ?? false)
             {
                 var answerArray = questionAnswer.Item2.Answer?.Split(",");
-                var indexToRemove = Array.FindIndex(answerArray, x => x.Contains(optionSelected));
+                var indexToRemove = Array.FindIndex(answerArray, x => IsAnswerOption(x, optionSelected));
 
                 questionAnswer.Item2.Answer = string.Join(",", answerArray.Where((x, i) => i != indexToRemove));
 
@@ -127,12 +127,12 @@ namespace BrileTia.Pages.login
         }
 
         /// <summary>
-        /// A radio answer holds one value. Clicking a value that is already contained in the answer
-        /// clears it, so a second click deselects.
+        /// A radio answer holds one value. Clicking the value that is the answer clears it, so a
+        /// second click deselects.
         /// </summary>
         private void OnRadioSelect((SurveyQuestion, SurveyUserAnswer) questionAnswer, string? optionSelected)
         {
-            if (questionAnswer.Item2.Answer?.Contains(optionSelected) ?? false)
+            if (IsAnswerOption(questionAnswer.Item2.Answer ?? "", optionSelected))
             {
                 questionAnswer.Item2.Answer = String.Empty;
 
@@ -140,6 +140,14 @@ namespace BrileTia.Pages.login
             }
 
             questionAnswer.Item2.Answer = optionSelected ?? "";
+        }
+
+        /// <summary>
+        /// True when an answer entry is the option itself or, for "other", its "other-text" entry.
+        /// </summary>
+        private bool IsAnswerOption(string answerEntry, string? option)
+        {
+            return answerEntry == option || option == OtherOption && answerEntry.StartsWith(OtherOption + "-");
         }
 
         /// <summary>
@@ -156,7 +164,8 @@ namespace BrileTia.Pages.login
 
         /// <summary>
         /// Rewrites the "other" entry as "other-&lt;typed text&gt;" and keeps the other entries. It
-        /// does nothing until "other" has been selected. Duplicates are removed when the list is
+        /// does nothing until "other" has been selected. Commas in the typed text become ';', so the
+        /// text stays one entry of the comma-joined list. Duplicates are removed when the list is
         /// joined again.
         /// </summary>
         private void OnOtherOptionChange((SurveyQuestion, SurveyUserAnswer) questionAnswer, ChangeEventArgs eventArgs)
@@ -168,7 +177,7 @@ namespace BrileTia.Pages.login
                 return;
             }
 
-            answers[otherIndex] = $"{OtherOption}-{eventArgs.Value}";
+            answers[otherIndex] = $"{OtherOption}-{eventArgs.Value?.ToString().Replace(",", ";")}";
 
             questionAnswer.Item2.Answer = string.Join(",", answers.Distinct());
         }
@@ -312,7 +321,7 @@ namespace BrileTia.Pages.login
                             builder.AddAttribute(27, "class", CheckboxType);
                             builder.AddAttribute(28, "id", questionAnswer.Item1.Id.ToString() + option);
                             builder.AddAttribute(29, "type", CheckboxType);
-                            builder.AddAttribute(30, "checked", questionAnswer.Item2.Answer?.Contains(option));
+                            builder.AddAttribute(30, "checked", questionAnswer.Item2.Answer?.Split(",").Contains(option));
                             builder.CloseElement();
                             builder.AddMarkupContent(31, "\r\n                                ");
                             builder.OpenElement(32, "label");
@@ -372,7 +381,7 @@ namespace BrileTia.Pages.login
                         builder.AddAttribute(59, "id", questionAnswer.Item1.Id.ToString() + option);
                         builder.AddAttribute(60, "type", RadioType);
                         builder.AddAttribute(61, "name", "question_" + questionAnswer.Item1.Id.ToString());
-                        builder.AddAttribute(62, "checked", questionAnswer.Item2.Answer?.Contains(option));
+                        builder.AddAttribute(62, "checked", questionAnswer.Item2.Answer == option);
                         builder.AddAttribute(63, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnRadioSelect(questionAnswer, option)));
                         builder.CloseElement();
                         builder.AddMarkupContent(64, "\r\n                                ");
