@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using BrileTia;
@@ -223,6 +224,16 @@ public class LoginTests : BunitContext
         Act.Click(cut, () => cut.Find("input[id='3other']"));   // "other" unticked: nothing is chosen
         Assert.Empty(cut.FindAll("input.otherCheckbox"));
         Assert.True(cut.Find(".surveyActions button").HasAttribute("disabled"));
+    }
+
+    [Fact]
+    public void IndexPageLetsGoOfTheServiceEventsWhenLeft()
+    {
+        Render<BrileTia.Pages.Index>();
+        DisposeComponentsAsync().Wait();
+
+        foreach (var name in new[] { "SignalRMessage", "SignalRTime" })
+            Assert.Null(typeof(ApiService).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Api));
     }
 
     IRenderedComponent<SettingsPage> Settings()

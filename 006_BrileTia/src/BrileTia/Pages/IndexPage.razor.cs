@@ -23,6 +23,7 @@ namespace BrileTia.Pages
         private List<string> messages = new List<string>();
         private string messageInput = "";
         string lastMessage = "";
+        EventHandler<string> onMessage, onTime;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -83,12 +84,12 @@ namespace BrileTia.Pages
         }
 
         /// <summary>
-        /// Handlers are attached on every init and never detached, since DisposeAsync is empty; the
-        /// service keeps this page alive and each new instance adds more handlers.
+        /// Handlers are attached on every init and detached in DisposeAsync, so the service does
+        /// not keep a page alive after it is left.
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
-            api.SignalRMessage += (o, m) =>
+            api.SignalRMessage += onMessage = (o, m) =>
             {
                 messages.Add(m);
                 // Each incoming message clears the input box.
@@ -98,7 +99,7 @@ namespace BrileTia.Pages
                 StateHasChanged();
             };
 
-            api.SignalRTime += (o, m) =>
+            api.SignalRTime += onTime = (o, m) =>
             {
                 lastMessage = m;
                 StateHasChanged();
@@ -107,6 +108,8 @@ namespace BrileTia.Pages
 
         public async ValueTask DisposeAsync()
         {
+            api.SignalRMessage -= onMessage;
+            api.SignalRTime -= onTime;
         }
     }
 }
