@@ -20,8 +20,8 @@ namespace BrileTia
 
         public void Start()
         {
-            // Runs on a pool thread, so Start returns at once and failures in the loop are not
-            // seen by the caller.
+            // Runs on a pool thread, so Start returns at once; a failed refresh is written to the
+            // console and the loop goes on.
             Task.Run(async () =>
             {
                 // Work is read only at the top of each pass, so clearing it stops the loop after
@@ -29,7 +29,14 @@ namespace BrileTia
                 while (Work)
                 {
                     Console.WriteLine("Refreshing session on server");
-                    Session ses = client.ApiSessionAsync(api.sessionID).Result;
+                    try
+                    {
+                        Session ses = client.ApiSessionAsync(api.sessionID).Result;
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Refreshing session failed: " + e.Message);
+                    }
                     // 300000 ms is five minutes between refreshes.
                     System.Threading.Thread.Sleep(300000);
                 }
