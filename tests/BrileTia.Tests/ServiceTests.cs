@@ -102,6 +102,39 @@ public class ServiceTests : PickedFileContext
     }
 
     [Fact]
+    public void NewRequestRefusedByTheServerShowsItsMessage()
+    {
+        ServerLogin.LogIn(Services, "demo", "demo");   // 5 tokens: enough for the page, but the server refuses the demo user
+        var cut = FillNewRequest("DPF removal", "0281099903");
+        var before = Uri;
+
+        Act.Submit(cut, () => cut.Find("form"));
+
+        Assert.Contains("Demo version does not allow to execute this action.", cut.Find(".confirmationDialog").TextContent);
+        Assert.DoesNotContain("Loading...", cut.Markup);
+        Assert.Equal(before, Uri);
+    }
+
+    [Fact]
+    public void NewRequestKeepsAFileOfEachType()
+    {
+        ServerLogin.LogIn(Services, "jan", "jan123");
+        var cut = Render<NewService>();
+        cut.WaitForAssertion(() => Assert.Matches(@"^\d+$", cut.Find(".tokens b").TextContent));
+        Act.Click(cut, () => cut.FindAll(".itemName").Single(e => e.TextContent.Contains("Airbag crash data")));
+        void Load(string type, string name)
+        {
+            picked.Next = (name, new byte[] { 1, 2, 3 });
+            Act.Click(cut, () => cut.FindAll("button").Single(b => b.TextContent == "Load " + type));
+        }
+        Load("EEPROM 2", "second.bin");
+        Load("EEPROM", "first.bin");
+
+        Assert.Contains("[EEPROM 2] second.bin", cut.Markup);
+        Assert.Contains("[EEPROM] first.bin", cut.Markup);
+    }
+
+    [Fact]
     public async Task ServiceItemShowsUploadsCommentsAndDownloads()
     {
         ServerLogin.LogIn(Services, "jan", "jan123");

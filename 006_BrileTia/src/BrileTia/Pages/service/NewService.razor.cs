@@ -91,9 +91,9 @@ void ShowInformationDialog(string message)
             Content = Convert.ToBase64String (fileContent)};
         
         // Only one file is kept per file type. The stored name "[BIN] dump.bin" splits on "]" into
-        // "[BIN", which contains "BIN". A match is replaced in place, so the list order stays the
-        // same. With no match, the file is appended.
-        API.ServiceFile sf=currentRequest.Files.Find(f => f.Name.Split ("]")[0].Contains (fileType));
+        // "[BIN", which must equal "[" + the type, so "[BIN2" is no BIN file. A match is replaced in
+        // place, so the list order stays the same. With no match, the file is appended.
+        API.ServiceFile sf=currentRequest.Files.Find(f => f.Name.Split ("]")[0] == "[" + fileType);
         if(sf==null)
         {
             currentRequest.Files.Add(file);
@@ -151,7 +151,18 @@ private void NewRequestForCategory(API.ServiceType st)
         // The status is set just before upload, so a request the user is still editing never
         // carries it.
         currentRequest.Status = "New";
-        var o=await client.ApiServiceUploadAsync(api.sessionID, currentRequest);
+        API.ServiceRequest o;
+        try
+        {
+            o=await client.ApiServiceUploadAsync(api.sessionID, currentRequest);
+        }
+        catch (Exception e)
+        {
+            // A request the server refuses (e.g. for the demo user) shows the server's answer.
+            load = false;
+            ShowInformationDialog(e.Message);
+            return;
+        }
 
         load = false;
 
@@ -277,12 +288,12 @@ string TruncateString(string input, int maxLength = 30)
 }
 
 /// <summary>
-/// The icon name is URL-encoded so spaces and reserved characters stay in the path; "a b" becomes
-/// "a+b".
+/// The icon name is escaped as a path segment so spaces and reserved characters stay in the path;
+/// "a b" becomes "a%20b".
 /// </summary>
 private string ImageName(string icon)
 {
-    return api.MainApiURL + "/icon/" + HttpUtility.UrlEncode(icon);
+    return api.MainApiURL + "/icon/" + Uri.EscapeDataString(icon ?? "");
 }
 
 

@@ -93,6 +93,8 @@ namespace BrileTia.Pages.service
         /// </summary>
         async Task ReadAdditionalFile()
         {
+            // Nothing to add a file to until the request has loaded.
+            if (currentRequest == null) return;
             load = true;
 
             var result = await fileDialogService.OpenFileDialog();
@@ -108,8 +110,7 @@ namespace BrileTia.Pages.service
             api.RefreshActivity();
             // The prefix marks the file as added later in the request's file list. Base64 grows
             // the payload by a third, so a 3,000,000-byte file becomes a 4,000,000-character
-            // string. RequestId comes from the loaded request, so currentRequest must already be
-            // set.
+            // string. RequestId comes from the loaded request, checked above.
             _fileToUpload = new API.ServiceFile()
             {
                 Name = "[Additional] " + fileName,
