@@ -62,6 +62,18 @@ public class CalculatorTests : PickedFileContext
     }
 
     [Fact]
+    public void BoschShowsAFailedLookup()
+    {
+        var api = ServerLogin.LogIn(Services, "jan", "jan123");
+        var layout = Render<MainLayout>(p => p.Add(x => x.Body, b => { b.OpenComponent<Bosch>(0); b.CloseComponent(); }));
+        var cut = layout.FindComponent<Bosch>();
+        api.sessionID = "ended";   // the session has expired at the server
+        Search(cut, "0281017555");
+        layout.WaitForAssertion(() => Assert.Contains("Unknown or expired session", layout.Find(".confirmationDialog").TextContent));
+        Assert.DoesNotContain("Loading...", cut.Markup);
+    }
+
+    [Fact]
     public void FileDatabaseBrowsesGoesBackAndBuysAFile()
     {
         var api = ServerLogin.LogIn(Services, "jan", "jan123");
@@ -149,6 +161,17 @@ public class CalculatorTests : PickedFileContext
         Act.Click(cut, () => cut.Find(".calculatorSterownik .destructiveButton"));
         Assert.Empty(cut.FindAll(".calculatorSterownik"));
         Assert.Contains("VAG 5Q0959655", cut.Find(".calculatorList").TextContent);
+    }
+
+    [Fact]
+    public void CalculatorLetsGoOfTheRefreshWhenLeft()
+    {
+        ServerLogin.LogIn(Services, "jan", "jan123");
+        OpenAirbagController();
+        Assert.NotNull(Services.GetRequiredService<RefreshService>().Refresh);
+
+        DisposeComponentsAsync().Wait();
+        Assert.Null(Services.GetRequiredService<RefreshService>().Refresh);
     }
 
     [Fact]

@@ -111,11 +111,12 @@ namespace BrileTia.Pages.calculator
                 await LoadNeoDatabaseFiles(productNumber, true);
             } catch (Exception exc)
             {
-
+                logger.LogError(exc, "Loading bosch info for {productNubmer} failed", productNumber);
+                informationDialogService.ShowInformationDialog(exc.Message);
             }
 
-            // Reached whether or not a request threw, because every exception is caught above. The
-            // loading marker is therefore always cleared.
+            // Reached whether or not a request threw, because every exception is caught above and
+            // shown. The loading marker is therefore always cleared.
             load = false;
             StateHasChanged();
         }

@@ -42,6 +42,8 @@ namespace BrileTia.Pages.calculator
 
         private Client client;
 
+        private Action onRefresh;
+
         /// <summary>
         /// The message is rendered as raw markup. No re-render is triggered here, and a later call
         /// replaces the earlier message.
@@ -60,13 +62,13 @@ namespace BrileTia.Pages.calculator
 
         /// <summary>
         /// The refresh handler is attached only on the first render, so each instance subscribes
-        /// once. Each refresh event re-renders the page.
+        /// once, and detached in DisposeAsync. Each refresh event re-renders the page.
         /// </summary>
         protected override void OnAfterRender(bool firstRender)
         {
             if (firstRender)
             {
-                api.refresh += () =>
+                api.refresh += onRefresh = () =>
                 {
                     refreshDates.Add(DateTime.Now);
                     StateHasChanged();
@@ -95,7 +97,7 @@ namespace BrileTia.Pages.calculator
 
         /// <summary>
         /// Requires a selected controller, since its Id is read. A null selection throws inside the
-        /// try and only clears the loading marker.
+        /// try, which shows the error and clears the loading marker.
         /// </summary>
         private async Task ReadSterownik()
         {
@@ -134,11 +136,15 @@ namespace BrileTia.Pages.calculator
             }
             catch (Exception e)
             {
-                // Only this exception type, detected in the message text, gets a user message.
-                // Other failures just clear the loading marker.
+                // This exception type, detected in the message text, gets its own user message;
+                // other failures show the error's message.
                 if (e.Message.Contains("System.ArgumentOutOfRangeException"))
                 {
                     ShowInformationDialog("Wrong file, please check if loaded file is correct.");
+                }
+                else
+                {
+                    ShowInformationDialog(e.Message);
                 }
                 sterownikiContainer.Load = false;
                 StateHasChanged();
@@ -147,6 +153,7 @@ namespace BrileTia.Pages.calculator
 
         public async ValueTask DisposeAsync()
         {
+            api.refresh -= onRefresh;
         }
 
         /// <summary>
