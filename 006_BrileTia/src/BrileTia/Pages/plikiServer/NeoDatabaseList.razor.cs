@@ -109,6 +109,7 @@ public partial class NeoDatabaseList : ComponentBase
         catch (System.Exception)
         {
             ShowInformationDialog("An error occurred while sending file.");
+            CloseDialog();
         }
     }
     
