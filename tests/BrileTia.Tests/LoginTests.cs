@@ -1,9 +1,12 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using BrileTia;
+using BrileTia.Pages.login;
 using BrileTia.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using LoginPage = BrileTia.Pages.login.Index;
 using SettingsPage = BrileTia.Pages.settings.SettingsPage;
@@ -87,7 +90,24 @@ public class LoginTests : BunitContext
         Assert.True(Api.doTimer);
         var saved = Encoding.UTF8.GetString(Services.GetRequiredService<CryptoService>().Decrypt(File.ReadAllBytes("login.data")));
         Assert.Equal("jan123", JsonSerializer.Deserialize<LoginPage.MyLogin>(saved).Password);
+        Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "localStorage.setItem" && i.Arguments.Contains("jan123"));
         Eventually(() => Services.GetRequiredService<AppState>().InterfaceAvailable);
+    }
+
+    [Fact]
+    public void LoginWithTheServerUnreachableShowsTheErrorAndClearsLoading()
+    {
+        using var offline = new BunitContext();
+        offline.Services.AddBrileTia(new ConfigurationBuilder().AddConfiguration(ServerStandIn.Configuration)
+            .AddInMemoryCollection(new Dictionary<string, string> { ["MainApiUrl"] = "http://127.0.0.1:1" }).Build(), null);
+        offline.JSInterop.Mode = JSRuntimeMode.Loose;
+        var cut = offline.Render<LoginPage>();
+        Fill(cut, "jan", "jan123");
+        _ = cut.Find("form").SubmitAsync();
+
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".confirmationDialog .infoText").TextContent), Wait);
+        Assert.DoesNotContain("Loading...", cut.Markup);
+        Assert.Equal("", cut.Find("input[type=password]").GetAttribute("value") ?? "");
     }
 
     [Fact]
@@ -185,6 +205,35 @@ public class LoginTests : BunitContext
         cut.WaitForAssertion(() => cut.Find(".infoMessage"), Wait);
         Assert.Empty(cut.FindAll(".surveyDialog"));
         Assert.Null((await Api.getClient().ApiSurveysForUserAsync("pl", Api.sessionID)).Survey);   // the server took the answers
+    }
+
+    [Fact]
+    public void SurveyOtherTextWithCommasStaysOneAnswer()
+    {
+        var survey = new SurveyDialog().SurveyForUser;   // the program's SurveyForUser (the server stand-in has one of the same name)
+        Newtonsoft.Json.JsonConvert.PopulateObject("""
+            { "survey": { "id": 1, "headerText": [], "footerText": [] },
+              "questions": [ { "id": 3, "language": "en", "questionType": "checkbox text", "questionText": "Which functions do you use?", "options": [ "Calculators", "Hex editor" ] } ] }
+            """, survey);
+        var cut = Render<SurveyDialog>(p => p.Add(x => x.SurveyForUser, survey));
+        Act.Click(cut, () => cut.Find("input[id='3other']"));
+        cut.Find("input.otherCheckbox").Input("a,b");
+        cut.Find("input.otherCheckbox").Input("a,bc");
+        Assert.False(cut.Find(".surveyActions button").HasAttribute("disabled"));
+
+        Act.Click(cut, () => cut.Find("input[id='3other']"));   // "other" unticked: nothing is chosen
+        Assert.Empty(cut.FindAll("input.otherCheckbox"));
+        Assert.True(cut.Find(".surveyActions button").HasAttribute("disabled"));
+    }
+
+    [Fact]
+    public void IndexPageLetsGoOfTheServiceEventsWhenLeft()
+    {
+        Render<BrileTia.Pages.Index>();
+        DisposeComponentsAsync().Wait();
+
+        foreach (var name in new[] { "SignalRMessage", "SignalRTime" })
+            Assert.Null(typeof(ApiService).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Api));
     }
 
     IRenderedComponent<SettingsPage> Settings()
