@@ -11,15 +11,16 @@ namespace N
         public ResponseMessage Result { get; set; } = new ResponseMessage() { Data = new Dictionary<string, string>() };
         public ResponseObject(string line)
         {
-            // Fields are separated by single spaces and each one is a KEY=value pair; an empty
-            // line or doubled spaces yield empty items.
+            // Fields are separated by spaces and each one is a KEY=value pair; an empty line or
+            // doubled spaces yield empty items.
             string[] res = line.Split(' ');  // id=11B uds=6201F189565731323334353637383930
             Dictionary<string, string> data = new Dictionary<string, string>();
             foreach (string item in res)
             {
-                // An item without '=' has no field[1], so indexing it throws
-                // IndexOutOfRangeException.
+                // An item without '=' (an empty one included) carries no field and is skipped.
                 string[] field = item.Split('=');
+                if (field.Length < 2)
+                    continue;
                 if (field[0] == "FRAME")
                 {
                     Frame.Add(field[1]);

@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using System.Reflection;
 using System.Text;
 using BrileTia;
 using Newtonsoft.Json.Linq;
@@ -98,6 +99,33 @@ public class SerialOldTests : BunitContext
         Assert.Contains("DID F190", replies[1]);
         Assert.Contains("CLOSE", replies[2]);
         Assert.All(replies, r => Assert.Contains("Error 0x0", r));
+    }
+
+    [Fact]
+    public void SingleByteFieldsMatchTheirTwoDigitCatalogueValues()
+    {
+        var cut = Pick("VAG", "Engine", "EDC17C64");
+
+        Do(cut, () => cut.FindAll("button.primary")[2].Click());   // Extended session: 10 03 answered 50 03 ...
+
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("li").Count), TimeSpan.FromSeconds(5));
+        var replies = cut.FindAll("li").Select(li => li.TextContent).ToList();
+        Assert.Contains("SID 50", replies[1]);
+        Assert.Contains("Session 03", replies[1]);
+        Assert.Contains("CLOSE", replies[2]);
+    }
+
+    [Fact]
+    public void ReplyLinesWithBlankItemsParseAndAShortReplyIsNotValid()
+    {
+        var open = new N.ResponseObject("UDS=OPEN  ID=0x1 ERROR=0x0 ");
+        Assert.Equal(("OPEN", "0x1", "0x0"), (open.Uds, open.Id, open.Error));
+
+        var getMessage = typeof(BrileTia.Pages.serial.Connector).GetMethod("GetMessage", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var positive = JObject.Parse("""{ "payload": [ { "datatype": "DT_Byte_1", "name": "SID", "value": "0x62", "byte_index": 0 }, { "datatype": "DT_Byte_2", "name": "DID", "value": "0xF190", "byte_index": 1 } ] }""")
+            .ToObject(getMessage.GetParameters()[0].ParameterType)!;   // Read VIN's positive reply, as the catalogue gives it
+        var msg = (N.ResponseMessage)getMessage.Invoke(new BrileTia.Pages.serial.Connector(), new object[] { positive, new N.ResponseObject("UDS=REQUEST ID=0x1 ERROR=0x0 LEN=0x2 DATA=62F1") })!;
+        Assert.False(msg.Valid);
     }
 
     [Fact]

@@ -133,7 +133,7 @@ public class Connector
     {
         // Valid starts true and any mismatching field clears it. Unknown datatypes are skipped. A
         // field that throws (missing or out-of-range Byte_index, duplicate Name) is logged and
-        // skipped without clearing Valid.
+        // clears Valid.
         var msg = new ResponseMessage
         {
             Valid = true,
@@ -162,6 +162,7 @@ public class Connector
             catch (Exception rr)
             {
                 Console.WriteLine(rr.Message);
+                msg.Valid = false;
             }
         }
 
@@ -198,9 +199,8 @@ public class Connector
     {
         var v = resp.DataByte[p.Byte_index.Value];
         
-        // Lowercase and unpadded: byte 0x05 formats as "5" and 0xA1 as "a1", so Value must be
-        // written that way to match.
-        if (v.ToString("x") != p.Value.Replace("0x", ""))
+        // Same match as DT_Byte_2: two uppercase digits, so byte 0x05 matches Value "0x05".
+        if (BytestToHexString(new[] { v }) != p.Value.Replace("0x", ""))
         {
             r.Valid = false;
             return;
