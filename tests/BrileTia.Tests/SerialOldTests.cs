@@ -129,6 +129,18 @@ public class SerialOldTests : BunitContext
     }
 
     [Fact]
+    public void ComponentOfTheSameNameUnderANewBrandLoadsItsTypes()
+    {
+        var cut = Pick("VAG", "Engine", "EDC17C64", connect: false);
+
+        Do(cut, () => cut.FindAll("select")[1].Change("BMW"));
+        cut.WaitForAssertion(() => Assert.Contains("<option value=\"Engine\"", cut.Markup));
+        Do(cut, () => cut.FindAll("select")[2].Change("Engine"));
+
+        cut.WaitForAssertion(() => Assert.Contains("<option value=\"EDC17C41\"", cut.Markup));
+    }
+
+    [Fact]
     public void NegativeReplyIsShownAndTheChannelClosed()
     {
         var cut = Pick("VAG", "Engine", "SIMOS18");

@@ -74,6 +74,7 @@ public class Index : ComponentBase, IDisposable
             InvokeAsync(() =>
             {
                 status = data;
+                StateHasChanged();
             });
         };
     }
@@ -162,9 +163,12 @@ public class Index : ComponentBase, IDisposable
         if (brand == "" || brand == null)
             return;
 
-        // A new brand invalidates the component and type lists below it.
+        // A new brand invalidates the component and type lists below it, and the choices made
+        // from them.
         components = new List<string>();
         componentTypes = new List<string>();
+        _component = null;
+        _componentType = null;
         ShowLoad();
         try
         {
@@ -211,6 +215,7 @@ public class Index : ComponentBase, IDisposable
         if (brand == "" || brand == null)
             return;
         componentTypes = new List<string>();
+        _componentType = null;
 
 
         ShowLoad();
@@ -268,9 +273,13 @@ public class Index : ComponentBase, IDisposable
             Console.WriteLine("Message recieved");
             api.LogObject(resp);
             Console.WriteLine(
-                $"Current step is: {selectedCommand.step}"
+                $"Current step is: {selectedCommand?.step}"
             );
             responses.Add(resp);
+
+            // A line that arrives before any command was chosen is only listed.
+            if (selectedCommand == null)
+                return;
 
             // A CLOSE reply ends the sequence whatever step it was on.
             if (resp.Uds == "CLOSE")
