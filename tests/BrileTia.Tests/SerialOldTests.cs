@@ -129,6 +129,18 @@ public class SerialOldTests : BunitContext
     }
 
     [Fact]
+    public void SendAndReceiveGivesUpOnAnUnansweredCommand()
+    {
+        var pm = PortManager.Instance();
+        Assert.Equal("OK", pm.OpenPort(device.PortName, false));
+
+        var unanswered = Task.Run(() => pm.SendAndReciveCommand(""));   // the device answers no empty line
+        Assert.True(unanswered.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal("", unanswered.Result);
+        Assert.Equal("UDS=OPEN ID=0x1 ERROR=0x0", pm.SendAndReciveCommand("UDS=OPEN PHYSICAL=CAN1 BAUDRATE=500000 CAN_TX=0x7E0 CAN_RX=0x7E8"));
+    }
+
+    [Fact]
     public void ComponentOfTheSameNameUnderANewBrandLoadsItsTypes()
     {
         var cut = Pick("VAG", "Engine", "EDC17C64", connect: false);

@@ -9,22 +9,33 @@ namespace BrileTia
 
         public Action<string>? MyLine;
         public Action<PortInfo>? ChangeStatus;
+        static readonly object sync = new object();
         public static PortManager Instance()
         {
-            if (p == null)
+            lock (sync)
             {
-                p = new PortManager();
-                Task.Run(() => {
-                    while (true)
-                    {
-                        PortInfo pi = p.Status();
-                        p.ChangeStatus?.Invoke(pi);
-                        System.Threading.Thread.Sleep(2000);
-                    }
-                });
+                if (p == null)
+                {
+                    p = new PortManager();
+                    Task.Run(() => {
+                        while (true)
+                        {
+                            PortInfo pi = p.Status();
+                            try
+                            {
+                                p.ChangeStatus?.Invoke(pi);
+                            }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine(ex.Message);
+                            }
+                            System.Threading.Thread.Sleep(2000);
+                        }
+                    });
 
+                }
+                return p;
             }
-            return p;
         }
 
         public List<string> GetPorts()
@@ -76,7 +87,7 @@ namespace BrileTia
             }
             catch (Exception err)
             {
-
+                Console.WriteLine(err.Message);
             }
         }
 
@@ -159,11 +170,23 @@ namespace BrileTia
                 Console.WriteLine("Sending command " + command);
                 port.WriteLine(command);
                 string ret = "";
-                // prevent of reading tester present
-                do
+                // prevent of reading tester present; no answer within 2 s gives "", as a closed port does
+                port.ReadTimeout = 2000;
+                var deadline = DateTime.Now.AddMilliseconds(port.ReadTimeout);
+                try
                 {
-                    ret = port.ReadLine();
-                } while (ret.Contains("UDS=TESTER_PRESENT"));
+                    do
+                    {
+                        if (DateTime.Now > deadline)
+                            throw new TimeoutException("No answer to " + command);
+                        ret = port.ReadLine();
+                    } while (ret.Contains("UDS=TESTER_PRESENT"));
+                }
+                catch (TimeoutException ex)
+                {
+                    Console.WriteLine(ex.Message);
+                    return "";
+                }
 
                 Console.WriteLine("Received: " + ret);
                 return ret;
@@ -183,11 +206,23 @@ namespace BrileTia
                 Console.WriteLine("Sending command " + command);
                 port.WriteLine(command);
                 string ret = "";
-                // prevent of reading tester present
-                do
+                // prevent of reading tester present; no answer within 2 s gives "", as a closed port does
+                port.ReadTimeout = 2000;
+                var deadline = DateTime.Now.AddMilliseconds(port.ReadTimeout);
+                try
                 {
-                    ret = port.ReadLine();
-                } while (ret.Contains("UDS=TESTER_PRESENT") || ret.Contains(igonredString));
+                    do
+                    {
+                        if (DateTime.Now > deadline)
+                            throw new TimeoutException("No answer to " + command);
+                        ret = port.ReadLine();
+                    } while (ret.Contains("UDS=TESTER_PRESENT") || ret.Contains(igonredString));
+                }
+                catch (TimeoutException ex)
+                {
+                    Console.WriteLine(ex.Message);
+                    return "";
+                }
 
                 Console.WriteLine("Received: " + ret);
                 return ret;
