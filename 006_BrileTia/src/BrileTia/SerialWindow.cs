@@ -102,7 +102,16 @@ namespace BrileTia
             client = api.getClient();
             api.RefreshActivity();
 
-            await LoadCommands();
+            // A failed load leaves the lists empty, so only Back, Clear log and the test buttons
+            // are built below.
+            try
+            {
+                await LoadCommands();
+            }
+            catch (Exception e)
+            {
+                api.Alert(e.Message);
+            }
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -321,7 +330,7 @@ namespace BrileTia
             mainPanel.Children.Add(tb);
             // The typed text is written back into the parameter, and ExecuteCommand reads it from
             // there.
-            tb.TextInput += (s, e) =>
+            tb.TextChanged += (s, e) =>
             {
                 i.Value = tb.Text;
             };
@@ -649,7 +658,8 @@ namespace BrileTia
                 SaveLogs();
                 N.C.TempLogs = new List<string>();
 
-                if (!N.C.Connected)
+                // Connect commands are the ones that run while disconnected.
+                if (!N.C.Connected && !commandsConnect.Contains(command))
                 {
                     N.C.LogInfo("Disconnected, exiting");
                     return;
