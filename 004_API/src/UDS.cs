@@ -168,8 +168,8 @@ namespace API
                     switch ((ErrorCode)response_data[10])
                     {
                         // For ResponsePending the next frame is read and the loop goes round
-                        // again. It stays true from then on, so it only ends on a non-negative
-                        // frame or an error return.
+                        // again, until a frame that is not a negative answer to this sid (the
+                        // reply) or an error return.
                         case ErrorCode.ResponsePending:
                             waiting_for_pending_response = true;
                             response_data = N.C.Receive();
@@ -194,6 +194,8 @@ namespace API
                             return ErrorCode.NOK;
                     }
                 }
+                else
+                    break;
             } while (waiting_for_pending_response);
             return ret_val;
         }
