@@ -18,6 +18,8 @@ namespace N
         private static PortManager? instance;
         private WinUsbPort? link;
         private CancellationTokenSource? receiveCts;
+        // Łącze czyta naraz jeden wątek: odbiór w tle (Receive) nie zabiera ramek komendzie czekającej na odpowiedź.
+        private readonly object readLock = new object();
 
         public event Action<byte[]>? OnDataReceived;
 
@@ -166,28 +168,33 @@ namespace N
 
             try
             {
-                // 1. Wyślij dane
-                C.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
-                var package = new BrileTiaBox_Protocol_Package(command, payload);
-                package.ToSend(link);
+                lock (readLock)
+                {
+                    // 1. Wyślij dane
+                    C.Log($"WinUSB TX cmd=0x{command:X4} {HexPreview(payload)}");
+                    var package = new BrileTiaBox_Protocol_Package(command, payload);
+                    package.ToSend(link);
 
-                // 2. Odbierz Nagłówek (8 bajtów)
-                byte[] header = ReadBytes(8);
-                if (header.Length < 8)
-                    throw new InvalidDataException("Incomplete header received.");
+                    // 2. Odbierz Nagłówek (8 bajtów)
+                    byte[] header = ReadBytes(8);
+                    if (header.Length < 8)
+                        throw new InvalidDataException("Incomplete header received.");
 
-                UInt16 marker = BitConverter.ToUInt16(header, 0);
-                UInt16 respCommand = BitConverter.ToUInt16(header, 2);
-                UInt16 payloadLength = BitConverter.ToUInt16(header, 4);
-                UInt16 payloadCrc = BitConverter.ToUInt16(header, 6);
+                    UInt16 marker = BitConverter.ToUInt16(header, 0);
+                    UInt16 respCommand = BitConverter.ToUInt16(header, 2);
+                    UInt16 payloadLength = BitConverter.ToUInt16(header, 4);
+                    UInt16 payloadCrc = BitConverter.ToUInt16(header, 6);
 
-                // 3. Odbierz Payload
-                byte[] receivedPayload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
-                if (receivedPayload.Length < payloadLength)
-                    throw new InvalidDataException("Incomplete payload received.");
+                    // 3. Odbierz Payload
+                    byte[] receivedPayload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
+                    if (receivedPayload.Length < payloadLength)
+                        throw new InvalidDataException("Incomplete payload received.");
+                    if (marker != 0x33CC || payloadCrc != new BrileTiaBox_Protocol_Header(respCommand, receivedPayload).Payload_CRC)
+                        throw new InvalidDataException("Bad marker or CRC received.");
 
-                C.Log($"WinUSB RX cmd=0x{respCommand:X4} len={payloadLength} {HexPreview(receivedPayload)}");
-                return header.Concat(receivedPayload).ToArray();
+                    C.Log($"WinUSB RX cmd=0x{respCommand:X4} len={payloadLength} {HexPreview(receivedPayload)}");
+                    return header.Concat(receivedPayload).ToArray();
+                }
             }
             catch (TimeoutException ex)
             {
@@ -224,27 +231,32 @@ namespace N
 
             try
             {
-                byte[] header = ReadBytes(8);
-                if (header.Length < 8)
-                    throw new InvalidDataException("Incomplete header received.");
+                lock (readLock)
+                {
+                    byte[] header = ReadBytes(8);
+                    if (header.Length < 8)
+                        throw new InvalidDataException("Incomplete header received.");
 
-                // Parsowanie nagłówka Little-Endian (Standard x86/x64)
-                UInt16 marker = BitConverter.ToUInt16(header, 0);
-                UInt16 command = BitConverter.ToUInt16(header, 2);
-                UInt16 payloadLength = BitConverter.ToUInt16(header, 4);
-                UInt16 payloadCrc = BitConverter.ToUInt16(header, 6);
+                    // Parsowanie nagłówka Little-Endian (Standard x86/x64)
+                    UInt16 marker = BitConverter.ToUInt16(header, 0);
+                    UInt16 command = BitConverter.ToUInt16(header, 2);
+                    UInt16 payloadLength = BitConverter.ToUInt16(header, 4);
+                    UInt16 payloadCrc = BitConverter.ToUInt16(header, 6);
 
-                byte[] payload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
-                if (payload.Length < payloadLength)
-                    throw new InvalidDataException("Incomplete payload received.");
+                    byte[] payload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
+                    if (payload.Length < payloadLength)
+                        throw new InvalidDataException("Incomplete payload received.");
+                    if (marker != 0x33CC || payloadCrc != new BrileTiaBox_Protocol_Header(command, payload).Payload_CRC)
+                        throw new InvalidDataException("Bad marker or CRC received.");
 
-                string headerHex = BitConverter.ToString(header).Replace("-", "");
-                string payloadHex = payload.Length > 0 ? BitConverter.ToString(payload).Replace("-", "") : "";
-                string fullHex = payload.Length > 0 ? headerHex + " " + payloadHex : headerHex;
+                    string headerHex = BitConverter.ToString(header).Replace("-", "");
+                    string payloadHex = payload.Length > 0 ? BitConverter.ToString(payload).Replace("-", "") : "";
+                    string fullHex = payload.Length > 0 ? headerHex + " " + payloadHex : headerHex;
 
-                C.Log("-> Rece: " + fullHex);
+                    C.Log("-> Rece: " + fullHex);
 
-                return header.Concat(payload).ToArray();
+                    return header.Concat(payload).ToArray();
+                }
             }
             catch (TimeoutException ex)
             {
