@@ -132,8 +132,9 @@ namespace N
                 string serverResponse = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
                 firmwareNameInServer = serverResponse;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                C.LogInfo("BrileTiaBox: Unable to check the firmware version on the server: " + ex.Message);
                 return false;
             }
 
@@ -167,8 +168,9 @@ namespace N
                 // Zwykłe pobranie binarne
                 firmware = wc.DownloadData(UpdateServerUrl + "api/GetFirmwareFile?serialNumber=" + serialHex);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                C.Log("BrileTiaBox: Firmware download failed: " + ex.Message);
                 return false;
             }
 

@@ -282,11 +282,12 @@ namespace N
             HttpClient httpClient = new HttpClient();
 
             var response = httpClient.PostAsync(APIUrl + "/Protocol/MenuFile?SessionID=" + C.SessionID, uploadBody).Result;
+            response.EnsureSuccessStatusCode();
 
             var contentString = response.Content.ReadAsStringAsync().Result;
 
             var returnObj = JsonConvert.DeserializeObject<MenuFile>(contentString);
-            return returnObj.Data;
+            return returnObj?.Data;
 
 
         }
