@@ -49,10 +49,10 @@ namespace BrileTia.Pages.serialNew2
                     }
                 });
                 N.C.ConnectedChanged = () => { InvokeAsync(() => { StateHasChanged(); }); };
-                // These two callbacks call StateHasChanged directly, not through InvokeAsync, so
-                // they rely on being raised on the render context. OpenPort raises them after
-                // awaits that resume there.
-                N.C.ShowUpdateMessage = (title, message) => { updateMessage = message; updateMessageTitle = title; showUpdateMessage = true; StateHasChanged(); };
+                // The firmware update reports its progress from a worker thread, so the update
+                // message re-renders through InvokeAsync. HideUpdateMessage calls StateHasChanged
+                // directly: OpenPort raises it after awaits that resume on the render context.
+                N.C.ShowUpdateMessage = (title, message) => { updateMessage = message; updateMessageTitle = title; showUpdateMessage = true; InvokeAsync(StateHasChanged); };
                 N.C.HideUpdateMessage = () => { showUpdateMessage = false; updateMessage = ""; updateMessageTitle = ""; StateHasChanged(); };
                 try
                 {
@@ -63,7 +63,7 @@ namespace BrileTia.Pages.serialNew2
                     if (ports.Count > 0)
                         await OpenPort(ports[ports.Count - 1]);
                 }
-                catch (Exception ex) { Console.WriteLine("Error reading ports: " + ex.Message); }
+                catch (Exception ex) { Console.WriteLine("Error reading ports: " + ex.Message); load = false; }
                 // This re-render also covers the case where no port was found, so the page shows
                 // the current status either way.
                 StateHasChanged();
@@ -105,11 +105,11 @@ namespace BrileTia.Pages.serialNew2
                         {
                             return N.BrileTiaBox.FirmwareUpdate();
                         });
-                        // If the update fails, the port is closed and the method returns early, so
-                        // load stays true. The loading overlay can reappear only once the update
-                        // message is hidden.
+                        // If the update fails, the port is closed and the method returns early,
+                        // with the loading overlay cleared so the page shows the closed port.
                         if (!updateResult)
                         {
+                            load = false;
                             N.C.ClosePort();
                             N.C.HideUpdateMessage?.Invoke();
                             return;
@@ -141,11 +141,16 @@ namespace BrileTia.Pages.serialNew2
         }
 
         /// <summary>
-        /// Leaving the page always closes the port, whether or not one was opened.
+        /// Leaving the page always closes the port, whether or not one was opened, and lets go of
+        /// the device callbacks that point at this page (the next page instance sets its own).
         /// </summary>
         public void Dispose()
         {
             Disconnect();
+            N.C.ChangeStatus = null;
+            N.C.ConnectedChanged = null;
+            N.C.ShowUpdateMessage = null;
+            N.C.HideUpdateMessage = null;
         }
 
         string updateMessage = "";
