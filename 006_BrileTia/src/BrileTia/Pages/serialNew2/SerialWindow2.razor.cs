@@ -15,7 +15,7 @@ using Dispatcher = Avalonia.Threading.Dispatcher;
 
 namespace BrileTia.Pages.serialNew2
 {
-    public class SerialWindow2 : ComponentBase
+    public class SerialWindow2 : ComponentBase, IDisposable
     {
         [Inject]
         private BrileTia.Services.FileDialogService fileDialogService { get; set; }
@@ -171,7 +171,7 @@ namespace BrileTia.Pages.serialNew2
                     });
                 };
 
-                N.C.ShowMessageBoxFunc += (N.C.MessageBoxButtons buttons, string title, string message) =>
+                N.C.ShowMessageBoxFunc += showMessageBox = (N.C.MessageBoxButtons buttons, string title, string message) =>
                 {
                     N.C.MessageBoxResult res = N.C.MessageBoxResult.Ok;
                     Dispatcher.UIThread.InvokeAsync(async () =>
@@ -182,7 +182,7 @@ namespace BrileTia.Pages.serialNew2
                     return res;
                 };
 
-                N.C.AskUserModal += (m) =>
+                N.C.AskUserModal += askUser = (m) =>
                 {
                     var result = "";
                     Dispatcher.UIThread.InvokeAsync(async () =>
@@ -194,12 +194,12 @@ namespace BrileTia.Pages.serialNew2
                     return result;
                 };
 
-                N.C.ConnectedChanged += () =>
+                N.C.ConnectedChanged += connectedChanged = () =>
                 {
                     Console.WriteLine($"Conected changed to {N.C.Connected}");
                     try
                     {
-                        StateHasChanged();
+                        InvokeAsync(StateHasChanged);
                     }
                     catch (Exception e)
                     {
@@ -213,6 +213,7 @@ namespace BrileTia.Pages.serialNew2
                     updateMessage = message;
                     updateMessageTitle = title;
                     showUpdateMessage = true;
+                    InvokeAsync(StateHasChanged);
                 };
 
                 N.C.HideUpdateMessage = () =>
@@ -220,6 +221,7 @@ namespace BrileTia.Pages.serialNew2
                     showUpdateMessage = false;
                     updateMessage = "";
                     updateMessageTitle = "";
+                    InvokeAsync(StateHasChanged);
                 };
 
             }
@@ -228,6 +230,18 @@ namespace BrileTia.Pages.serialNew2
                 Console.WriteLine(e.Message);
                 Console.WriteLine(e.StackTrace);
             }
+        }
+
+        Func<N.C.MessageBoxButtons, string, string, N.C.MessageBoxResult> showMessageBox;
+        Func<string, string> askUser;
+        Action connectedChanged;
+
+        /// <summary>The handlers this window added to the shared device callbacks go with it; the next window adds its own.</summary>
+        public void Dispose()
+        {
+            N.C.ShowMessageBoxFunc -= showMessageBox;
+            N.C.AskUserModal -= askUser;
+            N.C.ConnectedChanged -= connectedChanged;
         }
 
         static bool IsEnabled()
@@ -307,7 +321,7 @@ namespace BrileTia.Pages.serialNew2
         async Task DownloadLibrary(string libraryName)
         {
             byte[] bytes = await client.ApiBrandsDownloadLibraryAsync(libraryName, api.sessionID);
-            serialSelectorService.Libraries.Add(libraryName, bytes);
+            serialSelectorService.Libraries[libraryName] = bytes;
         }
 
         private async Task SaveLogsToFile()
