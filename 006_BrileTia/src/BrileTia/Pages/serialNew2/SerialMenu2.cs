@@ -46,26 +46,33 @@ namespace BrileTia.Pages.serialNew2
         }
 
         /// <summary>
-        /// This is async void, started from the first render. An error from the brand API is not
-        /// caught here and is not observed by the caller.
+        /// This is async void, started from the first render, so nothing observes it: an error
+        /// from the brand API is caught and written to the console here, and the menu stays empty.
         /// </summary>
         async private void Load()
         {
-            Console.WriteLine("Loading menu for Briletia");
-            var client = api.getClient();
-            api.RefreshActivity();
-            Menu = await client.ApiBrandsAsync(api.sessionID);
-            // Brands are taken from the full menu without duplicates and sorted alphabetically.
-            // For example, cars from A, B, A become the list A, B.
-            Brands = Menu.Select(a => a.Brand).Distinct().OrderBy(a => a).ToList();
-            // A selection handed in by the parent is restored so the menu reopens where it was
-            // left. The model is not restored, because only the brand and item are passed in.
-            if (SelectedBrandAndItem != null)
+            try
             {
-                selectedBrand = SelectedBrandAndItem.Value.brand;
-                selectedItem = SelectedBrandAndItem.Value.item;
+                Console.WriteLine("Loading menu for Briletia");
+                var client = api.getClient();
+                api.RefreshActivity();
+                Menu = await client.ApiBrandsAsync(api.sessionID);
+                // Brands are taken from the full menu without duplicates and sorted alphabetically.
+                // For example, cars from A, B, A become the list A, B.
+                Brands = Menu.Select(a => a.Brand).Distinct().OrderBy(a => a).ToList();
+                // A selection handed in by the parent is restored so the menu reopens where it was
+                // left. The model is not restored, because only the brand and item are passed in.
+                if (SelectedBrandAndItem != null)
+                {
+                    selectedBrand = SelectedBrandAndItem.Value.brand;
+                    selectedItem = SelectedBrandAndItem.Value.item;
+                }
+                StateHasChanged();
             }
-            StateHasChanged();
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
             return;
         }
 
