@@ -11,6 +11,8 @@
 // - firmware: 0xE1 enters the boot loader, 0xE4 appends 32-byte blocks, 0xE0 starts the written image; the image's first
 //   32 bytes hold its version name (ASCII, NUL padded), which 0x00 then reports (BrileTiaBox compares it + ".bin").
 // Settings from the environment: BRILETIA_BOX_FIRMWARE, BRILETIA_BOX_SERIAL (16 hex digits), BRILETIA_BOX_VIN.
+// For tests: PendingFirst makes the ECU answer 7F sid 78 (response pending) before each UDS answer over 0x03/0x04;
+// RejectImages makes the boot loader refuse 0xE4 blocks, so a firmware update leaves the running image as it was.
 using System.Diagnostics;
 using System.Text;
 
@@ -24,6 +26,7 @@ namespace N
         static readonly int[] BusBaud = { 500000, 250000 };
         static readonly (int ch, uint id, int period)[] Traffic = { (0, 0x0C9, 20), (0, 0x3E9, 100), (1, 0x18FEF100 | 0x40000000, 100) };
         public static readonly BoxSimulator Box = new(); // after the tables its constructor reads
+        public bool PendingFirst, RejectImages;
 
         class Channel { public int Baud; public bool Fd; public readonly Dictionary<byte, uint> Filters = new(); public uint UdsTx, UdsRx; public bool Uds; }
 
@@ -124,7 +127,7 @@ namespace N
                 case 0xE2: return Ok(serial);
                 case 0xE1: boot = true; image = new List<byte>(); return Ok();
                 case 0xE4:
-                    if (!boot) return Err(0x03);
+                    if (!boot || RejectImages) return Err(0x03);
                     image.AddRange(p); return Ok();
                 case 0xE0:
                     if (boot && image?.Count > 0)
@@ -174,6 +177,7 @@ namespace N
                     if (!ch[c].Uds || ch[c].Baud == 0) return Reply(cmd, 0xE6, Array.Empty<byte>());
                     if (p.Length < 3) return Err(0x04);
                     var answer = ch[c].Baud == BusBaud[c] ? Node(c, ch[c].UdsTx, ch[c].UdsRx, p.Skip(2).ToArray()) : null;
+                    if (answer != null && PendingFirst) link.Deliver(Ok(new byte[] { 0x7F, p[2], 0x78 }));
                     if (answer != null) return Ok(answer);
                     int wait = Math.Min(p[0] | p[1] << 8, 1500);
                     Task.Delay(wait).ContinueWith(_ => link.Deliver(Reply(cmd, 0xE5, Array.Empty<byte>())));

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using API;
 using Avalonia.Controls;
@@ -92,6 +93,42 @@ public class BoxTests : BunitContext
     }
 
     [Fact]
+    public void Serial2ClearsTheOverlayWhenTheFirmwareUpdateFails()
+    {
+        N.C.OpenPort("BrileTia", false);
+        var running = Encoding.ASCII.GetString(N.C.SendAndReciveCommand(0x00, Array.Empty<byte>()).Skip(8).ToArray());
+        SetBoxFirmware("BTB_1_0_0");
+        N.BoxSimulator.Box.RejectImages = true;
+        try
+        {
+            var cut = Render<Index>();
+
+            cut.WaitForAssertion(() => Assert.Contains(N.C.TempLogs, l => l.Contains("Unsuccessful software update")), TimeSpan.FromSeconds(90));
+            cut.WaitForAssertion(() =>
+            {
+                Assert.Contains("BrileTia interface not connected", cut.Markup);
+                Assert.DoesNotContain("class=\"load\"", cut.Markup);
+            }, TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            N.BoxSimulator.Box.RejectImages = false;
+            N.C.OpenPort("BrileTia", false);
+            SetBoxFirmware(running);
+        }
+    }
+
+    /// <summary>Writes an image named version through the box's boot loader, on an open port, and closes it.</summary>
+    static void SetBoxFirmware(string version)
+    {
+        N.C.SendAndReciveCommand(0xE1, Array.Empty<byte>());
+        N.C.SendAndReciveCommand(0xE4, Encoding.ASCII.GetBytes(version.PadRight(32, '\0')));
+        N.C.SendAndReciveCommand(0xE0, Array.Empty<byte>());
+        N.C.ClosePort();
+        N.C.TempLogs.Clear();
+    }
+
+    [Fact]
     public void SaveLogsHandsTheEncryptedLogToTheSaveDialog()
     {
         var cut = OpenSerial2();
@@ -159,6 +196,43 @@ public class BoxTests : BunitContext
         Assert.Empty(avalonia.Value.Dispatch(() => mainWindow.Value.OwnedWindows.ToList(), default).Result);
     }
 
+    [Fact]
+    public void Serial2OpenedAgainAddsItsLibraryQuestionHandlersOnce()
+    {
+        N.C.ShowMessageBoxFunc = null;
+        N.C.AskUserModal = null;
+        for (var i = 0; i < 2; i++)
+        {
+            DisposeComponentsAsync().Wait();   // the user leaves /serial2 and comes back
+            var cut = OpenSerial2();
+            PickGolf(cut);
+            cut.WaitForAssertion(() => Assert.Same(cut.FindComponent<SerialWindow2>().Instance, N.C.AskUserModal?.GetInvocationList().Last().Target), TimeSpan.FromSeconds(10));
+        }
+
+        Assert.Single(N.C.ShowMessageBoxFunc.GetInvocationList());
+        Assert.Single(N.C.AskUserModal.GetInvocationList());
+    }
+
+    [Fact]
+    public void Serial2MenuOutlivesAFailedBrandRequest()
+    {
+        api.sessionID = "expired";   // the server refuses the brand list
+        var escaped = new List<object>();   // what would end the Blazor Server circuit: the dispatcher's unhandled exceptions
+        typeof(Microsoft.AspNetCore.Components.Dispatcher).GetEvent("UnhandledException", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .GetAddMethod(true)!.Invoke(Renderer.Dispatcher, new object[] { (UnhandledExceptionEventHandler)((_, e) => escaped.Add(e.ExceptionObject)) });
+
+        var cut = Render<Index>();
+
+        cut.WaitForAssertion(() =>
+        {
+            cut.FindComponent<SerialMenu2>();
+            Assert.DoesNotContain("class=\"load\"", cut.Markup);
+        }, TimeSpan.FromSeconds(90));
+        Thread.Sleep(3000);   // the menu's request fails meanwhile
+        Assert.Empty(escaped);
+        Assert.DoesNotContain("interfaceMenuContainer", cut.Markup);
+    }
+
     static async Task<Window> Dialog(string title)
     {
         for (var i = 0; i < 500; i++, await Task.Delay(20))
@@ -191,6 +265,17 @@ public class BoxTests : BunitContext
     }
 
     [Fact]
+    public void SendAndReciveCommandGetsItsReplyWhileTheReceiveLoopRuns()
+    {
+        N.C.OpenPort(N.C.GetPorts().Last(), true);
+        Thread.Sleep(500);   // the receive loop is reading
+
+        for (var i = 0; i < 2; i++)
+            Assert.Equal("4254010000004D2A", Convert.ToHexString(N.C.SendAndReciveCommand(0xE2, Array.Empty<byte>()).Skip(8).ToArray()));
+        N.C.ClosePort();
+    }
+
+    [Fact]
     public void KoparkaSendThenCheckStatusDecodesTheVin()
     {
         N.C.SessionID = api.sessionID;
@@ -217,6 +302,28 @@ public class BoxTests : BunitContext
         Assert.Equal(UDS.ErrorCode.NOK, UDS.ExecuteService(0x22, new byte[] { 0x12, 0x34 }, out var negative));
         Assert.Equal(new byte[] { 0x7F, 0x22, 0x31 }, negative.Skip(8));
         Assert.True(UDS.Close_UDS1());
+    }
+
+    [Fact]
+    public void UdsWaitsOutResponsePendingForAShortAnswer()
+    {
+        N.C.OpenPort(N.C.GetPorts().Last(), false);
+        UDS.Close_UDS1();
+        Assert.True(UDS.EnsureConnection(500000, (ushort)0x7E0, (ushort)0x7E8));
+        N.BoxSimulator.Box.PendingFirst = true;
+        try
+        {
+            // pending trouble codes (status mask 04): none, so the answer is 59 02 FF
+            var read = Task.Run(() => UDS.ExecuteService(0x19, new byte[] { 0x02, 0x04 }, out var answer) == UDS.ErrorCode.OK ? answer.Skip(8).ToArray() : null);
+
+            Assert.True(read.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal(new byte[] { 0x59, 0x02, 0xFF }, read.Result);
+        }
+        finally
+        {
+            N.BoxSimulator.Box.PendingFirst = false;
+            UDS.Close_UDS1();
+        }
     }
 }
 
