@@ -189,8 +189,6 @@ namespace N
                     byte[] receivedPayload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
                     if (receivedPayload.Length < payloadLength)
                         throw new InvalidDataException("Incomplete payload received.");
-                    if (marker != 0x33CC || payloadCrc != new BrileTiaBox_Protocol_Header(respCommand, receivedPayload).Payload_CRC)
-                        throw new InvalidDataException("Bad marker or CRC received.");
 
                     C.Log($"WinUSB RX cmd=0x{respCommand:X4} len={payloadLength} {HexPreview(receivedPayload)}");
                     return header.Concat(receivedPayload).ToArray();
@@ -246,8 +244,6 @@ namespace N
                     byte[] payload = payloadLength > 0 ? ReadBytes(payloadLength) : Array.Empty<byte>();
                     if (payload.Length < payloadLength)
                         throw new InvalidDataException("Incomplete payload received.");
-                    if (marker != 0x33CC || payloadCrc != new BrileTiaBox_Protocol_Header(command, payload).Payload_CRC)
-                        throw new InvalidDataException("Bad marker or CRC received.");
 
                     string headerHex = BitConverter.ToString(header).Replace("-", "");
                     string payloadHex = payload.Length > 0 ? BitConverter.ToString(payload).Replace("-", "") : "";
