@@ -4,7 +4,7 @@
 # xauth and GTK 3 (the open/save dialogs) when they are missing.
 set -euo pipefail
 cd "$(dirname "$0")"
-web=006_BrileTia
+web=BrileTia
 need=()
 command -v xvfb-run >/dev/null 2>&1 || need+=(xvfb)
 command -v xauth >/dev/null 2>&1 || need+=(xauth)
