@@ -5,7 +5,7 @@ namespace WelriFen;
 
 /// <summary>
 /// Decides whether a physical NIC MAC is a stable, real-hardware identity or one of the
-/// dynamic/virtual adapters that change with VPN, Wi-Fi, Hyper-V and sleep (design §2.1, §8.2).
+/// dynamic/virtual adapters that change with VPN, Wi-Fi, Hyper-V and sleep.
 /// </summary>
 public static class NicQualityFilter
 {

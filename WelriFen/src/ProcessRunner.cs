@@ -6,7 +6,7 @@ namespace WelriFen;
 
 /// <summary>
 /// Runs a subprocess and captures stdout with a hard timeout so a broken `sysctl`/`system_profiler`
-/// cannot stall the GUI (design §8.4). Returns null on timeout, missing binary or any error.
+/// cannot stall the GUI. Returns null on timeout, missing binary or any error.
 /// Stderr is left unredirected so no task is needed and nothing is discarded.
 /// </summary>
 public static class ProcessRunner

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace WelriFen;
 
 /// <summary>
-/// Pure helpers shaping the Windows collection source (design §8.2, §8.3). They carry no
+/// Pure helpers shaping the Windows collection source. They carry no
 /// Win32 dependency.
 /// </summary>
 public static class WindowsAdapter
@@ -16,7 +16,7 @@ public static class WindowsAdapter
         return null;
     }
 
-    /// <summary>True when a NetworkAddress registry override is present and must replace the burned-in NIC MAC (design §2.1).</summary>
+    /// <summary>True when a NetworkAddress registry override is present and must replace the burned-in NIC MAC.</summary>
     public static bool IsMacOverridden(string? registryNetworkAddress) => !string.IsNullOrWhiteSpace(registryNetworkAddress);
 
     internal static string? CategoryFor(string? burnedIn, string? presented, bool overridden)

@@ -8,7 +8,7 @@ namespace WelriFen;
 
 /// <summary>
 /// Collects hardware identifiers without any new dependency: CIM/WMI via System.Management and
-/// the NIC list via NetworkInterface (design §2.5, §8.3). All CIM access is best effort — a miss
+/// the NIC list via NetworkInterface. All CIM access is best effort — a miss
 /// yields a null probe rather than an exception.
 /// </summary>
 public static class WindowsHardwareSource
