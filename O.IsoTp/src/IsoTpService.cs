@@ -57,7 +57,7 @@ public class IsoTpService
 
         // Up to seven bytes fit in one single frame, and the task completes at once without
         // waiting for flow control.
-        if (data.Length <= 7)
+        if (data.Length <= FrameBase.MaxSingleFrameDataLength)
         {
             Parent.CanTransmit(TXAddress, new SingleFrame(data).CompleteFrame);
             return Task.CompletedTask; //No flow-control needed if sending single frame
@@ -71,7 +71,7 @@ public class IsoTpService
         var sendingBytes = new Queue<byte>();
         // The first frame carries six payload bytes, because its two header bytes hold the 12-bit
         // total length.
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < FrameBase.MaxFirstFrameDataLength; i++)
         {
             sendingBytes.Enqueue(txBuffer.Dequeue());
         }
@@ -182,9 +182,9 @@ public class IsoTpService
 
     private void SendAllConsecutive(double separationTime)
     {
-        // 0xFFF is large enough to act as "no limit", because the loop stops when the buffer is
-        // empty.
-        SendBurstConsecutive(0xFFF, separationTime);
+        // MaxFrameBurstCount (0xFFF) is large enough to act as "no limit", because the loop stops
+        // when the buffer is empty.
+        SendBurstConsecutive(FrameBase.MaxFrameBurstCount, separationTime);
     }
 
     private void SendBurstConsecutive(int frameBurstCount, double separationTime)
@@ -194,7 +194,7 @@ public class IsoTpService
         {
             // Each consecutive frame carries seven bytes, and the last one carries whatever is
             // left.
-            var loadSize = txBuffer.Count >= 7 ? 7 : txBuffer.Count;
+            var loadSize = txBuffer.Count >= FrameBase.MaxConsecutiveFrameDataLength ? FrameBase.MaxConsecutiveFrameDataLength : txBuffer.Count;
             var sendingBytes = new Queue<byte>();
             for (int i = 0; i < loadSize; i++)
             {
