@@ -21,14 +21,14 @@ public class ConsecutiveFrame : FrameBase
         }
 
         Index = index;
-        PayloadLength = 7;
+        PayloadLength = MaxConsecutiveFrameDataLength;
     }
 
     public static ConsecutiveFrame FromData(byte[] data)
     {
-        var frameData = data.Skip(1).Take(7).ToArray();
+        var frameData = data.Skip(headerLength).Take(MaxConsecutiveFrameDataLength).ToArray();
         // The low nibble of the first byte is the sequence index, from 0 to 15.
-        var index = (byte)(data[0] & 0b00001111);
+        var index = (byte)(data[0] & LowNibbleMask);
         return new ConsecutiveFrame(frameData, index);
     }
 

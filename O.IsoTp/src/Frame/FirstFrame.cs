@@ -21,13 +21,13 @@ public class FirstFrame : FrameBase
     {
         // The length is 12 bits: the low nibble of byte 0 followed by byte 1. For example, 0x10
         // 0x14 gives 20.
-        var length = ((data[0] << 8) + data[1]) & frameLengthMask;
-        return new FirstFrame(data.Skip(2).Take(length).ToArray(), length);
+        var length = ((data[0] << ByteShift) + data[1]) & frameLengthMask;
+        return new FirstFrame(data.Skip(headerLength).Take(length).ToArray(), length);
     }
 
     protected override byte[] GetHeader()
     {
         // A length over 0xFFF is cut to its low 12 bits.
-        return [(byte)(HeaderIdentifier + ((PayloadLength >> 8) & 0x0F)), (byte)(PayloadLength & 0xFF)];
+        return [(byte)(HeaderIdentifier + ((PayloadLength >> ByteShift) & LowNibbleMask)), (byte)(PayloadLength & ByteMask)];
     }
 }

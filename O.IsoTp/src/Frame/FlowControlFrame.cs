@@ -51,7 +51,7 @@ public class FlowControlFrame : FrameBase
 
     public static FlowControlFrame FromData(byte[] data)
     {
-        var flag = (byte)(data[0] & 0b00001111);
+        var flag = (byte)(data[0] & LowNibbleMask);
         var bursts = data[1];
         double sepTime = 0;
         // Values from 0 to 127 are milliseconds, and 0xF1 to 0xF9 are steps of 100 microseconds.
@@ -65,7 +65,7 @@ public class FlowControlFrame : FrameBase
             var timeByte = data[SeparationTimeByte];
             if (timeByte >= SeparationTimeusLow && timeByte <= SeparationTimeusHigh)
             {
-                var timeStart = data[SeparationTimeByte] & 0b00001111;
+                var timeStart = data[SeparationTimeByte] & LowNibbleMask;
                 // For example, 0xF3 gives 0.3 ms.
                 sepTime = 0.1 * timeStart;
             }

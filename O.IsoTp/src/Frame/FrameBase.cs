@@ -56,7 +56,7 @@ public abstract class FrameBase
     public static FrameBase Parse(byte[] data)
     {
         // The high nibble of the first byte selects the frame type, and any code above 3 throws.
-        return (byte)(data[0] >> 4) switch
+        return (byte)(data[0] >> NibbleShift) switch
         {
             SingleFrame.FrameCode => SingleFrame.FromData(data),
             FirstFrame.FrameCode => FirstFrame.FromData(data),

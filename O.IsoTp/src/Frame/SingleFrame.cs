@@ -19,7 +19,7 @@ public class SingleFrame : FrameBase
     public SingleFrame(byte[] data, int length)
         : base(data)
     {
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(length, 7);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(length, MaxSingleFrameDataLength);
         Length = length;
     }
 
@@ -33,8 +33,8 @@ public class SingleFrame : FrameBase
     {
         // Uses the declared length from the header rather than the frame size, which drops any
         // trailing padding.
-        var length = data[0] & 0b00001111;
-        return new SingleFrame(data.Skip(1).Take(length).ToArray(), length);
+        var length = data[0] & LowNibbleMask;
+        return new SingleFrame(data.Skip(headerLength).Take(length).ToArray(), length);
     }
 
     protected override byte[] GetHeader()
