@@ -65,9 +65,9 @@ public class FlowControlFrame : FrameBase
             var timeByte = data[SeparationTimeByte];
             if (timeByte >= SeparationTimeusLow && timeByte <= SeparationTimeusHigh)
             {
-                var timeStart = data[SeparationTimeByte] & LowNibbleMask;
+                var tenths = data[SeparationTimeByte] & LowNibbleMask;
                 // For example, 0xF3 gives 0.3 ms.
-                sepTime = 0.1 * timeStart;
+                sepTime = 0.1 * tenths;
             }
         }
         return new FlowControlFrame((FCFlag)flag, bursts, sepTime);
