@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.Intrinsics.Arm;
 using System.Threading;
 
 namespace BrileTia.Pages.cananalyzer

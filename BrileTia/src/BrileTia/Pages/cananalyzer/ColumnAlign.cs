@@ -1,12 +1,3 @@
-using Avalonia.Media;
-using Serilog;
-using Serilog.Core;
-using Serilog.Events;
-using Serilog.Formatting;
-using Serilog.Formatting.Display;
-using System.Text.Json;
-using static System.Net.Mime.MediaTypeNames;
-
 namespace BrileTia.Pages.cananalyzer
 {
     /// <summary>

@@ -1,9 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using Microsoft.JSInterop;
-using System.Runtime.InteropServices.JavaScript;
 using System.Threading.Tasks;
 
 namespace BrileTia.Pages.diagnosticgateway
