@@ -279,8 +279,8 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         uint id = frame.Id;
         // Flag bits ride in the id's top bits: 0x40000000 marks an extended id and 0x80000000
         // marks FD.
-        if (frame.IsExtended) id |= 0x40000000;
-        if (frame.IsFD) id |= 0x80000000;
+        if (frame.IsExtended) id |= (uint)CANFlags.Extended;
+        if (frame.IsFD) id |= (uint)CANFlags.CanFd;
 
         canBusService.Send(frame.Channel, new FrameCAN {
             Id = id,
