@@ -387,8 +387,8 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         if (frames.Count == 0)
             return;
 
-        string script = BuildLog(frames);
-        byte[] data = Encoding.UTF8.GetBytes(script);
+        string log = BuildLog(frames);
+        byte[] data = Encoding.UTF8.GetBytes(log);
 
         await fileDialogService.SaveFileDialog(CreateFileName(), data);
     }
@@ -401,7 +401,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
 
     private string BuildLog(List<CanFrame> frames) {
         var sb = new StringBuilder();
-        var now = frames.First().Timestamp;
+        var start = frames.First().Timestamp;
         var duration = (frames.Last().Timestamp - frames.First().Timestamp).TotalMilliseconds;
 
         // Header carries frame count and whole milliseconds. For example, 83456.7 ms gives 83456
@@ -412,10 +412,10 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         );
 
         foreach (CanFrame frame in frames) {
-            var timestr = (frame.Timestamp - now).TotalSeconds;
+            var seconds = (frame.Timestamp - start).TotalSeconds;
             // Times are relative to the first frame and use a comma separator, so 1.5 s becomes
             // "01,500000".
-            var time = $"{timestr:00.000000}".Replace('.', ',');
+            var time = $"{seconds:00.000000}".Replace('.', ',');
             var rawid = $"{(frame.IsExtended ? "00000005" : "00000004")}";
             var id = frame.Id.ToString(frame.IsExtended ? "X8" : "X3");
             var data = BitConverter.ToString(frame.Data).Replace("-", " ");
