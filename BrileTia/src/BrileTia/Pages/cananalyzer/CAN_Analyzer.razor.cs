@@ -31,13 +31,13 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         {
             Name = "K15",
             State = PowerPin.Off,
-            value=2048
+            GpioBit=2048
         },
         new PinModel
         {
             Name = "K30",
             State = PowerPin.Off,
-            value=1024
+            GpioBit=1024
         }
     };
 
@@ -250,7 +250,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
     private class PinModel {
         public string Name { get; set; }
         public PowerPin State { get; set; }
-        public int value { get; set; }
+        public int GpioBit { get; set; }
     }
 
     private void TogglePin(PinModel pin) {
@@ -261,7 +261,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
 
         foreach (var p in pins) {
             if (p.State == PowerPin.On)
-                gpioState |= (uint)p.value;
+                gpioState |= (uint)p.GpioBit;
         }
 
         service.SetGPIO(gpioState);
