@@ -93,13 +93,11 @@ public class ChannelContext
         row.Dlc = frame.Dlc;
 
         // ASCII
-        string ascii = new string(
+        row.Ascii = new string(
             frame.Data.Take(frame.Dlc)
                 .Select(b => b >= 32 && b <= 126 ? (char)b : '\u00A0')
                 .ToArray()
         ).PadRight(8);
-        
-        row.Ascii = ascii;
     }
 
 
