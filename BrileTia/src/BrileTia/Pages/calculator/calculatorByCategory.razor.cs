@@ -115,9 +115,7 @@ namespace BrileTia.Pages.calculator
                     SterownikID = sterownikiContainer.Sterownik.Id,
                     Files = sterownikiContainer.requestedFiles
                 };
-                List<DaneSterownika> resultset = await client.ApiSterownikReadAsync(api.sessionID, req);
-
-                sterownikiContainer.DaneSterownika = resultset;
+                sterownikiContainer.DaneSterownika = await client.ApiSterownikReadAsync(api.sessionID, req);
                 sterownikiContainer.Load = false;
                 // Results render before the alerts are applied. The dialog appears on the
                 // re-render Blazor performs after the event callback completes.
