@@ -58,7 +58,6 @@ public class EspControl : ComponentBase
     {
         var d = req[config.Translations[name]];
         if (d == null) return "red";
-        if (d == null) return "red";
         if (d == "") return "red";
         return "green";
     }
