@@ -62,7 +62,7 @@ public class EspControl : ComponentBase
         return "green";
     }
 
-    private List<String> GetValuesForCodding(string name)
+    private List<String> GetValuesForCoding(string name)
     {
         if (!config.PossibleValuesForCoding.ContainsKey(name))
         {
@@ -153,7 +153,7 @@ public class EspControl : ComponentBase
         builder.AddAttribute(19, "onchange", EventCallback.Factory.CreateBinder(this, newValue => Value = newValue, Value));
         builder.SetUpdatesAttributeName("value");
         // An option without listed values renders an empty select.
-        foreach (var option in GetValuesForCodding(name))
+        foreach (var option in GetValuesForCoding(name))
         {
             // Every option reuses sequence numbers 20 to 22. The diff keys on these compile-time
             // positions, not on the loop index.
