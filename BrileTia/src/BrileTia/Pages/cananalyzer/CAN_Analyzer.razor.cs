@@ -31,13 +31,13 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         {
             Name = "K15",
             State = PowerPin.Off,
-            value=2048
+            GpioBit=2048
         },
         new PinModel
         {
             Name = "K30",
             State = PowerPin.Off,
-            value=1024
+            GpioBit=1024
         }
     };
 
@@ -250,7 +250,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
     private class PinModel {
         public string Name { get; set; }
         public PowerPin State { get; set; }
-        public int value { get; set; }
+        public int GpioBit { get; set; }
     }
 
     private void TogglePin(PinModel pin) {
@@ -261,7 +261,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
 
         foreach (var p in pins) {
             if (p.State == PowerPin.On)
-                gpioState |= (uint)p.value;
+                gpioState |= (uint)p.GpioBit;
         }
 
         service.SetGPIO(gpioState);
@@ -279,8 +279,8 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         uint id = frame.Id;
         // Flag bits ride in the id's top bits: 0x40000000 marks an extended id and 0x80000000
         // marks FD.
-        if (frame.IsExtended) id |= 0x40000000;
-        if (frame.IsFD) id |= 0x80000000;
+        if (frame.IsExtended) id |= (uint)CANFlags.Extended;
+        if (frame.IsFD) id |= (uint)CANFlags.CanFd;
 
         canBusService.Send(frame.Channel, new FrameCAN {
             Id = id,
@@ -387,8 +387,8 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         if (frames.Count == 0)
             return;
 
-        string script = BuildLog(frames);
-        byte[] data = Encoding.UTF8.GetBytes(script);
+        string log = BuildLog(frames);
+        byte[] data = Encoding.UTF8.GetBytes(log);
 
         await fileDialogService.SaveFileDialog(CreateFileName(), data);
     }
@@ -401,7 +401,7 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
 
     private string BuildLog(List<CanFrame> frames) {
         var sb = new StringBuilder();
-        var now = frames.First().Timestamp;
+        var start = frames.First().Timestamp;
         var duration = (frames.Last().Timestamp - frames.First().Timestamp).TotalMilliseconds;
 
         // Header carries frame count and whole milliseconds. For example, 83456.7 ms gives 83456
@@ -412,10 +412,10 @@ public partial class CAN_Analyzer : ComponentBase, IDisposable {
         );
 
         foreach (CanFrame frame in frames) {
-            var timestr = (frame.Timestamp - now).TotalSeconds;
+            var seconds = (frame.Timestamp - start).TotalSeconds;
             // Times are relative to the first frame and use a comma separator, so 1.5 s becomes
             // "01,500000".
-            var time = $"{timestr:00.000000}".Replace('.', ',');
+            var time = $"{seconds:00.000000}".Replace('.', ',');
             var rawid = $"{(frame.IsExtended ? "00000005" : "00000004")}";
             var id = frame.Id.ToString(frame.IsExtended ? "X8" : "X3");
             var data = BitConverter.ToString(frame.Data).Replace("-", " ");

@@ -58,12 +58,11 @@ public class EspControl : ComponentBase
     {
         var d = req[config.Translations[name]];
         if (d == null) return "red";
-        if (d == null) return "red";
         if (d == "") return "red";
         return "green";
     }
 
-    private List<String> GetValuesForCodding(string name)
+    private List<String> GetValuesForCoding(string name)
     {
         if (!config.PossibleValuesForCoding.ContainsKey(name))
         {
@@ -154,7 +153,7 @@ public class EspControl : ComponentBase
         builder.AddAttribute(19, "onchange", EventCallback.Factory.CreateBinder(this, newValue => Value = newValue, Value));
         builder.SetUpdatesAttributeName("value");
         // An option without listed values renders an empty select.
-        foreach (var option in GetValuesForCodding(name))
+        foreach (var option in GetValuesForCoding(name))
         {
             // Every option reuses sequence numbers 20 to 22. The diff keys on these compile-time
             // positions, not on the loop index.
