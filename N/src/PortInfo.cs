@@ -1,6 +1,4 @@
 using System;
-using N;
-using static System.Net.WebRequestMethods;
 
 namespace N
 {
