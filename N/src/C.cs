@@ -2,7 +2,6 @@ using Koparka;
 using Microsoft.CodeAnalysis.Scripting;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -87,10 +86,8 @@ namespace N
         public static void LogInfo(string line) { Log(LogLevel.INFO, line); }
         public static void Log(LogLevel level, string line)
         {
-            Stopwatch stopwatch = Stopwatch.StartNew();
             if (level == LogLevel.INFO)
             {
-                stopwatch = Stopwatch.StartNew();
                 MyLine?.Invoke(line);
                 line = " :I: " + line;
             }
@@ -105,7 +102,6 @@ namespace N
                     TempLogs = new List<string>();
 
                 TempLogs.Add($"{DateTime.Now.ToString("HH:mm:ss.fff")}{line}");
-                stopwatch = Stopwatch.StartNew();
             }
             catch { }
         }
