@@ -120,7 +120,6 @@ namespace API
         /// </summary>
         public static ErrorCode ExecuteService(byte sid, byte[] request_data, out byte[] response_data, uint timeout_ms = 1000)
         {
-            var ret_val = ErrorCode.OK;
             var waiting_for_pending_response = false;
 
             // The request frame is the timeout as 2 little-endian bytes, then the sid, then
@@ -197,7 +196,7 @@ namespace API
                 else
                     break;
             } while (waiting_for_pending_response);
-            return ret_val;
+            return ErrorCode.OK;
         }
     }
 }

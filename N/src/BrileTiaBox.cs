@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -62,10 +61,8 @@ namespace N
                 return BitConverter.ToString(serial).Replace("-", "");
             }
 
-            serial = Array.Empty<byte>();
-
             // Wysyłka komendy z pustym payloadem (Header length = 0)
-            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]).ToArray());
+            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]));
 
             string val = BitConverter.ToString(serial).Replace("-", "");
             C.LogInfo("BrileTiaBox: Read serial number " + val);
@@ -81,7 +78,7 @@ namespace N
             {
                 try
                 {
-                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0x0000, new byte[0]).ToArray());
+                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0x0000, new byte[0]));
                     firmwareInBox = System.Text.Encoding.ASCII.GetString(payload).TrimEnd('\0');
 
                     if (!string.IsNullOrWhiteSpace(firmwareInBox))
@@ -129,8 +126,7 @@ namespace N
                 wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
                 wc.Headers.Add("key", "YOUR_API_KEY");
 
-                string serverResponse = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
-                firmwareNameInServer = serverResponse;
+                firmwareNameInServer = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
             }
             catch (Exception ex)
             {

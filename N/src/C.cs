@@ -145,9 +145,7 @@ namespace N
                 Model = model
             };
 
-            VinData task = client.ApiKoparkaStartrequestAsync(request).Result;
-
-            return task;
+            return client.ApiKoparkaStartrequestAsync(request).Result;
         }
 
         public static VinData KoparkaCheckStatus(string vin)

@@ -341,7 +341,7 @@ namespace N
                 UInt16 crc = initial;
                 for (UInt16 pos = 0; pos < len; pos++)
                 {
-                    crc ^= (UInt16)buf[pos];
+                    crc ^= buf[pos];
                     for (byte i = 8; i != 0; i--)
                     {
                         if ((crc & 0x0001) != 0)
@@ -393,10 +393,9 @@ namespace N
             public void ToSend(WinUsbPort link)
             {
                 byte[] headerBytes = Header.ToBytes();
-                byte[] payloadBytes = Payload;
 
                 // Łączymy nagłówek i payload w jeden bufor dla 1 wywołania USB
-                byte[] fullPacket = headerBytes.Concat(payloadBytes).ToArray();
+                byte[] fullPacket = headerBytes.Concat(Payload).ToArray();
 
                 link.Write(fullPacket, 0, fullPacket.Length);
             }
