@@ -64,9 +64,9 @@ namespace N
             // Wysyłka komendy z pustym payloadem (Header length = 0)
             serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]));
 
-            string val = BitConverter.ToString(serial).Replace("-", "");
-            C.LogInfo("BrileTiaBox: Read serial number " + val);
-            return val;
+            string serialHex = BitConverter.ToString(serial).Replace("-", "");
+            C.LogInfo("BrileTiaBox: Read serial number " + serialHex);
+            return serialHex;
         }
 
         /// <summary>
@@ -213,7 +213,7 @@ namespace N
                 }
             }
 
-            byte[] tmp = new byte[32];
+            byte[] chunk = new byte[32];
             C.LogInfo("BrileTiaBox: Write firmware");
 
             int lastLoggedProgress = -1;
@@ -221,27 +221,27 @@ namespace N
             // Wysyłamy binarkę partiami po 32 bajty
             for (uint i = 0; i < firmware.Length; i += 32)
             {
-                int bytesToCopy = (int)Math.Min(tmp.Length, firmware.Length - i);
-                Array.Copy(firmware, i, tmp, 0, bytesToCopy);
+                int bytesToCopy = (int)Math.Min(chunk.Length, firmware.Length - i);
+                Array.Copy(firmware, i, chunk, 0, bytesToCopy);
 
-                if (bytesToCopy < tmp.Length)
+                if (bytesToCopy < chunk.Length)
                 {
-                    for (int j = bytesToCopy; j < tmp.Length; j++)
+                    for (int j = bytesToCopy; j < chunk.Length; j++)
                     {
-                        tmp[j] = 0;
+                        chunk[j] = 0;
                     }
                 }
 
                 if (i == 0)
                 {
-                    C.SendCommand(0x00E4, tmp); 
+                    C.SendCommand(0x00E4, chunk); 
                     Thread.Sleep(6000); 
                     C.ClearInputBuf();
                 }
                 else
                 {
 
-                    C.SendAndReciveCommand(0x00E4, tmp);
+                    C.SendAndReciveCommand(0x00E4, chunk);
                 }
 
                 // Oblicz i wyślij postęp tylko gdy procent się zmienił

@@ -273,7 +273,7 @@ namespace N
 
         private byte[] ReadBytes(int count)
         {
-            byte[] tmp = new byte[count];
+            byte[] buffer = new byte[count];
             int offset = 0;
             int maxTimeoutMs = 2000;
             var start = DateTime.Now;
@@ -288,7 +288,7 @@ namespace N
 
                 try
                 {
-                    int bytesRead = link.Read(tmp, offset, count - offset);
+                    int bytesRead = link.Read(buffer, offset, count - offset);
                     if (bytesRead == 0)
                         Thread.Sleep(1);
                     else
@@ -299,7 +299,7 @@ namespace N
                     Thread.Sleep(1);
                 }
             }
-            return tmp;
+            return buffer;
         }
 
         public void ClearInputBuf() => link?.DiscardInBuffer();

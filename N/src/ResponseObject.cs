@@ -13,9 +13,9 @@ namespace N
         {
             // Fields are separated by spaces and each one is a KEY=value pair; an empty line or
             // doubled spaces yield empty items.
-            string[] res = line.Split(' ');  // id=11B uds=6201F189565731323334353637383930
+            string[] items = line.Split(' ');  // id=11B uds=6201F189565731323334353637383930
             Dictionary<string, string> data = new Dictionary<string, string>();
-            foreach (string item in res)
+            foreach (string item in items)
             {
                 // An item without '=' (an empty one included) carries no field and is skipped.
                 string[] field = item.Split('=');
