@@ -62,7 +62,7 @@ namespace N
             }
 
             // Wysyłka komendy z pustym payloadem (Header length = 0)
-            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]));
+            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand((ushort)COMMAND.READ_SERIAL, new byte[0]));
 
             string serialHex = BitConverter.ToString(serial).Replace("-", "");
             C.LogInfo("BrileTiaBox: Read serial number " + serialHex);
@@ -78,7 +78,7 @@ namespace N
             {
                 try
                 {
-                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0x0000, new byte[0]));
+                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand((ushort)COMMAND.VERSION, new byte[0]));
                     firmwareInBox = System.Text.Encoding.ASCII.GetString(payload).TrimEnd('\0');
 
                     if (!string.IsNullOrWhiteSpace(firmwareInBox))
@@ -178,7 +178,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            C.SendCommand(0x00E1, new byte[] { });
+            C.SendCommand((ushort)COMMAND.JMP_BOOT, new byte[] { });
             Thread.Sleep(1000); 
             portManager.OpenPort(port, false); 
         }
@@ -186,7 +186,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            C.SendCommand(0x00E0, new byte[] { }); 
+            C.SendCommand((ushort)COMMAND.JMP_APLICATION, new byte[] { }); 
             Thread.Sleep(3000); 
             portManager.OpenPort(port, false);
         }
@@ -234,14 +234,14 @@ namespace N
 
                 if (i == 0)
                 {
-                    C.SendCommand(0x00E4, chunk); 
+                    C.SendCommand((ushort)COMMAND.WRITE_APLICATION, chunk); 
                     Thread.Sleep(6000); 
                     C.ClearInputBuf();
                 }
                 else
                 {
 
-                    C.SendAndReciveCommand(0x00E4, chunk);
+                    C.SendAndReciveCommand((ushort)COMMAND.WRITE_APLICATION, chunk);
                 }
 
                 // Oblicz i wyślij postęp tylko gdy procent się zmienił
