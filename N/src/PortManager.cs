@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
 using System.Threading.Tasks;
 
 namespace N
