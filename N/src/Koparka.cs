@@ -4,7 +4,7 @@ using System.Text;
 
 namespace Koparka
 {
-    /// <summary>Client of the maker's VIN service, in the style of the API.Client it sits beside.</summary>
+    /// <summary>Client of the maker's VIN service, in the style of API.Client.</summary>
     public class Client
     {
         private readonly HttpClient _httpClient;
