@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -62,14 +61,12 @@ namespace N
                 return BitConverter.ToString(serial).Replace("-", "");
             }
 
-            serial = Array.Empty<byte>();
-
             // Wysyłka komendy z pustym payloadem (Header length = 0)
-            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0xE2, new byte[0]).ToArray());
+            serial = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand((ushort)COMMAND.READ_SERIAL, new byte[0]));
 
-            string val = BitConverter.ToString(serial).Replace("-", "");
-            C.LogInfo("BrileTiaBox: Read serial number " + val);
-            return val;
+            string serialHex = BitConverter.ToString(serial).Replace("-", "");
+            C.LogInfo("BrileTiaBox: Read serial number " + serialHex);
+            return serialHex;
         }
 
         /// <summary>
@@ -81,7 +78,7 @@ namespace N
             {
                 try
                 {
-                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand(0x0000, new byte[0]).ToArray());
+                    byte[] payload = PortManager.BrileTiaBox_Protocol_Package.GetPayload(C.SendAndReciveCommand((ushort)COMMAND.VERSION, new byte[0]));
                     firmwareInBox = System.Text.Encoding.ASCII.GetString(payload).TrimEnd('\0');
 
                     if (!string.IsNullOrWhiteSpace(firmwareInBox))
@@ -129,8 +126,7 @@ namespace N
                 wc.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
                 wc.Headers.Add("key", "YOUR_API_KEY");
 
-                string serverResponse = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
-                firmwareNameInServer = serverResponse;
+                firmwareNameInServer = wc.DownloadString(UpdateServerUrl + "api/GetLatestVersion?serialNumber=" + serialHex);
             }
             catch (Exception ex)
             {
@@ -182,7 +178,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            C.SendCommand(0x00E1, new byte[] { });
+            C.SendCommand((ushort)COMMAND.JMP_BOOT, new byte[] { });
             Thread.Sleep(1000); 
             portManager.OpenPort(port, false); 
         }
@@ -190,7 +186,7 @@ namespace N
         {
             var portManager = PortManager.Instance();
             var port = portManager.Status().PortName;
-            C.SendCommand(0x00E0, new byte[] { }); 
+            C.SendCommand((ushort)COMMAND.JMP_APLICATION, new byte[] { }); 
             Thread.Sleep(3000); 
             portManager.OpenPort(port, false);
         }
@@ -217,7 +213,7 @@ namespace N
                 }
             }
 
-            byte[] tmp = new byte[32];
+            byte[] chunk = new byte[32];
             C.LogInfo("BrileTiaBox: Write firmware");
 
             int lastLoggedProgress = -1;
@@ -225,27 +221,27 @@ namespace N
             // Wysyłamy binarkę partiami po 32 bajty
             for (uint i = 0; i < firmware.Length; i += 32)
             {
-                int bytesToCopy = (int)Math.Min(tmp.Length, firmware.Length - i);
-                Array.Copy(firmware, i, tmp, 0, bytesToCopy);
+                int bytesToCopy = (int)Math.Min(chunk.Length, firmware.Length - i);
+                Array.Copy(firmware, i, chunk, 0, bytesToCopy);
 
-                if (bytesToCopy < tmp.Length)
+                if (bytesToCopy < chunk.Length)
                 {
-                    for (int j = bytesToCopy; j < tmp.Length; j++)
+                    for (int j = bytesToCopy; j < chunk.Length; j++)
                     {
-                        tmp[j] = 0;
+                        chunk[j] = 0;
                     }
                 }
 
                 if (i == 0)
                 {
-                    C.SendCommand(0x00E4, tmp); 
+                    C.SendCommand((ushort)COMMAND.WRITE_APLICATION, chunk); 
                     Thread.Sleep(6000); 
                     C.ClearInputBuf();
                 }
                 else
                 {
 
-                    C.SendAndReciveCommand(0x00E4, tmp);
+                    C.SendAndReciveCommand((ushort)COMMAND.WRITE_APLICATION, chunk);
                 }
 
                 // Oblicz i wyślij postęp tylko gdy procent się zmienił

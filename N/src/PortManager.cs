@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
-using System.Runtime.InteropServices;
-using Microsoft.Win32.SafeHandles;
 using System.Threading.Tasks;
 
 namespace N
@@ -273,7 +270,7 @@ namespace N
 
         private byte[] ReadBytes(int count)
         {
-            byte[] tmp = new byte[count];
+            byte[] buffer = new byte[count];
             int offset = 0;
             int maxTimeoutMs = 2000;
             var start = DateTime.Now;
@@ -288,7 +285,7 @@ namespace N
 
                 try
                 {
-                    int bytesRead = link.Read(tmp, offset, count - offset);
+                    int bytesRead = link.Read(buffer, offset, count - offset);
                     if (bytesRead == 0)
                         Thread.Sleep(1);
                     else
@@ -299,7 +296,7 @@ namespace N
                     Thread.Sleep(1);
                 }
             }
-            return tmp;
+            return buffer;
         }
 
         public void ClearInputBuf() => link?.DiscardInBuffer();
@@ -341,7 +338,7 @@ namespace N
                 UInt16 crc = initial;
                 for (UInt16 pos = 0; pos < len; pos++)
                 {
-                    crc ^= (UInt16)buf[pos];
+                    crc ^= buf[pos];
                     for (byte i = 8; i != 0; i--)
                     {
                         if ((crc & 0x0001) != 0)
@@ -393,10 +390,9 @@ namespace N
             public void ToSend(WinUsbPort link)
             {
                 byte[] headerBytes = Header.ToBytes();
-                byte[] payloadBytes = Payload;
 
                 // Łączymy nagłówek i payload w jeden bufor dla 1 wywołania USB
-                byte[] fullPacket = headerBytes.Concat(payloadBytes).ToArray();
+                byte[] fullPacket = headerBytes.Concat(Payload).ToArray();
 
                 link.Write(fullPacket, 0, fullPacket.Length);
             }
