@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using System.Text.Json;
-using Route = Microsoft.AspNetCore.Components.RouteAttribute;
-using static System.Net.WebRequestMethods;
 using Microsoft.AspNetCore.Components.Forms;
 
 namespace BrileTia.Pages.service
@@ -13,7 +11,7 @@ namespace BrileTia.Pages.service
     /// <summary>
     /// Reached at /service. The BACK link on the request detail page also leads here.
     /// </summary>
-    [@Route("/service")]
+    [Route("/service")]
     public class Service : ComponentBase
     {
         private API.Client client = null;

@@ -6,15 +6,13 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using BrileTia.Services;
 using System.Security.Cryptography;
-using static System.Net.WebRequestMethods;
-using Route = Microsoft.AspNetCore.Components.RouteAttribute;
 
 namespace BrileTia.Pages.service
 {
     /// <summary>
     /// Because of the int constraint, a non-numeric id does not match this page at all.
     /// </summary>
-    [@Route("/service-item/{Id:int}")]
+    [Route("/service-item/{Id:int}")]
     public class ServiceItem : ComponentBase
     {
         [Parameter]
