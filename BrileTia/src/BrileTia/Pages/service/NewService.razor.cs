@@ -40,7 +40,7 @@ void ShowInformationDialog(string message)
     }
     /// <summary>
     /// This runs only on the first render. With an empty session the page leaves for the login page
-    /// before any API call. The client must be obtained before Load1, because the loaders use it.
+    /// before any API call. The client must be obtained before Load, because the loaders use it.
     /// </summary>
     protected override void OnAfterRender(bool firstRender)
 {
@@ -55,7 +55,7 @@ void ShowInformationDialog(string message)
 
         api.RefreshActivity(api.StandardRefreshTime);
         client = api.getClient();
-        Load1();
+        Load();
     }
 
 
@@ -63,7 +63,7 @@ void ShowInformationDialog(string message)
     #region LoadData
 
 
-    async void Load1()
+    async void Load()
     {
         await LoadServicetypes();
 

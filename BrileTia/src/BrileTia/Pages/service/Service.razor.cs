@@ -40,7 +40,7 @@ namespace BrileTia.Pages.service
                 {
                     api.RefreshActivity(api.StandardRefreshTime);
                     client = api.getClient();
-                    Load1();
+                    Load();
                 }
                 
             }
@@ -50,7 +50,7 @@ namespace BrileTia.Pages.service
         /// async void, so OnAfterRender does not wait for this. The page fills in through the
         /// StateHasChanged calls inside LoadRequests.
         /// </summary>
-        async void Load1()
+        async void Load()
         {
             await LoadRequests();
         }

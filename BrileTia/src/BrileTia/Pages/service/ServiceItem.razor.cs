@@ -47,7 +47,7 @@ namespace BrileTia.Pages.service
                 {
                     api.RefreshActivity(api.StandardRefreshTime);
                     client = api.getClient();
-                    await Load1();
+                    await Load();
                 }
             }
         }
@@ -56,7 +56,7 @@ namespace BrileTia.Pages.service
         /// Reads the token balance first, then the request. The first load, the Refresh button and
         /// ConfirmUpload all share it, so both values are read again after an upload.
         /// </summary>
-        async Task Load1()
+        async Task Load()
         {
             tokenInfo = await GetTokenInfo();
             await LoadRequest();
@@ -133,7 +133,7 @@ namespace BrileTia.Pages.service
 
         /// <summary>
         /// If the upload call throws, none of the steps below run. On success the dialog closes
-        /// before the reload, and Load1 fetches the request again so the new file shows under
+        /// before the reload, and Load fetches the request again so the new file shows under
         /// Loaded Files.
         /// </summary>
         async Task ConfirmUpload()
@@ -146,7 +146,7 @@ namespace BrileTia.Pages.service
 
             CloseUpload();
             // Odœwie¿ dane po wgraniu pliku
-            await Load1();
+            await Load();
         }
 
 
@@ -295,7 +295,7 @@ namespace BrileTia.Pages.service
             builder.OpenElement(49, "button");
             builder.AddAttribute(50, "type", "button");
             builder.AddAttribute(51, "class", "primaryButton");
-            builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Load1));
+            builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Load));
             builder.AddMarkupContent(53, "\n                Refresh\n            ");
             builder.CloseElement();
             builder.CloseElement();
