@@ -122,7 +122,7 @@ namespace BrileTia.Pages.service
             builder.AddAttribute(11, "class", "tokens");
             builder.AddMarkupContent(12, "<p>Available tokens </p>\n                ");
             builder.OpenElement(13, "b");
-            builder.AddContent(14, (object)tokenInfo.tokeny);
+            builder.AddContent(14, tokenInfo.tokeny);
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -186,7 +186,7 @@ namespace BrileTia.Pages.service
                     builder.AddAttribute(52, "class", "commentsIcon");
                     builder.AddMarkupContent(53, "<img src=\"./assets/ikonki/msg.png\">\n                            ");
                     // Comments must be non-null for every request shown.
-                    builder.AddContent(54, (object)item.Comments.Count);
+                    builder.AddContent(54, item.Comments.Count);
                     builder.CloseElement();
 
                     builder.CloseElement();

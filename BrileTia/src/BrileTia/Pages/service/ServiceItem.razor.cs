@@ -276,7 +276,7 @@ namespace BrileTia.Pages.service
             builder.AddAttribute(35, "class", "tokens");
             builder.AddMarkupContent(36, "<p>Available tokens </p>\n                ");
             builder.OpenElement(37, "b");
-            builder.AddContent(38, (object)tokenInfo.tokeny);
+            builder.AddContent(38, tokenInfo.tokeny);
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
