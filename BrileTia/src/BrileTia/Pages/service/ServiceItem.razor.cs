@@ -179,8 +179,7 @@ namespace BrileTia.Pages.service
             var folder = await client.ApiPlikiSearchAsync(api.sessionID, new API.FolderRequest() { Path = "NoPATH" });
             load = false;
             StateHasChanged();
-            var tokenInfo = new ApiService.TokenInfo() { tokeny = folder.Tokeny };
-            return tokenInfo;
+            return new ApiService.TokenInfo() { tokeny = folder.Tokeny };
         }
 
         /// <summary>
