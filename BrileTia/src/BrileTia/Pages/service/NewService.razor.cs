@@ -93,8 +93,8 @@ void ShowInformationDialog(string message)
         // Only one file is kept per file type. The stored name "[BIN] dump.bin" splits on "]" into
         // "[BIN", which must equal "[" + the type, so "[BIN2" is no BIN file. A match is replaced in
         // place, so the list order stays the same. With no match, the file is appended.
-        API.ServiceFile sf=currentRequest.Files.Find(f => f.Name.Split ("]")[0] == "[" + fileType);
-        if(sf==null)
+        API.ServiceFile sameTypeFile=currentRequest.Files.Find(f => f.Name.Split ("]")[0] == "[" + fileType);
+        if(sameTypeFile==null)
         {
             currentRequest.Files.Add(file);
             load = false;
@@ -104,7 +104,7 @@ void ShowInformationDialog(string message)
         else
         {
             load = false;
-            var i=currentRequest.Files.IndexOf(sf);
+            var i=currentRequest.Files.IndexOf(sameTypeFile);
             currentRequest.Files[i] = file;
             StateHasChanged();
         }
@@ -117,13 +117,13 @@ void ShowInformationDialog(string message)
 
     #region FormActions
 
-private void NewRequestForCategory(API.ServiceType st)
+private void NewRequestForCategory(API.ServiceType serviceType)
     {
         // Choosing a service type starts a fresh request, which drops any loaded files and typed
         // details.
         currentRequest = new API.ServiceRequest();
-        currentRequest.Type = st.Id;
-        currentRequest.Type1=st;
+        currentRequest.Type = serviceType.Id;
+        currentRequest.Type1=serviceType;
         currentRequest.CreationDate = DateTime.Now;
         currentRequest.Files=new List<API.ServiceFile>();
         api.RefreshActivity();
@@ -151,10 +151,10 @@ private void NewRequestForCategory(API.ServiceType st)
         // The status is set just before upload, so a request the user is still editing never
         // carries it.
         currentRequest.Status = "New";
-        API.ServiceRequest o;
+        API.ServiceRequest uploadedRequest;
         try
         {
-            o=await client.ApiServiceUploadAsync(api.sessionID, currentRequest);
+            uploadedRequest=await client.ApiServiceUploadAsync(api.sessionID, currentRequest);
         }
         catch (Exception e)
         {
@@ -169,7 +169,7 @@ private void NewRequestForCategory(API.ServiceType st)
         showNEW = false;
         StateHasChanged();
         // The page opens the request using the Id returned by the server.
-        api.navigationManager.NavigateTo("./service-item/" + o.Id);
+        api.navigationManager.NavigateTo("./service-item/" + uploadedRequest.Id);
 
     }
 
