@@ -51,8 +51,7 @@ public class Connector
 
             foreach (var d in data)
             {
-                char dsa = (char)d;
-                res += dsa;
+                res += (char)d;
             }
         }
         catch
@@ -116,14 +115,12 @@ public class Connector
     {
         if (p.Datatype == "DT_Byte_1")
         {
-            var r = p.Value.Replace("0x", "");
-            return r;
+            return p.Value.Replace("0x", "");
         }
 
         if (p.Datatype == "DT_Byte_2")
         {
-            var r = p.Value.Replace("0x", "");
-            return r;
+            return p.Value.Replace("0x", "");
         }
 
         return "";

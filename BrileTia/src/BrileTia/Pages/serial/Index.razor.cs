@@ -333,7 +333,7 @@ public class Index : ComponentBase, IDisposable
         else
         {
             Console.WriteLine($"Processing step {command.step}");
-            var r = ProcessResponse(command, resp);
+            ProcessResponse(command, resp);
         }
 
         StateHasChanged();
