@@ -156,9 +156,9 @@ public class Connector
 
                 Console.WriteLine($"Is valid: {msg.Valid}");
             }
-            catch (Exception rr)
+            catch (Exception ex)
             {
-                Console.WriteLine(rr.Message);
+                Console.WriteLine(ex.Message);
                 msg.Valid = false;
             }
         }

@@ -261,14 +261,14 @@ public class Index : ComponentBase, IDisposable
         HideLoad();
     }
 
-    private object lock1 = new object();
+    private object messageLock = new object();
     /// <summary>
     /// Handles every reply line. The lock keeps step, ID and Continue consistent if two lines are
     /// handled at once. Every reply is listed before any check.
     /// </summary>
     private void ProcessMessage(ResponseObject resp)
     {
-        lock (lock1)
+        lock (messageLock)
         {
             Console.WriteLine("Message recieved");
             api.LogObject(resp);
