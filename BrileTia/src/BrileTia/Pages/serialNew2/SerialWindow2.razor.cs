@@ -275,8 +275,6 @@ namespace BrileTia.Pages.serialNew2
             if (myProt == null) return;
             myProt.ImagesBase64 = new List<string>();
             Console.WriteLine(JsonSerializer.Serialize(myProt));
-
-            var f = myProt.Images;
         }
 
         private async Task Back()
@@ -303,7 +301,6 @@ namespace BrileTia.Pages.serialNew2
                     }
                     byte[] lib = serialSelectorService.Libraries[command.LibraryName];
                     Assembly assembly = Assembly.Load(lib);
-                    Type[] types = assembly.GetTypes();
                     var t = assembly.GetTypes().FirstOrDefault(x => x.FullName == command.LibraryName + "." + command.ActionClass);
                     if (t != null)
                     {
