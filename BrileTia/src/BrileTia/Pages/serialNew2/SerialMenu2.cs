@@ -18,10 +18,10 @@ namespace BrileTia.Pages.serialNew2
         private SerialSelectorService serialSelectorService { get; set; }
 
         [Inject]
-        private CryptoService cs { get; set; }
+        private CryptoService cryptoService { get; set; }
 
         [Inject]
-        private windowBrowser wb { get; set; }
+        private windowBrowser mainWindow { get; set; }
 
         [Inject]
         private ApiService api { get; set; }

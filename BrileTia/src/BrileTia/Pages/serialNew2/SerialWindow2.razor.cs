@@ -26,10 +26,10 @@ namespace BrileTia.Pages.serialNew2
         [Inject]
         private SerialSelectorService serialSelectorService { get; set; }
 
-        [Inject] CryptoService cs { get; set; }
+        [Inject] CryptoService cryptoService { get; set; }
 
         [Inject]
-        private windowBrowser wb { get; set; }
+        private windowBrowser mainWindow { get; set; }
 
         [Inject]
         NavigationManager NavigationManager { get; set; }
@@ -100,9 +100,9 @@ namespace BrileTia.Pages.serialNew2
                 }
                 foreach (var key in N.C.OutputParams.Keys)
                 {
-                    var cpd = command.Output.Where(a => a.Id == key).FirstOrDefault();
-                    if (cpd != null)
-                        cpd.Value = N.C.OutputParams[key];
+                    var outputParam = command.Output.Where(a => a.Id == key).FirstOrDefault();
+                    if (outputParam != null)
+                        outputParam.Value = N.C.OutputParams[key];
                 }
             }
             catch (Exception e)
@@ -126,7 +126,7 @@ namespace BrileTia.Pages.serialNew2
                 {
                     var logsString = string.Join("\n", saveCopy);
                     File.WriteAllText(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.txt"), logsString);
-                    File.WriteAllBytes(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.dat"), cs.Encrypt(Encoding.UTF8.GetBytes(logsString)));
+                    File.WriteAllBytes(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.dat"), cryptoService.Encrypt(Encoding.UTF8.GetBytes(logsString)));
                 }
                 catch (Exception e)
                 {
@@ -176,7 +176,7 @@ namespace BrileTia.Pages.serialNew2
                     N.C.MessageBoxResult res = N.C.MessageBoxResult.Ok;
                     Dispatcher.UIThread.InvokeAsync(async () =>
                    {
-                       res = await MsgBox.MessageBox.Show(wb, message, title, buttons);
+                       res = await MsgBox.MessageBox.Show(mainWindow, message, title, buttons);
 
                    }).Wait();
                     return res;
@@ -187,9 +187,9 @@ namespace BrileTia.Pages.serialNew2
                     var result = "";
                     Dispatcher.UIThread.InvokeAsync(async () =>
                     {
-                        var qw = new QuestionWindow(m);
-                        await qw.ShowDialog(wb).WaitAsync(CancellationToken.None);
-                        result = qw.Result;
+                        var questionWindow = new QuestionWindow(m);
+                        await questionWindow.ShowDialog(mainWindow).WaitAsync(CancellationToken.None);
+                        result = questionWindow.Result;
                     }).Wait();
                     return result;
                 };
