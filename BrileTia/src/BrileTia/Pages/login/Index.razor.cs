@@ -134,9 +134,9 @@ namespace BrileTia.Pages.login
         }
         private async Task CheckInterfaceAsync()
         {
-            ITransport ntr = new SerialTransport();
-            var ss = await ntr.SearchInterface();
-            AppState.InterfaceAvailable = ss != null;
+            ITransport transport = new SerialTransport();
+            var portName = await transport.SearchInterface();
+            AppState.InterfaceAvailable = portName != null;
         }
         private async Task LoginUser()
         {
