@@ -244,22 +244,22 @@ namespace BrileTia.Pages.serialNew2
             N.C.ConnectedChanged -= connectedChanged;
         }
 
-        static bool IsEnabled()
+        static bool IsConnected()
         {
             return N.C.Connected;
         }
 
-        static bool IsDisabled()
+        static bool IsDisconnected()
         {
             return !N.C.Connected;
         }
 
-        static bool IsEcuConnectEnabled()
+        static bool IsEcuConnected()
         {
             return N.C.EcuConnect;
         }
 
-        static bool IsEcuConnectDisabled()
+        static bool IsEcuDisconnected()
         {
             return !N.C.EcuConnect;
         }
@@ -392,7 +392,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(25, "button");
                 builder.AddAttribute(26, "class", "primaryButton");
                 builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(serialSelectorService.SelectedCar.Connect, false)));
-                builder.AddAttribute(28, "disabled", IsEnabled());
+                builder.AddAttribute(28, "disabled", IsConnected());
                 builder.AddContent(29, "Connect");
                 builder.CloseElement();
             }
@@ -402,7 +402,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(30, "button");
                 builder.AddAttribute(31, "class", "primaryButton");
                 builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(serialSelectorService.SelectedCar.Disconnect, false)));
-                builder.AddAttribute(33, "disabled", IsDisabled());
+                builder.AddAttribute(33, "disabled", IsDisconnected());
                 builder.AddContent(34, "Disconnect");
                 builder.CloseElement();
             }
@@ -422,7 +422,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(41, "button");
                 builder.AddAttribute(42, "class", "primaryButton");
                 builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(current, true)));
-                builder.AddAttribute(44, "disabled", IsEcuConnectDisabled());
+                builder.AddAttribute(44, "disabled", IsEcuDisconnected());
                 builder.AddContent(45, current.Name);
                 builder.CloseElement();
             }
