@@ -155,81 +155,81 @@ namespace BrileTia.Pages.serialNew2
 
         string updateMessage = "";
         string updateMessageTitle = "";
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "id");
-            __builder.AddAttribute(2, "class", "disable-text-selection columnMain");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "id");
+            builder.AddAttribute(2, "class", "disable-text-selection columnMain");
 
-            __builder.OpenComponent<Logo>(3);
-            __builder.CloseComponent();
+            builder.OpenComponent<Logo>(3);
+            builder.CloseComponent();
 
 
             // The update message replaces the loading overlay rather than stacking on top of it.
             if (load == true && !showUpdateMessage)
             {
-                __builder.OpenElement(4, "div");
-                __builder.AddAttribute(5, "class", "load");
+                builder.OpenElement(4, "div");
+                builder.AddAttribute(5, "class", "load");
 
-                __builder.AddContent(6, messageToShow);
+                builder.AddContent(6, messageToShow);
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
 
             if (showUpdateMessage)
             {
-                __builder.OpenElement(7, "div");
-                __builder.AddAttribute(8, "class", "load");
+                builder.OpenElement(7, "div");
+                builder.AddAttribute(8, "class", "load");
 
-                __builder.OpenElement(9, "p");
-                __builder.AddContent(10, updateMessageTitle);
-                __builder.CloseElement();
-                __builder.AddMarkupContent(11, "\n            ");
-                __builder.OpenElement(12, "p");
-                __builder.AddContent(13, updateMessage);
-                __builder.CloseElement();
+                builder.OpenElement(9, "p");
+                builder.AddContent(10, updateMessageTitle);
+                builder.CloseElement();
+                builder.AddMarkupContent(11, "\n            ");
+                builder.OpenElement(12, "p");
+                builder.AddContent(13, updateMessage);
+                builder.CloseElement();
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.OpenElement(14, "div");
-            __builder.AddAttribute(15, "class", "interfaceMainContainer");
+            builder.OpenElement(14, "div");
+            builder.AddAttribute(15, "class", "interfaceMainContainer");
 
-            __builder.AddMarkupContent(16, "<div class=\"menuHeader\">Interface</div>");
+            builder.AddMarkupContent(16, "<div class=\"menuHeader\">Interface</div>");
             // The box's serial number and firmware version, as read when the port was opened.
             if (status.ConnectionStatus && !load)
             {
-                __builder.OpenElement(23, "div");
-                __builder.AddAttribute(24, "class", "headerSection");
-                __builder.AddContent(25, $"Serial number: {boxSerial}, firmware: {N.BrileTiaBox.firmwareInBox}");
-                __builder.CloseElement();
+                builder.OpenElement(23, "div");
+                builder.AddAttribute(24, "class", "headerSection");
+                builder.AddContent(25, $"Serial number: {boxSerial}, firmware: {N.BrileTiaBox.firmwareInBox}");
+                builder.CloseElement();
             }
             // The menu and the serial window are exclusive. The selection flag picks one of them,
             // and both are hidden while the device is not connected.
             if (status.ConnectionStatus && !_isInterfaceSelected)
             {
 
-                __builder.OpenComponent<SerialMenu2>(17);
-                __builder.AddComponentParameter(18, "SelectedBrandAndItem", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<(string, ICar)?>(_selectedBrandAndItem));
-                __builder.AddComponentParameter(19, "SelectedBrandAndItemChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<(string, ICar)?>>(EventCallback.Factory.Create<(string, ICar)?>(this, value => OnInterfaceSelect(value))));
-                __builder.CloseComponent();
+                builder.OpenComponent<SerialMenu2>(17);
+                builder.AddComponentParameter(18, "SelectedBrandAndItem", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<(string, ICar)?>(_selectedBrandAndItem));
+                builder.AddComponentParameter(19, "SelectedBrandAndItemChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<(string, ICar)?>>(EventCallback.Factory.Create<(string, ICar)?>(this, value => OnInterfaceSelect(value))));
+                builder.CloseComponent();
             }
             if (status.ConnectionStatus && _isInterfaceSelected)
             {
 
-                __builder.OpenComponent<SerialWindow2>(20);
+                builder.OpenComponent<SerialWindow2>(20);
                 // The child window clears the selection flag through this callback, which returns
                 // the page to the menu.
-                __builder.AddComponentParameter(21, "IsInterfaceSelected", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>(EventCallback.Factory.Create<bool>(this, value => _isInterfaceSelected = value)));
-                __builder.CloseComponent();
+                builder.AddComponentParameter(21, "IsInterfaceSelected", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>(EventCallback.Factory.Create<bool>(this, value => _isInterfaceSelected = value)));
+                builder.CloseComponent();
             }
 
             if (!status.ConnectionStatus)
             {
-                __builder.AddMarkupContent(22, "<div class=\"headerSection\">\n                BrileTia interface not connected to computer\n            </div>");
+                builder.AddMarkupContent(22, "<div class=\"headerSection\">\n                BrileTia interface not connected to computer\n            </div>");
             }
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.CloseElement();
+            builder.CloseElement();
         }
 
         private List<string> ports = new List<string>();

@@ -140,92 +140,92 @@ namespace BrileTia.Pages.serialNew2
             }
         }
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
             if (Menu != null)
             {
-                __builder.OpenElement(0, "div");
-                __builder.AddAttribute(1, "class", "interfaceMenuContainer");
+                builder.OpenElement(0, "div");
+                builder.AddAttribute(1, "class", "interfaceMenuContainer");
                 if (Brands != null)
                 {
 
-                    __builder.OpenElement(2, "div");
-                    __builder.AddAttribute(3, "class", "menuColumn");
+                    builder.OpenElement(2, "div");
+                    builder.AddAttribute(3, "class", "menuColumn");
 
                     foreach (string brand in Brands)
                     {
-                        __builder.OpenElement(4, "div");
-                        __builder.AddAttribute(5, "class", (selectedBrand == brand ? "active" : "") + " item itemName");
+                        builder.OpenElement(4, "div");
+                        builder.AddAttribute(5, "class", (selectedBrand == brand ? "active" : "") + " item itemName");
 
-                        __builder.AddAttribute(6, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectBrand(brand)));
+                        builder.AddAttribute(6, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectBrand(brand)));
 
-                        __builder.AddContent(7, brand);
+                        builder.AddContent(7, brand);
 
-                        __builder.CloseElement();
+                        builder.CloseElement();
                     }
 
-                    __builder.CloseElement();
+                    builder.CloseElement();
                 }
                 if (selectedBrand != "")
                 {
 
-                    __builder.OpenElement(8, "div");
-                    __builder.AddAttribute(9, "class", "menuColumn");
+                    builder.OpenElement(8, "div");
+                    builder.AddAttribute(9, "class", "menuColumn");
 
                     // Models are grouped so each one appears once, labelled by the first car in
                     // its group.
                     foreach (var group in Menu.Where(a => a.Brand == selectedBrand).GroupBy(x => x.Model).OrderBy(g => g.Key))
                     {
                         var firstItem = group.First();
-                        __builder.OpenElement(10, "div");
-                        __builder.AddAttribute(11, "class", (selectedModel == firstItem.Model ? "active" : "") + " item");
+                        builder.OpenElement(10, "div");
+                        builder.AddAttribute(11, "class", (selectedModel == firstItem.Model ? "active" : "") + " item");
 
-                        __builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectModel(firstItem.Model)));
+                        builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectModel(firstItem.Model)));
 
-                        __builder.OpenElement(13, "div");
-                        __builder.AddAttribute(14, "class", "itemName");
+                        builder.OpenElement(13, "div");
+                        builder.AddAttribute(14, "class", "itemName");
 
-                        __builder.AddContent(15, firstItem.Model);
+                        builder.AddContent(15, firstItem.Model);
 
-                        __builder.CloseElement();
-                        __builder.AddMarkupContent(16, "\n                        ");
-                        __builder.OpenElement(17, "div");
-                        __builder.AddAttribute(18, "class", "subText");
+                        builder.CloseElement();
+                        builder.AddMarkupContent(16, "\n                        ");
+                        builder.OpenElement(17, "div");
+                        builder.AddAttribute(18, "class", "subText");
 
-                        __builder.AddContent(19, firstItem.Car);
+                        builder.AddContent(19, firstItem.Car);
 
-                        __builder.CloseElement();
+                        builder.CloseElement();
 
-                        __builder.CloseElement();
+                        builder.CloseElement();
                     }
 
-                    __builder.CloseElement();
+                    builder.CloseElement();
                 }
                 if (selectedModel != null)
                 {
 
-                    __builder.OpenElement(20, "div");
-                    __builder.AddAttribute(21, "class", "menuColumn");
+                    builder.OpenElement(20, "div");
+                    builder.AddAttribute(21, "class", "menuColumn");
 
                     foreach (var item in Menu.Where(x => x.Brand == selectedBrand && x.Model == selectedModel) ?? Enumerable.Empty<ICar>())
                     {
-                        __builder.OpenElement(22, "div");
-                        __builder.AddAttribute(23, "class", "item");
-                        __builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => await SelectItem(item)));
+                        builder.OpenElement(22, "div");
+                        builder.AddAttribute(23, "class", "item");
+                        builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => await SelectItem(item)));
 
-                        __builder.OpenElement(25, "div");
-                        __builder.AddAttribute(26, "class", "itemName");
+                        builder.OpenElement(25, "div");
+                        builder.AddAttribute(26, "class", "itemName");
 
-                        __builder.AddContent(27, item.Variant);
+                        builder.AddContent(27, item.Variant);
 
-                        __builder.CloseElement();
+                        builder.CloseElement();
 
-                        __builder.CloseElement();
+                        builder.CloseElement();
                     }
 
-                    __builder.CloseElement();
+                    builder.CloseElement();
                 }
-                __builder.CloseElement();
+                builder.CloseElement();
 
             }
         }
