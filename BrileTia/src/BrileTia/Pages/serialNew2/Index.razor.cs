@@ -210,8 +210,8 @@ namespace BrileTia.Pages.serialNew2
             {
 
                 builder.OpenComponent<SerialMenu2>(17);
-                builder.AddComponentParameter(18, "SelectedBrandAndItem", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<(string, ICar)?>(_selectedBrandAndItem));
-                builder.AddComponentParameter(19, "SelectedBrandAndItemChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<(string, ICar)?>>(EventCallback.Factory.Create<(string, ICar)?>(this, value => OnInterfaceSelect(value))));
+                builder.AddComponentParameter(18, "SelectedBrandAndItem", _selectedBrandAndItem);
+                builder.AddComponentParameter(19, "SelectedBrandAndItemChanged", EventCallback.Factory.Create<(string, ICar)?>(this, value => OnInterfaceSelect(value)));
                 builder.CloseComponent();
             }
             if (status.ConnectionStatus && _isInterfaceSelected)
@@ -220,7 +220,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenComponent<SerialWindow2>(20);
                 // The child window clears the selection flag through this callback, which returns
                 // the page to the menu.
-                builder.AddComponentParameter(21, "IsInterfaceSelected", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<bool>>(EventCallback.Factory.Create<bool>(this, value => _isInterfaceSelected = value)));
+                builder.AddComponentParameter(21, "IsInterfaceSelected", EventCallback.Factory.Create<bool>(this, value => _isInterfaceSelected = value));
                 builder.CloseComponent();
             }
 
