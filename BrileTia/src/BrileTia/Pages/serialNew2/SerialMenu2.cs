@@ -1,5 +1,7 @@
 using API;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -140,7 +142,7 @@ namespace BrileTia.Pages.serialNew2
             }
         }
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             if (Menu != null)
             {
@@ -157,7 +159,7 @@ namespace BrileTia.Pages.serialNew2
                         builder.OpenElement(4, "div");
                         builder.AddAttribute(5, "class", (selectedBrand == brand ? "active" : "") + " item itemName");
 
-                        builder.AddAttribute(6, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectBrand(brand)));
+                        builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectBrand(brand)));
 
                         builder.AddContent(7, brand);
 
@@ -180,7 +182,7 @@ namespace BrileTia.Pages.serialNew2
                         builder.OpenElement(10, "div");
                         builder.AddAttribute(11, "class", (selectedModel == firstItem.Model ? "active" : "") + " item");
 
-                        builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SelectModel(firstItem.Model)));
+                        builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectModel(firstItem.Model)));
 
                         builder.OpenElement(13, "div");
                         builder.AddAttribute(14, "class", "itemName");
@@ -211,7 +213,7 @@ namespace BrileTia.Pages.serialNew2
                     {
                         builder.OpenElement(22, "div");
                         builder.AddAttribute(23, "class", "item");
-                        builder.AddAttribute(24, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, async () => await SelectItem(item)));
+                        builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, async () => await SelectItem(item)));
 
                         builder.OpenElement(25, "div");
                         builder.AddAttribute(26, "class", "itemName");
