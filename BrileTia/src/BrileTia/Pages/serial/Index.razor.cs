@@ -344,16 +344,16 @@ public class Index : ComponentBase, IDisposable
 
     private bool ProcessResponse(API.Command command, ResponseObject resp)
     {
-        var c = command.Steps[command.step];
+        var currentStep = command.Steps[command.step];
         Console.WriteLine($"[{command.step}] Processing response ");
         Console.WriteLine(" - checking if positive");
         // The positive pattern is tried first; the reply is read against the negative pattern only
         // if that fails.
-        var p = connector.GetMessage(c.Response_positive, resp);
+        var positiveResult = connector.GetMessage(currentStep.Response_positive, resp);
 
-        if (p.Valid)
+        if (positiveResult.Valid)
         {
-            resp.Result = p;
+            resp.Result = positiveResult;
             StateHasChanged();
             api.LogObject(resp);
                 
@@ -365,7 +365,7 @@ public class Index : ComponentBase, IDisposable
         Console.WriteLine(" - checking if negative");
         // The negative result is kept for display only. The sequence stops whether or not it
         // matched.
-        resp.Result = connector.GetMessage(c.Response_negative, resp);
+        resp.Result = connector.GetMessage(currentStep.Response_negative, resp);
         api.LogObject(resp);
         // Cleared before CLOSE goes out, so no reply arriving in between can advance the steps.
         command.Continue = false;
@@ -401,10 +401,10 @@ public class Index : ComponentBase, IDisposable
 
     private void PrepareComandFor(API.Command command, string data)
     {
-        var c = command.Steps[command.step];
+        var currentStep = command.Steps[command.step];
 
         // data is passed as "", and the connector builds the payload from the step alone.
-        var cmd = connector.GetPayloadForCommand(c,
+        var cmd = connector.GetPayloadForCommand(currentStep,
                                                     data);
         SendCommand(cmd);
     }
