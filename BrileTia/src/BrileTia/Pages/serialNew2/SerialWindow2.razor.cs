@@ -26,10 +26,10 @@ namespace BrileTia.Pages.serialNew2
         [Inject]
         private SerialSelectorService serialSelectorService { get; set; }
 
-        [Inject] CryptoService cs { get; set; }
+        [Inject] CryptoService cryptoService { get; set; }
 
         [Inject]
-        private windowBrowser wb { get; set; }
+        private windowBrowser mainWindow { get; set; }
 
         [Inject]
         NavigationManager NavigationManager { get; set; }
@@ -100,9 +100,9 @@ namespace BrileTia.Pages.serialNew2
                 }
                 foreach (var key in N.C.OutputParams.Keys)
                 {
-                    var cpd = command.Output.Where(a => a.Id == key).FirstOrDefault();
-                    if (cpd != null)
-                        cpd.Value = N.C.OutputParams[key];
+                    var outputParam = command.Output.Where(a => a.Id == key).FirstOrDefault();
+                    if (outputParam != null)
+                        outputParam.Value = N.C.OutputParams[key];
                 }
             }
             catch (Exception e)
@@ -126,7 +126,7 @@ namespace BrileTia.Pages.serialNew2
                 {
                     var logsString = string.Join("\n", saveCopy);
                     File.WriteAllText(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.txt"), logsString);
-                    File.WriteAllBytes(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.dat"), cs.Encrypt(Encoding.UTF8.GetBytes(logsString)));
+                    File.WriteAllBytes(Path.Combine("logs", $"log {DateTime.Now:yyyyMMdd_HHmmss}.dat"), cryptoService.Encrypt(Encoding.UTF8.GetBytes(logsString)));
                 }
                 catch (Exception e)
                 {
@@ -176,7 +176,7 @@ namespace BrileTia.Pages.serialNew2
                     N.C.MessageBoxResult res = N.C.MessageBoxResult.Ok;
                     Dispatcher.UIThread.InvokeAsync(async () =>
                    {
-                       res = await MsgBox.MessageBox.Show(wb, message, title, buttons);
+                       res = await MsgBox.MessageBox.Show(mainWindow, message, title, buttons);
 
                    }).Wait();
                     return res;
@@ -187,9 +187,9 @@ namespace BrileTia.Pages.serialNew2
                     var result = "";
                     Dispatcher.UIThread.InvokeAsync(async () =>
                     {
-                        var qw = new QuestionWindow(m);
-                        await qw.ShowDialog(wb).WaitAsync(CancellationToken.None);
-                        result = qw.Result;
+                        var questionWindow = new QuestionWindow(m);
+                        await questionWindow.ShowDialog(mainWindow).WaitAsync(CancellationToken.None);
+                        result = questionWindow.Result;
                     }).Wait();
                     return result;
                 };
@@ -244,22 +244,22 @@ namespace BrileTia.Pages.serialNew2
             N.C.ConnectedChanged -= connectedChanged;
         }
 
-        static bool IsEnabled()
+        static bool IsConnected()
         {
             return N.C.Connected;
         }
 
-        static bool IsDisabled()
+        static bool IsDisconnected()
         {
             return !N.C.Connected;
         }
 
-        static bool IsEcuConnectEnabled()
+        static bool IsEcuConnected()
         {
             return N.C.EcuConnect;
         }
 
-        static bool IsEcuConnectDisabled()
+        static bool IsEcuDisconnected()
         {
             return !N.C.EcuConnect;
         }
@@ -275,8 +275,6 @@ namespace BrileTia.Pages.serialNew2
             if (myProt == null) return;
             myProt.ImagesBase64 = new List<string>();
             Console.WriteLine(JsonSerializer.Serialize(myProt));
-
-            var f = myProt.Images;
         }
 
         private async Task Back()
@@ -303,7 +301,6 @@ namespace BrileTia.Pages.serialNew2
                     }
                     byte[] lib = serialSelectorService.Libraries[command.LibraryName];
                     Assembly assembly = Assembly.Load(lib);
-                    Type[] types = assembly.GetTypes();
                     var t = assembly.GetTypes().FirstOrDefault(x => x.FullName == command.LibraryName + "." + command.ActionClass);
                     if (t != null)
                     {
@@ -395,7 +392,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(25, "button");
                 builder.AddAttribute(26, "class", "primaryButton");
                 builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(serialSelectorService.SelectedCar.Connect, false)));
-                builder.AddAttribute(28, "disabled", IsEnabled());
+                builder.AddAttribute(28, "disabled", IsConnected());
                 builder.AddContent(29, "Connect");
                 builder.CloseElement();
             }
@@ -405,7 +402,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(30, "button");
                 builder.AddAttribute(31, "class", "primaryButton");
                 builder.AddAttribute(32, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(serialSelectorService.SelectedCar.Disconnect, false)));
-                builder.AddAttribute(33, "disabled", IsDisabled());
+                builder.AddAttribute(33, "disabled", IsDisconnected());
                 builder.AddContent(34, "Disconnect");
                 builder.CloseElement();
             }
@@ -425,7 +422,7 @@ namespace BrileTia.Pages.serialNew2
                 builder.OpenElement(41, "button");
                 builder.AddAttribute(42, "class", "primaryButton");
                 builder.AddAttribute(43, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CallCommand(current, true)));
-                builder.AddAttribute(44, "disabled", IsEcuConnectDisabled());
+                builder.AddAttribute(44, "disabled", IsEcuDisconnected());
                 builder.AddContent(45, current.Name);
                 builder.CloseElement();
             }

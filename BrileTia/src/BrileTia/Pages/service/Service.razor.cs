@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using System.Text.Json;
-using Route = Microsoft.AspNetCore.Components.RouteAttribute;
-using static System.Net.WebRequestMethods;
 using Microsoft.AspNetCore.Components.Forms;
 
 namespace BrileTia.Pages.service
@@ -13,7 +11,7 @@ namespace BrileTia.Pages.service
     /// <summary>
     /// Reached at /service. The BACK link on the request detail page also leads here.
     /// </summary>
-    [@Route("/service")]
+    [Route("/service")]
     public class Service : ComponentBase
     {
         private API.Client client = null;
@@ -42,7 +40,7 @@ namespace BrileTia.Pages.service
                 {
                     api.RefreshActivity(api.StandardRefreshTime);
                     client = api.getClient();
-                    Load1();
+                    Load();
                 }
                 
             }
@@ -52,7 +50,7 @@ namespace BrileTia.Pages.service
         /// async void, so OnAfterRender does not wait for this. The page fills in through the
         /// StateHasChanged calls inside LoadRequests.
         /// </summary>
-        async void Load1()
+        async void Load()
         {
             await LoadRequests();
         }
@@ -85,8 +83,7 @@ namespace BrileTia.Pages.service
             var folder = await client.ApiPlikiSearchAsync(api.sessionID, new API.FolderRequest() { Path = "NoPATH" });
             load = false;
             StateHasChanged();
-            var tokenInfo = new ApiService.TokenInfo() { tokeny = folder.Tokeny };
-            return tokenInfo;
+            return new ApiService.TokenInfo() { tokeny = folder.Tokeny };
         }
 
         void SelectRequest(ServiceRequest item)
@@ -124,7 +121,7 @@ namespace BrileTia.Pages.service
             builder.AddAttribute(11, "class", "tokens");
             builder.AddMarkupContent(12, "<p>Available tokens </p>\n                ");
             builder.OpenElement(13, "b");
-            builder.AddContent(14, (object)tokenInfo.tokeny);
+            builder.AddContent(14, tokenInfo.tokeny);
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -188,7 +185,7 @@ namespace BrileTia.Pages.service
                     builder.AddAttribute(52, "class", "commentsIcon");
                     builder.AddMarkupContent(53, "<img src=\"./assets/ikonki/msg.png\">\n                            ");
                     // Comments must be non-null for every request shown.
-                    builder.AddContent(54, (object)item.Comments.Count);
+                    builder.AddContent(54, item.Comments.Count);
                     builder.CloseElement();
 
                     builder.CloseElement();

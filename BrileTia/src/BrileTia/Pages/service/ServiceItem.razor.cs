@@ -6,15 +6,13 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using BrileTia.Services;
 using System.Security.Cryptography;
-using static System.Net.WebRequestMethods;
-using Route = Microsoft.AspNetCore.Components.RouteAttribute;
 
 namespace BrileTia.Pages.service
 {
     /// <summary>
     /// Because of the int constraint, a non-numeric id does not match this page at all.
     /// </summary>
-    [@Route("/service-item/{Id:int}")]
+    [Route("/service-item/{Id:int}")]
     public class ServiceItem : ComponentBase
     {
         [Parameter]
@@ -49,7 +47,7 @@ namespace BrileTia.Pages.service
                 {
                     api.RefreshActivity(api.StandardRefreshTime);
                     client = api.getClient();
-                    await Load1();
+                    await Load();
                 }
             }
         }
@@ -58,7 +56,7 @@ namespace BrileTia.Pages.service
         /// Reads the token balance first, then the request. The first load, the Refresh button and
         /// ConfirmUpload all share it, so both values are read again after an upload.
         /// </summary>
-        async Task Load1()
+        async Task Load()
         {
             tokenInfo = await GetTokenInfo();
             await LoadRequest();
@@ -135,7 +133,7 @@ namespace BrileTia.Pages.service
 
         /// <summary>
         /// If the upload call throws, none of the steps below run. On success the dialog closes
-        /// before the reload, and Load1 fetches the request again so the new file shows under
+        /// before the reload, and Load fetches the request again so the new file shows under
         /// Loaded Files.
         /// </summary>
         async Task ConfirmUpload()
@@ -148,7 +146,7 @@ namespace BrileTia.Pages.service
 
             CloseUpload();
             // Odœwie¿ dane po wgraniu pliku
-            await Load1();
+            await Load();
         }
 
 
@@ -181,8 +179,7 @@ namespace BrileTia.Pages.service
             var folder = await client.ApiPlikiSearchAsync(api.sessionID, new API.FolderRequest() { Path = "NoPATH" });
             load = false;
             StateHasChanged();
-            var tokenInfo = new ApiService.TokenInfo() { tokeny = folder.Tokeny };
-            return tokenInfo;
+            return new ApiService.TokenInfo() { tokeny = folder.Tokeny };
         }
 
         /// <summary>
@@ -278,7 +275,7 @@ namespace BrileTia.Pages.service
             builder.AddAttribute(35, "class", "tokens");
             builder.AddMarkupContent(36, "<p>Available tokens </p>\n                ");
             builder.OpenElement(37, "b");
-            builder.AddContent(38, (object)tokenInfo.tokeny);
+            builder.AddContent(38, tokenInfo.tokeny);
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -297,7 +294,7 @@ namespace BrileTia.Pages.service
             builder.OpenElement(49, "button");
             builder.AddAttribute(50, "type", "button");
             builder.AddAttribute(51, "class", "primaryButton");
-            builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Load1));
+            builder.AddAttribute(52, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Load));
             builder.AddMarkupContent(53, "\n                Refresh\n            ");
             builder.CloseElement();
             builder.CloseElement();
