@@ -145,7 +145,7 @@ namespace BrileTia.Pages.service
             StateHasChanged();
 
             CloseUpload();
-            // Odœwie¿ dane po wgraniu pliku
+            // Odśwież dane po wgraniu pliku
             await Load();
         }
 
