@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using static AnalizatorCAN.DeviceService;
 
 namespace AnalizatorCAN
 {
@@ -97,7 +98,7 @@ namespace AnalizatorCAN
           CanReceived?.Invoke(f);
 
         // A 0x17 that answers GetFifoCan also completes that request.
-        if (_pendingCmd == 0x17) _pending?.TrySetResult(frame);
+        if (_pendingCmd == (byte)ProtocolCommand.CANGetFifo) _pending?.TrySetResult(frame);
         return;
       }
     }
@@ -162,28 +163,28 @@ namespace AnalizatorCAN
       {
         switch (f.Command)
         {
-          case 0x17: // CAN
+          case (byte)ProtocolCommand.CANGetFifo: // CAN
             return FrameKind.Can;
 
-          case 0x03: // UDS1 response
-          case 0x04: // UDS2 response
-          case 0x08: // UDS1 function
-          case 0x09: // UDS2 function
-          case 0x0C: // filter CAN1
-          case 0x0D: // filter CAN2
-          case 0x00: // version
-          case 0x05: // gpio
-          case 0x06: // CAN1
-          case 0x07: // CAN2
-          case 0x0A: // deconfig CAN1
-          case 0x0B: // deconfig CAN2
-          case 0x16: // polling mode
-          case 0xE2: // serial
-          case 0x01:
-          case 0x18:
-          case 0x19:
-          case 0x02:
-          case 0x1A:
+          case (byte)ProtocolCommand.SendUDS1: // UDS1 response
+          case (byte)ProtocolCommand.SendUDS2: // UDS2 response
+          case (byte)ProtocolCommand.UDS1Config: // UDS1 function
+          case (byte)ProtocolCommand.UDS2Config: // UDS2 function
+          case (byte)ProtocolCommand.CAN1FilterActivate: // filter CAN1
+          case (byte)ProtocolCommand.CAN2FilterActivate: // filter CAN2
+          case (byte)ProtocolCommand.Version: // version
+          case (byte)ProtocolCommand.GpioSet: // gpio
+          case (byte)ProtocolCommand.CAN1Config: // CAN1
+          case (byte)ProtocolCommand.CAN2Config: // CAN2
+          case (byte)ProtocolCommand.CAN1Deconfig: // deconfig CAN1
+          case (byte)ProtocolCommand.CAN2Deconfig: // deconfig CAN2
+          case (byte)ProtocolCommand.CANRxMode: // polling mode
+          case (byte)ProtocolCommand.ReadSerial: // serial
+          case (byte)ProtocolCommand.SendFrameCAN1:
+          case (byte)ProtocolCommand.ClearFifoCAN:
+          case (byte)ProtocolCommand.SendFramesCAN1:
+          case (byte)ProtocolCommand.SendFrameCAN2:
+          case (byte)ProtocolCommand.SendFramesCAN2:
             return FrameKind.Response;
 
           default:

@@ -20,7 +20,7 @@ namespace AnalizatorCAN
 
     public async Task<string> GetVersion()
     {
-      var resp = await _client.SendAsync(0x00, Array.Empty<byte>());
+      var resp = await _client.SendAsync((byte)ProtocolCommand.Version, Array.Empty<byte>());
       // The reply payload is read as ASCII with trailing zero bytes removed, so a fixed-size,
       // zero-padded buffer yields a clean string.
       return System.Text.Encoding.ASCII.GetString(resp.Payload).TrimEnd('\0');
@@ -28,8 +28,8 @@ namespace AnalizatorCAN
 
     public async Task<byte[]> GetSerialNumber()
     {
-      var resp = await _client.SendAsync(0xE2, Array.Empty<byte>());
-      if (resp.Command != 0xE2)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.ReadSerial, Array.Empty<byte>());
+      if (resp.Command != (byte)ProtocolCommand.ReadSerial)
       {
         throw new Exception("Invalid response");
       }
@@ -39,8 +39,8 @@ namespace AnalizatorCAN
 
     public async Task DeconfigCAN1()
     {
-      var resp = await _client.SendAsync(0x0A, Array.Empty<byte>());
-      if (resp.Command != 0x0A)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CAN1Deconfig, Array.Empty<byte>());
+      if (resp.Command != (byte)ProtocolCommand.CAN1Deconfig)
       {
         throw new Exception("Invalid response");
       }
@@ -59,8 +59,8 @@ namespace AnalizatorCAN
         (byte)((options >> 16) & 0xFF),
         (byte)((options >> 24) & 0xFF)
       };
-      var resp = await _client.SendAsync(0x06, payload, 100);
-      if (resp.Command != 0x06)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CAN1Config, payload, 100);
+      if (resp.Command != (byte)ProtocolCommand.CAN1Config)
       {
         throw new Exception("Invalid response");
       }
@@ -84,8 +84,8 @@ namespace AnalizatorCAN
 
       Array.Copy(data, 0, payload, 4, data.Length);
 
-      var resp = await _client.SendAsync(0x01, payload);
-      if (resp.Command != 0x01)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.SendFrameCAN1, payload);
+      if (resp.Command != (byte)ProtocolCommand.SendFrameCAN1)
       {
         throw new Exception("Invalid response");
       }
@@ -121,9 +121,9 @@ namespace AnalizatorCAN
         payload.AddRange(frame.Data);
       }
 
-      var resp = await _client.SendAsync(0x19, payload.ToArray());
+      var resp = await _client.SendAsync((byte)ProtocolCommand.SendFramesCAN1, payload.ToArray());
 
-      if (resp.Command != 0x19)
+      if (resp.Command != (byte)ProtocolCommand.SendFramesCAN1)
       {
         throw new Exception("Invalid response");
       }
@@ -138,8 +138,8 @@ namespace AnalizatorCAN
         (byte)((options >> 16) & 0xFF),
         (byte)((options >> 24) & 0xFF)
       };
-      var resp = await _client.SendAsync(0x07, payload, 100);
-      if (resp.Command != 0x07)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CAN2Config, payload, 100);
+      if (resp.Command != (byte)ProtocolCommand.CAN2Config)
       {
         throw new Exception("Invalid response");
       }
@@ -159,8 +159,8 @@ namespace AnalizatorCAN
 
       Array.Copy(data, 0, payload, 4, data.Length);
 
-      var resp = await _client.SendAsync(0x02, payload);
-      if (resp.Command != 0x02)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.SendFrameCAN2, payload);
+      if (resp.Command != (byte)ProtocolCommand.SendFrameCAN2)
       {
         throw new Exception("Invalid response");
       }
@@ -173,8 +173,8 @@ namespace AnalizatorCAN
 
     public async Task DeconfigCAN2()
     {
-      var resp = await _client.SendAsync(0x0B, Array.Empty<byte>());
-      if (resp.Command != 0x0B)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CAN2Deconfig, Array.Empty<byte>());
+      if (resp.Command != (byte)ProtocolCommand.CAN2Deconfig)
       {
         throw new Exception("Invalid response");
       }
@@ -194,8 +194,8 @@ namespace AnalizatorCAN
         (byte)(value & 0xFF)
       };
 
-      var resp = await _client.SendAsync(0x05, payload);
-      if (resp.Command != 0x05)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.GpioSet, payload);
+      if (resp.Command != (byte)ProtocolCommand.GpioSet)
       {
         throw new Exception("Invalid response");
       }
@@ -206,7 +206,7 @@ namespace AnalizatorCAN
     /// </summary>
     public async Task SetNoPollingMode()
     {
-      var resp = await _client.SendAsync(0x16, new byte[] { 0x01}, 100);
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CANRxMode, new byte[] { 0x01}, 100);
       if (resp.Command != (byte)ProtocolCommand.CANRxMode)
       {
         throw new Exception("Invalid response");
@@ -215,7 +215,7 @@ namespace AnalizatorCAN
 
     public async Task SetPollingMode()
     {
-      var resp = await _client.SendAsync(0x16, new byte[] { 0x00}, 100);
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CANRxMode, new byte[] { 0x00}, 100);
       if (resp.Command != (byte)ProtocolCommand.CANRxMode)
       {
         throw new Exception("Invalid response");
@@ -228,7 +228,7 @@ namespace AnalizatorCAN
     /// </summary>
     public async Task GetFifoCan()
     {
-      var resp = await _client.SendAsync(0x17, Array.Empty<byte>());
+      var resp = await _client.SendAsync((byte)ProtocolCommand.CANGetFifo, Array.Empty<byte>());
       if (resp.Command != (byte)ProtocolCommand.CANGetFifo)
       {
         throw new Exception("Invalid response");
@@ -237,7 +237,7 @@ namespace AnalizatorCAN
 
     public async Task ClearFifoCan()
     {
-      var resp = await _client.SendAsync(0x18, Array.Empty<byte>());
+      var resp = await _client.SendAsync((byte)ProtocolCommand.ClearFifoCAN, Array.Empty<byte>());
       if (resp.Command != (byte)ProtocolCommand.ClearFifoCAN)
       {
         throw new Exception("Invalid response");
@@ -262,8 +262,8 @@ namespace AnalizatorCAN
         (byte)((RxID >> 24) & 0xFF)
       };
 
-      var resp = await _client.SendAsync(0x08, payload);
-      if (resp.Command != 0x08)
+      var resp = await _client.SendAsync((byte)ProtocolCommand.UDS1Config, payload);
+      if (resp.Command != (byte)ProtocolCommand.UDS1Config)
       {
         throw new Exception("Invalid response");
       }
@@ -280,7 +280,7 @@ namespace AnalizatorCAN
       payload[1] = (byte)((timeout >> 8) & 0xFF);
       Array.Copy(data, 0, payload, 2, data.Length);
 
-      var resp = await _client.SendAsync(0x03, payload);
+      var resp = await _client.SendAsync((byte)ProtocolCommand.SendUDS1, payload);
       if (resp.Command != (byte)ProtocolCommand.SendUDS1)
       {
         throw new Exception("Invalid response");

@@ -23,7 +23,7 @@ namespace AnalizatorCAN
             // The CAN channel is deconfigured and GPIO cleared first so the new bitrate and filter
             // apply to a fresh configuration.
             await _device.DeconfigCAN1();
-            await _device.SetGPIO(0x00000000);
+            await _device.SetGPIO((uint)GPIO.ALLOFF);
 
             await _device.SetConfigCAN1(500_000);
 
@@ -34,7 +34,7 @@ namespace AnalizatorCAN
 
             // Sets only bit 24 once CAN is configured; the 100 ms delay gives the board time to
             // respond before the first request.
-            await _device.SetGPIO(1 << 24);
+            await _device.SetGPIO((uint)GPIO.RELAY);
             await Task.Delay(100);
         }
 
