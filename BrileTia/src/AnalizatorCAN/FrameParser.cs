@@ -1,9 +1,6 @@
-using Avalonia.Controls.Shapes;
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http.Headers;
 using static AnalizatorCAN.DeviceService;
 
 namespace AnalizatorCAN

@@ -1,10 +1,7 @@
 using System;
-using System.Buffers;
-using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Net.Sockets;
 using System.Collections.Generic;
 
 namespace AnalizatorCAN

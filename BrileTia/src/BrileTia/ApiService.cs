@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using BrileTia.Services;
 using Newtonsoft.Json;
 using BrileTia.Controllers;
-using Avalonia.Controls;
 
 namespace BrileTia
 {

@@ -1,9 +1,7 @@
 using Avalonia;
-using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using System.Runtime.CompilerServices;
 
 namespace BrileTia
 {

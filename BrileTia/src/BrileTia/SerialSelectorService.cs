@@ -1,6 +1,5 @@
 using API;
 using System.Collections.Generic;
-using System.IO.Ports;
 
 namespace BrileTia
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using API;
-using BrileTia;
 
 namespace BrileTia
 {
