@@ -62,8 +62,7 @@ namespace AnalizatorCAN
         // =========================================================
         public async Task<(ExpansionMode Mode, string Version)> GetMode()
         {
-            var mode = await _mode.DetectMode();
-            return mode;
+            return await _mode.DetectMode();
         }
 
 
@@ -100,22 +99,20 @@ namespace AnalizatorCAN
                 await _boot.ClearFlash();
                 await Task.Delay(500);
 
-                var blockSize = BLOCK_SIZE;
-
 
                 // A trailing partial block counts as a whole one; for example 1000 bytes gives
                 // 32 blocks, and the last carries 8 bytes padded with erased 0xFF.
-                uint totalBlocks = (uint)((firmware.Length + blockSize - 1) / blockSize);
+                uint totalBlocks = (uint)((firmware.Length + BLOCK_SIZE - 1) / BLOCK_SIZE);
 
 
                 // With empty firmware, totalBlocks is 0 and no block is written.
                 for (uint i = 0; i < totalBlocks; i++)
                 {
-                    uint address = i * blockSize;
+                    uint address = i * BLOCK_SIZE;
 
-                    byte[] block = new byte[blockSize];
+                    byte[] block = new byte[BLOCK_SIZE];
                     Array.Fill(block, (byte)0xFF);
-                    Array.Copy(firmware, address, block, 0, Math.Min(blockSize, (uint)firmware.Length - address));
+                    Array.Copy(firmware, address, block, 0, Math.Min(BLOCK_SIZE, (uint)firmware.Length - address));
 
                     await _boot.WriteFlashPart(address, block);
 

@@ -11,13 +11,13 @@ namespace AnalizatorCAN
 
         public async Task ClearFlash()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 500);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 500);
 
         }
 
         public async Task Exit()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.REBOOT_CMD, 0x00 }, 500);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.REBOOT_CMD, 0x00 }, 500);
 
         }
 
@@ -73,7 +73,7 @@ namespace AnalizatorCAN
 
         public async Task EraseFlash()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 1000);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 1000);
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace AnalizatorCAN
             ushort crc = 0x0000;
             // The CRC covers only the payload; an empty payload sends CRC 0.
             if (dataLen != 0)
-                crc = CRC16((0xFFFF), payload, dataLen);
+                crc = CRC16(0xFFFF, payload, dataLen);
             BitConverter.GetBytes(crc).CopyTo(frame, 6);
 
             if (dataLen > 0 && payload != null)

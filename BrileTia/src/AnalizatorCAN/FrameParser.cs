@@ -60,7 +60,7 @@ namespace AnalizatorCAN
 
                 byte command = _buffer[pos++];
                 // Only the low nibble is the error code; the high nibble is dropped.
-                ProtocolError error = ((ProtocolError)(_buffer[pos++] & 0x0F));
+                ProtocolError error = (ProtocolError)(_buffer[pos++] & 0x0F);
 
                 ushort dataLength =
                     (ushort)((_buffer[pos + 1] << 8) | _buffer[pos]);

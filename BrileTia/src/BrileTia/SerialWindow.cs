@@ -260,9 +260,7 @@ namespace BrileTia
 
             Console.WriteLine("Image url is: " + url);
 
-            byte[] imageBytes = await httpClient.GetByteArrayAsync(url);
-
-            return imageBytes;
+            return await httpClient.GetByteArrayAsync(url);
         }
 
         private void MakeMainPanel()

@@ -288,8 +288,7 @@ namespace BrileTia.tools
             // its bytes swapped, for example 0xABCD as CDAB.
             if (bytes.Count == 126)
             {
-                var tempCRC = CommonCrcFunctions.CRC_16Ccitt(0x00, bytes.ToArray());
-                var crc16 = tempCRC;
+                var crc16 = CommonCrcFunctions.CRC_16Ccitt(0x00, bytes.ToArray());
                 var pt1 = (crc16 >> 8) & 0xFF;
                 var pt2 = crc16 & 0xFF;
                 var flippedCrc = (pt2 * 0x100) + pt1;
