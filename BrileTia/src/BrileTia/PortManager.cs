@@ -4,7 +4,7 @@ namespace BrileTia
 {
     public class PortManager
     {
-        static PortManager p;
+        static PortManager instance;
         private SerialPort port;
 
         public Action<string>? MyLine;
@@ -14,16 +14,16 @@ namespace BrileTia
         {
             lock (sync)
             {
-                if (p == null)
+                if (instance == null)
                 {
-                    p = new PortManager();
+                    instance = new PortManager();
                     Task.Run(() => {
                         while (true)
                         {
-                            PortInfo pi = p.Status();
+                            PortInfo pi = instance.Status();
                             try
                             {
-                                p.ChangeStatus?.Invoke(pi);
+                                instance.ChangeStatus?.Invoke(pi);
                             }
                             catch (Exception ex)
                             {
@@ -34,7 +34,7 @@ namespace BrileTia
                     });
 
                 }
-                return p;
+                return instance;
             }
         }
 

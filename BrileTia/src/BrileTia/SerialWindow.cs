@@ -25,7 +25,7 @@ namespace BrileTia
         API.MenuList selectedItem;
         string protocol;
         System.Collections.ObjectModel.ObservableCollection<string> Infolines = new System.Collections.ObjectModel.ObservableCollection<string>();
-        ProgressBar progress1 = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 20, HorizontalAlignment = HorizontalAlignment.Stretch, ShowProgressText = true, Margin = new Thickness(10, 0, 5, 5) };
+        ProgressBar progressBar = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 20, HorizontalAlignment = HorizontalAlignment.Stretch, ShowProgressText = true, Margin = new Thickness(10, 0, 5, 5) };
         StackPanel topButtons = new StackPanel { Margin = new Thickness(panelMargin), Orientation = Orientation.Horizontal };
         StackPanel commandsPanel = new StackPanel { Margin = new Thickness(panelMargin), Orientation = Orientation.Vertical };
         StackPanel imagesPanel = new StackPanel { Margin = new Thickness(panelMargin), Orientation = Orientation.Vertical };
@@ -84,7 +84,7 @@ namespace BrileTia
             }.SetGrid(2, 0, 2, 1));
             mainGrid.Children.Add(imagesPanel.SetGrid(2, 2, 1, 1));
             mainGrid.Children.Add(logBox.SetGrid(4, 2, 1, 1));
-            mainGrid.Children.Add(progress1.SetGrid(5, 0, 3, 1));
+            mainGrid.Children.Add(progressBar.SetGrid(5, 0, 3, 1));
             this.Children.Add(mainGrid);
 
             ConfigurePortsListener();
@@ -442,7 +442,7 @@ namespace BrileTia
                         Dispatcher.UIThread.InvokeAsync(async () =>
                        {
                            progress = i;
-                           progress1.Value = progress;
+                           progressBar.Value = progress;
                        });
                     };
 

@@ -2,15 +2,15 @@ namespace BrileTia
 {
     public class SessionIDCache
     {
-        private static SessionIDCache c;
+        private static SessionIDCache instance;
 
         public static SessionIDCache Instance()
         {
-            if (c == null)
+            if (instance == null)
             {
-                c = new SessionIDCache();
+                instance = new SessionIDCache();
             }
-            return c;
+            return instance;
         }
 
         public string SessionID { get; set; } = "";

@@ -62,7 +62,7 @@ namespace BrileTia.Controllers
             var ps = Process.GetProcesses().Where(a => a.ProcessName != null && a.ProcessName != "");
             // Unlike getProcesses, this keeps one entry per process, with the name in its original
             // case and the id as a string.
-            return (from ProcessInfo in ps select new ProcesInfoWithId( (ProcessInfo.Id.ToString()), ProcessInfo.ProcessName)).ToList();
+            return (from process in ps select new ProcesInfoWithId( process.Id.ToString(), process.ProcessName)).ToList();
 
         }
         public static string CreateMD5(string input)
@@ -87,10 +87,10 @@ namespace BrileTia.Controllers
         }
        
         [NonAction]
-        public void KillProcesses(List<ProcesInfoWithId> proc1)
+        public void KillProcesses(List<ProcesInfoWithId> processes)
         {
 
-            foreach (var process in proc1)
+            foreach (var process in processes)
             {
 
                 // int.Parse throws on a non-numeric id, and GetProcessById throws if no process
