@@ -87,7 +87,7 @@ namespace AnalizatorCAN
                 throw new Exception($"EEPROM read error: {r.Error}");
             // The bootloader reply carries a three-byte header before the data; a payload shorter
             // than three bytes makes the array size negative and throws.
-            var result = new byte[r .Payload.Length - 3];
+            var result = new byte[r.Payload.Length - 3];
 
             Array.Copy(r.Payload, 3, result, 0, result.Length);
 

@@ -22,7 +22,7 @@ namespace BrileTia.Services
         {
             _logger.LogInformation("Showing information dialog with message: {Message}", message);
             // The null check makes a call before the dialog exists a no-op instead of a crash.
-            InformationDialogObject?.ShowInformationDialog(@message);
+            InformationDialogObject?.ShowInformationDialog(message);
         }
     }
 }
