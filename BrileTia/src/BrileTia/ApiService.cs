@@ -98,9 +98,7 @@ namespace BrileTia
 
         public async Task<bool> confirm(string pytanie)
         {
-            bool ret = await jSRuntime.InvokeAsync<bool>("confirm", pytanie);
-
-            return ret;
+            return await jSRuntime.InvokeAsync<bool>("confirm", pytanie);
         }
 
         public void LocalStorageSet(string key, string value)
@@ -110,8 +108,7 @@ namespace BrileTia
 
         public async Task<string> LocalStorageGet(string key)
         {
-            string ret = await jSRuntime.InvokeAsync<string>("localStorage.getItem", key);
-            return ret;
+            return await jSRuntime.InvokeAsync<string>("localStorage.getItem", key);
         }
 
         public API.Client getClient()

@@ -14,7 +14,7 @@ namespace BrileTia.tools
             // Every variant is computed for every selection. Length-bound variants still return an
             // entry, with "Incorrect Selection Range" as its value, so the list always has 17
             // entries in this order.
-            List<CRCResult> crcResults = new List<CRCResult>()
+            return new List<CRCResult>()
             {
                 SelectLen(bytes),
                 CRC_ADD_BYTES(bytes),
@@ -34,19 +34,17 @@ namespace BrileTia.tools
                 CRC_DCM61(bytes),
                 CRC_DCM62(bytes)
             };
-            return crcResults;
         }
         /// <summary>
         /// Get the length of the selected crc data
         /// </summary>
         private CRCResult SelectLen(List<byte> bytes)
         {
-            CRCResult crcResult = new CRCResult()
+            return new CRCResult()
             {
                 name = "Area select len",
                 value = $"{bytes.Count:X4}"
             };
-            return crcResult;
         }
         /// <summary>
         /// Return the result of CR DCM 6.1
