@@ -11,13 +11,13 @@ namespace AnalizatorCAN
 
         public async Task ClearFlash()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 500);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 500);
 
         }
 
         public async Task Exit()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.REBOOT_CMD, 0x00 }, 500);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.REBOOT_CMD, 0x00 }, 500);
 
         }
 
@@ -73,7 +73,7 @@ namespace AnalizatorCAN
 
         public async Task EraseFlash()
         {
-            var r = await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 1000);
+            await _device.UDS1Request(new byte[] { (byte)ExpansionCommand.FLASH_CLEAR_CMD, 0x00 }, 1000);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace AnalizatorCAN
                 throw new Exception($"EEPROM read error: {r.Error}");
             // The bootloader reply carries a three-byte header before the data; a payload shorter
             // than three bytes makes the array size negative and throws.
-            var result = new byte[r .Payload.Length - 3];
+            var result = new byte[r.Payload.Length - 3];
 
             Array.Copy(r.Payload, 3, result, 0, result.Length);
 

@@ -1,9 +1,6 @@
-using Avalonia.Controls.Shapes;
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http.Headers;
 using static AnalizatorCAN.DeviceService;
 
 namespace AnalizatorCAN
@@ -63,7 +60,7 @@ namespace AnalizatorCAN
 
                 byte command = _buffer[pos++];
                 // Only the low nibble is the error code; the high nibble is dropped.
-                ProtocolError error = ((ProtocolError)(_buffer[pos++] & 0x0F));
+                ProtocolError error = (ProtocolError)(_buffer[pos++] & 0x0F);
 
                 ushort dataLength =
                     (ushort)((_buffer[pos + 1] << 8) | _buffer[pos]);

@@ -1,20 +1,8 @@
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Cors;
-using Microsoft.AspNetCore.Cors.Infrastructure;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.HttpsPolicy;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.DependencyInjection.Extensions;
-using Newtonsoft.Json;
-using WelriFen;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -74,7 +62,7 @@ namespace BrileTia.Controllers
             var ps = Process.GetProcesses().Where(a => a.ProcessName != null && a.ProcessName != "");
             // Unlike getProcesses, this keeps one entry per process, with the name in its original
             // case and the id as a string.
-            return (from ProcessInfo in ps select new ProcesInfoWithId( (ProcessInfo.Id.ToString()), ProcessInfo.ProcessName)).ToList();
+            return (from process in ps select new ProcesInfoWithId( process.Id.ToString(), process.ProcessName)).ToList();
 
         }
         public static string CreateMD5(string input)
@@ -99,10 +87,10 @@ namespace BrileTia.Controllers
         }
        
         [NonAction]
-        public void KillProcesses(List<ProcesInfoWithId> proc1)
+        public void KillProcesses(List<ProcesInfoWithId> processes)
         {
 
-            foreach (var process in proc1)
+            foreach (var process in processes)
             {
 
                 // int.Parse throws on a non-numeric id, and GetProcessById throws if no process

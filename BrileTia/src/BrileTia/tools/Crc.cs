@@ -14,7 +14,7 @@ namespace BrileTia.tools
             // Every variant is computed for every selection. Length-bound variants still return an
             // entry, with "Incorrect Selection Range" as its value, so the list always has 17
             // entries in this order.
-            List<CRCResult> crcResults = new List<CRCResult>()
+            return new List<CRCResult>()
             {
                 SelectLen(bytes),
                 CRC_ADD_BYTES(bytes),
@@ -34,19 +34,17 @@ namespace BrileTia.tools
                 CRC_DCM61(bytes),
                 CRC_DCM62(bytes)
             };
-            return crcResults;
         }
         /// <summary>
         /// Get the length of the selected crc data
         /// </summary>
         private CRCResult SelectLen(List<byte> bytes)
         {
-            CRCResult crcResult = new CRCResult()
+            return new CRCResult()
             {
                 name = "Area select len",
                 value = $"{bytes.Count:X4}"
             };
-            return crcResult;
         }
         /// <summary>
         /// Return the result of CR DCM 6.1
@@ -288,8 +286,7 @@ namespace BrileTia.tools
             // its bytes swapped, for example 0xABCD as CDAB.
             if (bytes.Count == 126)
             {
-                var tempCRC = CommonCrcFunctions.CRC_16Ccitt(0x00, bytes.ToArray());
-                var crc16 = tempCRC;
+                var crc16 = CommonCrcFunctions.CRC_16Ccitt(0x00, bytes.ToArray());
                 var pt1 = (crc16 >> 8) & 0xFF;
                 var pt2 = crc16 & 0xFF;
                 var flippedCrc = (pt2 * 0x100) + pt1;
