@@ -245,7 +245,7 @@ public class CanView : ComponentBase, IDisposable
         builder.OpenComponent<Virtualize<CanRow>>(11);
         // Virtualize needs an ICollection so it can read the count without going through the whole
         // list.
-        builder.AddComponentParameter(12, "Items", (ICollection<CanRow>)_viewRows);
+        builder.AddComponentParameter(12, "Items", _viewRows);
         // The item height must match the CSS row height, or the scroll position and the rows shown
         // drift apart.
         builder.AddComponentParameter(13, "ItemSize", 22f);
