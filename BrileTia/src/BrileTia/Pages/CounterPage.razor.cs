@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace BrileTia.Pages
 {
     using Microsoft.AspNetCore.Components;
@@ -43,4 +41,3 @@ namespace BrileTia.Pages
         }
     }
 }
-#pragma warning restore 1591

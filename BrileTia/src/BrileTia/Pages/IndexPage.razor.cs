@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace BrileTia.Pages
 {
     using System;
@@ -113,4 +111,3 @@ namespace BrileTia.Pages
         }
     }
 }
-#pragma warning restore 1591
