@@ -1,7 +1,6 @@
 using AnalizatorCAN;
 using Microsoft.AspNetCore.Components;
 using WelriFen;
-using Serilog;
 using System.Text;
 using System.Timers;
 using BrileTia.Services;

@@ -1,7 +1,5 @@
-using Avalonia.Controls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using Avalonia.Threading;
 
 namespace BrileTia.Pages.hexEditor;
 
