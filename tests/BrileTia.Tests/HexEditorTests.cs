@@ -179,9 +179,10 @@ public class HexEditorTests : BunitContext
         var cut = OpenBoth();
         Select(cut, true, 0, 8);
 
-        cut.FindAll(".range-value")[0].Click();
+        // The selection's checksum work may still hold the renderer: the clicks are fired on its thread.
+        Act.Click(cut, () => cut.FindAll(".range-value")[0]);
         cut.FindAll(".range-input")[0].Input("80000000");
-        cut.Find(".range-btn.apply").Click();
+        Act.Click(cut, () => cut.Find(".range-btn.apply"));
 
         // 0x80000000 lies past the 16-byte file: with the end 8 the range runs 8 to the last byte.
         Assert.Contains("(8 bytes)", cut.Find(".range-bytes").TextContent);
